@@ -1,0 +1,315 @@
+using System.Net;
+using System.Text.Json;
+using System.Windows.Forms;
+using HubDesktop.Streaming;
+
+namespace HubDesktop;
+
+/// <summary>
+/// The running program: loads the settings, builds every service, starts the browser, routes what the
+/// browser, a second launch and the notifications ask for, and tears it all down on exit.
+/// </summary>
+internal sealed class HubApp : ApplicationContext
+{
+    private readonly SingleInstance _single;
+    /// <summary>A control made on the UI thread only so that other threads can queue work onto it.</summary>
+    private readonly Control _ui = new();
+    /// <summary>One open window per window id: asking again focuses it.</summary>
+    private readonly Dictionary<string, PageWindow> _windows = [];
+    private readonly PowerThrottling? _power;
+    private bool _disposed;
+
+    public LaunchOptions Options { get; }
+    public AppSettings Settings { get; }
+    public BrowserHost Browser { get; }
+    public HubMainWindow Main { get; }
+    public ThemeState Theme { get; }
+    public Notifier Notifier { get; }
+    public Tray Tray { get; }
+    public MenuBar? MenuBar { get; private set; }
+    public UpdateManager Updates { get; }
+    public ServerNews? News { get; }
+    public ServerNews? AndroidNews { get; }
+    public StreamService Streams { get; }
+    public HubDesktop.Screenshots.ScreenshotService Screenshots { get; }
+    public HubDesktop.Replay.ReplayService Replay { get; }
+    public HubDesktop.Games.GameDetector Games { get; }
+    public HubDesktop.Games.GameLauncher Native { get; }
+    public DiscordPresence Discord { get; }
+    public HubDesktop.Downloads.PrecacheService Precache { get; }
+    public HubDesktop.Downloads.DownloadsService Downloads { get; }
+    public HubDesktop.Downloads.EncodeDownloadService? Encodes { get; }
+    public HubDesktop.Player.PlayerService Player { get; }
+    public SendFiles SendFiles { get; }
+    public HubDesktop.Remote.RemoteViewer RemoteViewer { get; }
+    public HubDesktop.Remote.RemoteTransfers RemoteTransfers { get; }
+    public HubDesktop.Remote.RemoteHostAgent RemoteHost { get; }
+    public HubDesktop.RemoteDesktop.RemoteDesktopService RemoteDesktop { get; }
+
+    /// <summary>True once shutdown has begun, so late callbacks stop starting work.</summary>
+    public bool Exiting { get; private set; }
+
+    /// <summary>Raised after <see cref="ApplySetting"/> has saved and applied a change.</summary>
+    public event Action? SettingChanged;
+
+    public HubApp(LaunchOptions options, SingleInstance single)
+    {
+        Options = options;
+        _single = single;
+        _ui.CreateControl();
+        _ = _ui.Handle;
+        AppIdentity.Apply(options);
+        Settings = AppSettings.Load(options.DataDir);
+
+        // The browser first: almost every service posts to it. Program already checked that it exists.
+        Browser = BrowserHost.Create(this)!;
+        Main = new HubMainWindow(this);
+        Theme = new ThemeState();
+        Notifier = new Notifier(options.DataDir);
+        Updates = new UpdateManager(this);
+        News = new ServerNews(this);
+        AndroidNews = new ServerNews(this, "ACServerHubAndroidNews.json", android: true);
+        Streams = new StreamService(this);
+        Screenshots = new HubDesktop.Screenshots.ScreenshotService(this);
+        Replay = new HubDesktop.Replay.ReplayService(this);
+        Games = new HubDesktop.Games.GameDetector(this);
+        Native = new HubDesktop.Games.GameLauncher(this);
+        Discord = new DiscordPresence(this);
+        Precache = new HubDesktop.Downloads.PrecacheService(this);
+        Encodes = new HubDesktop.Downloads.EncodeDownloadService(this);
+        Downloads = new HubDesktop.Downloads.DownloadsService(this);
+        Player = new HubDesktop.Player.PlayerService(this);
+        SendFiles = new SendFiles(this);
+        RemoteViewer = new HubDesktop.Remote.RemoteViewer(this);
+        RemoteTransfers = new HubDesktop.Remote.RemoteTransfers(this);
+        RemoteHost = new HubDesktop.Remote.RemoteHostAgent(this);
+        RemoteDesktop = new HubDesktop.RemoteDesktop.RemoteDesktopService(this);
+        MenuBar = new MenuBar(this);
+        Tray = new Tray(this);
+
+        Browser.EventReceived += OnBrowserEvent;
+        Browser.Connected += Main.OnConnected;
+        Notifier.Clicked += OnNotificationClick;
+        Notifier.Replied += (to, text) => Browser.Send(new { type = "notify-reply", to, text });
+        _single.CommandReceived += command => RunOnUi(() => OnCommand(command));
+        _power = new PowerThrottling();
+
+        if (!Settings.BrowserMigrated) _ = BrowserMigration.RunAsync(this);
+        NativeMessaging.Register(options);
+        if (options.SendFiles is { Count: > 0 } files) SendFiles.Add(files);
+
+        if (!options.Background) Main.Show();
+        Browser.Start();
+        if (options.InstanceCommand() is { } first and not "show" && !first.StartsWith("send ", StringComparison.Ordinal))
+            OnCommand(first);
+    }
+
+    /// <summary>Queues the action onto the UI thread, always after the current message, from any thread.</summary>
+    public void RunOnUi(Action action)
+    {
+        try { _ui.BeginInvoke(action); }
+        catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
+        {
+            // the UI is gone: shutting down
+        }
+    }
+
+    public void Log(string text) => HubDesktop.Log.Info(text);
+
+    /// <summary>A command from a second launch (LaunchOptions.InstanceCommand) or the Chrome extension.</summary>
+    private void OnCommand(string command)
+    {
+        Log("command: " + (command.Length > 80 ? command[..80] + "…" : command));
+        var space = command.IndexOf(' ');
+        var verb = space < 0 ? command : command[..space];
+        var arg = space < 0 ? "" : command[(space + 1)..];
+        switch (verb)
+        {
+            case "show": Main.ShowFromTray(); break;
+            case "youtube" when arg.Length > 0: Main.Post("open-youtube", new() { ["value"] = arg }); break;
+            case "send":
+                try
+                {
+                    if (JsonSerializer.Deserialize<string[]>(arg) is { } files) SendFiles.Add(files);
+                }
+                catch (JsonException) { }
+                break;
+            // Any local program can write to the pipe, so the ids are checked again here.
+            case "game" when LaunchOptions.IsGameId(arg): Main.Post("open-game", new() { ["id"] = arg }); break;
+            case "room" when LaunchOptions.IsGameId(arg): Main.Post("open-room", new() { ["id"] = arg }); break;
+            case "go" when LaunchOptions.IsTabId(arg): Main.GoToTab(arg); break;
+            case "stream": Streams.ShowWindow(); break;
+            case "preferences": ShowSettings(); break;
+            case "clips": ShowClips(); break;
+            case "couch": Main.Post("go", new() { ["tab"] = "couch" }); break;
+            case "remote": ShowRemote(); break;
+        }
+    }
+
+    /// <summary>The browser's events (DESIGN's table): each goes to its handler.</summary>
+    private void OnBrowserEvent(string name, JsonElement msg)
+    {
+        try
+        {
+            if (Main.OnEvent(name, msg)) return;
+            switch (name)
+            {
+                case "page-ready":
+                    Screenshots.OnPageReady();
+                    break;
+                case "page-gone": MenuBar?.OnPageGone(); break;
+                case "page-tabs": MenuBar?.OnPageTabs(msg); break;
+                case "menu-click" when Str(msg, "id") is { } id: MenuBar?.OnClick(id); break;
+                case "theme": Theme.OnPage(msg); break;
+                case "call-layout":
+                    if (msg.TryGetProperty("reset", out var reset) && reset.ValueKind == JsonValueKind.True) ChangeCallLayout(default, true);
+                    else if (msg.TryGetProperty("patch", out var patch)) ChangeCallLayout(patch);
+                    break;
+                case "notify": Notifier.Show(msg.Deserialize<HubNotification>(Json)!); break;
+                case "notify-remove" when Str(msg, "tag") is { } tag: Notifier.Remove(tag); break;
+                case "notify-clear": Notifier.ClearAll(); break;
+                case "reply-result" when Str(msg, "to") is { } to:
+                    Notifier.OnReplyResult(to, msg.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True);
+                    break;
+                case "now-playing": Discord.OnNowPlaying(msg); break;
+                case "party-state": Discord.OnPartyState(msg); break;
+                case "send-targets": SendFiles.OnPageTargets(msg); break;
+                case "download-progress": Downloads.OnBrowserProgress(msg); break;
+                case "downloads-shown": Downloads.PageCanShow = true; Downloads.PostState(); break;
+                case "downloads-action" when Str(msg, "key") is { } key && Str(msg, "action") is { } action: Downloads.Act(key, action); break;
+                case "precache-add": Precache.Add(msg); break;
+                case "precache-pass": Precache.SetPass(msg); break;
+                case "encode-start": Encodes?.Start(msg); break;
+                case "player-open": Player.Open(msg); break;
+                case "player-command": Player.Command(msg); break;
+                case "rdp-open": RemoteDesktop.Open(msg.TryGetProperty("fullScreen", out var fs) && fs.ValueKind == JsonValueKind.True); break;
+                case "rdp-fullscreen": RemoteDesktop.FullScreen(); break;
+                case "rdp-close": RemoteDesktop.Close(); break;
+                case "game-play": Native.Play(msg); break;
+            }
+        }
+        catch (Exception ex) { HubDesktop.Log.Error("browser event " + name, ex); }
+    }
+
+    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    internal static string? Str(JsonElement msg, string name) =>
+        msg.ValueKind == JsonValueKind.Object && msg.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    /// <summary>A click on one of our notices or notifications, by the kind that raised it.</summary>
+    private void OnNotificationClick(NotificationClick click)
+    {
+        switch (click.Kind)
+        {
+            case "chat":
+                Main.ShowFromTray();
+                if (click.From != null) Main.Post("open-chat", new() { ["from"] = click.From, ["call"] = click.Call, ["action"] = click.Action });
+                break;
+            case "update": Updates.InstallNow(); break;
+            case "stream": Streams.ShowWindow(); break;
+            case "download": Downloads.ShowLast(); break;
+            case "download-failed": Downloads.Show(); break;
+            case var k when k.StartsWith("discord-join:", StringComparison.Ordinal): Discord.AcceptJoin(k["discord-join:".Length..]); break;
+            default: Main.ShowFromTray(); break;
+        }
+    }
+
+    /// <summary>Saves the settings, applies the one that changed, and tells whoever shows them.</summary>
+    public void ApplySetting(string name)
+    {
+        Settings.Save();
+        switch (name)
+        {
+            case nameof(AppSettings.StartWithWindows): Autostart.Apply(Settings.StartWithWindows); break;
+            case nameof(AppSettings.ExplorerSendTo): Autostart.ApplySendTo(Settings.ExplorerSendTo); break;
+            case nameof(AppSettings.AutoUpdate): Updates.OnAutoUpdateChanged(); break;
+            case nameof(AppSettings.ScreenshotHotkey): Screenshots.ApplyHotkey(); break;
+            case nameof(AppSettings.PrecacheKeepHours) or nameof(AppSettings.PrecacheFolder): Precache.OnSettingsChanged(); break;
+            case nameof(AppSettings.ServerUrl): Browser.Restart(); break;
+            case var d when d.StartsWith("Discord", StringComparison.Ordinal) || d == nameof(AppSettings.ShareGameActivity): Discord.Update(); break;
+            case var r when r.StartsWith("Replay", StringComparison.Ordinal) || r == nameof(AppSettings.AwayAfterMinutes): Replay.Apply(); break;
+        }
+        // The page keeps its own copy of the settings it uses.
+        Main.Post("settings", new() { ["name"] = name });
+        SettingChanged?.Invoke();
+        MenuBar?.Update();
+    }
+
+    /// <summary>Merges a patch into the call-stage layout, or puts it back to its defaults.</summary>
+    public void ChangeCallLayout(JsonElement patch, bool reset = false)
+    {
+        Settings.CallLayout = reset ? null : CallLayout.Merge(Settings.CallLayout, patch);
+        Settings.Save();
+        Main.Post("call-layout", new() { ["layout"] = Settings.CallLayout });
+        SettingChanged?.Invoke();
+    }
+
+    /// <summary>Opens a window, or focuses it when it is already open.</summary>
+    private void Open<T>(string id, Func<T> create, Action<T> open) where T : PageWindow
+    {
+        if (_windows.TryGetValue(id, out var open1)) { open1.Focus(); return; }
+        var window = create();
+        _windows[id] = window;
+        window.Closed += () => _windows.Remove(id);
+        open(window);
+    }
+
+    public void ShowSettings() => Open("settings", () => new SettingsWindow(this), w => w.Open());
+    public void ShowAbout() => Open("about", () => new AboutWindow(this), w => w.Open());
+    public void ShowUpdates() => Open("updates", () => new UpdatesWindow(this), w => w.Open());
+    public void ShowClips() => Open("clips", () => new HubDesktop.Replay.ClipsWindow(this), w => w.Open());
+    public void ShowRemote() => Open("remote", () => new HubDesktop.Remote.RemoteWindow(this), w => w.Open());
+    public void ShowSend() => Open("send", () => new SendWindow(this, SendFiles), w => w.Open());
+
+    public void ShowWhatsNew(bool showNews = false, bool userInitiated = true)
+    {
+        if (showNews) News?.MarkSeen();
+        Open("whatsnew", () => new WhatsNewWindow(this), w => w.Open());
+    }
+
+    public void ShowNewsWhatsNew()
+    {
+        News?.MarkSeen();
+        AndroidNews?.MarkSeen();
+        Open("whatsnew", () => new WhatsNewWindow(this, AndroidNews?.ShowButton == true && News?.ShowButton != true ? "android" : "app"), w => w.Open());
+    }
+
+    /// <summary>Ends the program. <paramref name="askFirst"/> asks before cutting a stream or a
+    /// download short; <paramref name="persistAutostart"/> keeps the autostart entry as set.</summary>
+    public void Exit(bool askFirst = true, bool persistAutostart = true)
+    {
+        if (Exiting) return;
+        if (askFirst && (Streams.IsActive || Downloads.Busy)
+            && MessageBox.Show("A stream or a download is still running. Quit AC-Server Hub anyway?", "AC-Server Hub",
+                MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+        Exiting = true;
+        Log("exiting");
+        if (persistAutostart) Autostart.Apply(Settings.StartWithWindows);
+        ExitThread();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing && !_disposed)
+        {
+            _disposed = true;
+            Exiting = true;
+            foreach (var window in _windows.Values.ToList()) Try(window.Close);
+            foreach (var service in new IDisposable?[]
+            {
+                Tray, RemoteDesktop, RemoteHost, RemoteTransfers, RemoteViewer, Player, Downloads, Encodes, Precache,
+                Discord, Native, Games, Replay, Screenshots, Streams, Updates, _power, Browser,
+            })
+                if (service != null) Try(service.Dispose);
+            Try(_ui.Dispose);
+            HubDesktop.Log.Info("exited");
+        }
+        base.Dispose(disposing);
+    }
+
+    private static void Try(Action action)
+    {
+        try { action(); }
+        catch (Exception ex) { HubDesktop.Log.Error("shutting down", ex); }
+    }
+}

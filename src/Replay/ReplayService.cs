@@ -1,0 +1,27 @@
+namespace HubDesktop.Replay;
+
+/// <summary>Instant replay: keeps the last seconds of the screen in the background and saves them as a
+/// clip on the hotkey. Filled in by the [replay] issue.</summary>
+internal sealed class ReplayService : IDisposable
+{
+    private readonly HubApp _app;
+
+    public ReplayService(HubApp app) => _app = app;
+
+    public event Action? Changed;
+    public string ClipsFolder => throw new NotImplementedException("[replay]");
+    public string? HotkeyText => throw new NotImplementedException("[replay]");
+    public string? HotkeyError => throw new NotImplementedException("[replay]");
+    /// <summary>What the running recorder records, or null when none runs.</summary>
+    public string? Recording => throw new NotImplementedException("[replay]");
+    public string? Note => throw new NotImplementedException("[replay]");
+    public string? Error => throw new NotImplementedException("[replay]");
+    public string Describe() => throw new NotImplementedException("[replay]");
+    /// <summary>Follows the Replay* settings (and AwayAfterMinutes) after a change.</summary>
+    public void Apply() => throw new NotImplementedException("[replay]");
+    public void Suspend(bool suspend) => throw new NotImplementedException("[replay]");
+    public void SaveClip() => throw new NotImplementedException("[replay]");
+    /// <summary>A stream is about to capture this monitor (null: the ffmpeg engine), so the recorder lets go of it.</summary>
+    public Task StreamStartingAsync(int? monitor) => throw new NotImplementedException("[replay]");
+    public void Dispose() { }
+}
