@@ -149,7 +149,7 @@ internal sealed class MenuBar
             case "replay-save": _app.Replay.SaveClip(); break;
             case "clips": _app.ShowClips(); break;
             case "remote": _app.ShowRemote(); break;
-            case "downloads": _app.Downloads.Show(focus: false); break;
+            case "downloads": _app.Downloads.Show(); break;
             // These flip the stored setting and apply it by name. The tick follows on the next
             // Build, which reads the setting again.
             case "pz-status":  _app.Settings.PzStatus  = !_app.Settings.PzStatus;  _app.ApplySetting(nameof(AppSettings.PzStatus));  break;

@@ -345,7 +345,7 @@ internal sealed class SettingsWindow : PageWindow
                 return;
 
             case "check-updates":
-                app.Updates.CheckAsync(interactive: true);
+                app.Updates.CheckAsync(userAsked: true);
                 return;
 
             case "install-update":

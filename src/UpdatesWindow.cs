@@ -25,7 +25,7 @@ internal sealed class UpdatesWindow : PageWindow
         Open("updates.html", "Updates - AC-Server Hub", 440, 250, resizable: false);
         // Check right away unless a check or download is already under way.
         if (App.Updates.State is UpdateManager.Phase.Idle or UpdateManager.Phase.UpToDate or UpdateManager.Phase.Failed)
-            App.Updates.CheckAsync(userInitiated: true);
+            App.Updates.CheckAsync(userAsked: true);
     }
 
     protected override void OnClosing()
@@ -39,7 +39,7 @@ internal sealed class UpdatesWindow : PageWindow
         // here.
         var type = msg.TryGetProperty("type", out var tEl) ? tEl.GetString() : null;
         if (type == "ready") PostState();
-        else if (type == "check") App.Updates.CheckAsync(userInitiated: true);
+        else if (type == "check") App.Updates.CheckAsync(userAsked: true);
         else if (type == "install") App.Updates.InstallNow();
         else if (type == "whats-new") App.ShowWhatsNew(false);
     }
