@@ -96,6 +96,7 @@ internal sealed class HubApp : ApplicationContext
 
         if (!Settings.BrowserMigrated) _ = BrowserMigration.RunAsync(this);
         NativeMessaging.Register(options);
+        ApplyAutostart();
         if (options.SendFiles is { Count: > 0 } files) SendFiles.Add(files);
 
         if (!options.Background) Main.Show();
@@ -220,8 +221,7 @@ internal sealed class HubApp : ApplicationContext
         Settings.Save();
         switch (name)
         {
-            case nameof(AppSettings.StartWithWindows): Autostart.Apply(Settings.StartWithWindows); break;
-            case nameof(AppSettings.ExplorerSendTo): Autostart.ApplySendTo(Settings.ExplorerSendTo); break;
+            case nameof(AppSettings.StartWithWindows) or nameof(AppSettings.ExplorerSendTo): ApplyAutostart(); break;
             case nameof(AppSettings.AutoUpdate): Updates.OnAutoUpdateChanged(); break;
             case nameof(AppSettings.ScreenshotHotkey): Screenshots.ApplyHotkey(); break;
             case nameof(AppSettings.PrecacheKeepHours) or nameof(AppSettings.PrecacheFolder): Precache.OnSettingsChanged(); break;
@@ -233,6 +233,15 @@ internal sealed class HubApp : ApplicationContext
         Main.Post("settings", new() { ["name"] = name });
         SettingChanged?.Invoke();
         MenuBar?.Update();
+    }
+
+    /// <summary>The autostart and Send To entries follow the settings. A custom data dir (a test
+    /// profile) registers nothing, as NativeMessaging.Register does.</summary>
+    private void ApplyAutostart()
+    {
+        if (Options.IsCustomDataDir) return;
+        Autostart.Apply(Settings.StartWithWindows);
+        Autostart.ApplySendTo(Settings.ExplorerSendTo);
     }
 
     /// <summary>Merges a patch into the call-stage layout, or puts it back to its defaults.</summary>
@@ -284,7 +293,7 @@ internal sealed class HubApp : ApplicationContext
                 MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         Exiting = true;
         Log("exiting");
-        if (persistAutostart) Autostart.Apply(Settings.StartWithWindows);
+        if (persistAutostart) ApplyAutostart();
         ExitThread();
     }
 

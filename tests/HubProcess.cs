@@ -1,0 +1,130 @@
+using System.Diagnostics;
+using System.Net;
+using System.Text.Json;
+
+namespace HubDesktop.Tests;
+
+/// <summary>The program run the way the README starts it: mono, its own data dir and HOME, under the
+/// test run's X display. Reads what it wrote and what the browser stand-in received.</summary>
+internal sealed class HubProcess : IDisposable
+{
+    public static readonly string Root = FindRoot();
+    public static string Exe => Path.Combine(Root, "src", "bin", "Debug", "net48", "ACServerHub.exe");
+
+    public string Home { get; }
+    public string DataDir { get; }
+    public Process? Process { get; private set; }
+
+    public HubProcess(string? dataDir = null)
+    {
+        Home = Path.Combine(Path.GetTempPath(), "hubtest-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(Home);
+        DataDir = dataDir ?? Path.Combine(Home, "data");
+    }
+
+    private static string FindRoot()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "src", "HubDesktop.csproj"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'))!;
+        return dir;
+    }
+
+    /// <summary>Starts the program with its own --data-dir, or with the default one under its own HOME.</summary>
+    public HubProcess Start(params string[] args) => Start(true, args);
+
+    public HubProcess Start(bool dataDirArg, params string[] args)
+    {
+        Process = Run(args, wait: false, dataDirArg: dataDirArg).Process;
+        return this;
+    }
+
+    /// <summary>Runs the program once more (a second launch, a helper launch) and waits for it to exit.</summary>
+    public (Process Process, byte[] Output) Run(string[] args, bool wait = true, byte[]? stdin = null, bool dataDirArg = true)
+    {
+        var psi = new ProcessStartInfo("mono", "--debug \"" + Exe + "\" "
+            + string.Join(" ", (dataDirArg ? args.Concat(["--data-dir", DataDir]) : args).Select(a => "\"" + a + "\"")))
+        {
+            UseShellExecute = false,
+            RedirectStandardInput = stdin != null,
+            RedirectStandardOutput = wait,
+        };
+        psi.EnvironmentVariables["HOME"] = Home;
+        psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
+        psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+        psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Exe);
+        var p = System.Diagnostics.Process.Start(psi)!;
+        if (stdin != null) { p.StandardInput.BaseStream.Write(stdin, 0, stdin.Length); p.StandardInput.Close(); }
+        if (!wait) return (p, []);
+        var output = new MemoryStream();
+        p.StandardOutput.BaseStream.CopyTo(output);
+        Assert.True(p.WaitForExit(60000), "the program didn't exit");
+        return (p, output.ToArray());
+    }
+
+    public string Log => ReadShared(Path.Combine(DataDir, "app.log"));
+
+    /// <summary>The lines the browser stand-in received from the program, as JSON.</summary>
+    public List<JsonElement> Received() =>
+        ReadShared(Path.Combine(DataDir, "Browser", "received.jsonl"))
+            .Split('\n').Where(l => l.Length > 0).Select(l => JsonDocument.Parse(l).RootElement.Clone()).ToList();
+
+    public bool HasReceived(Func<JsonElement, bool> match) => Received().Any(match);
+
+    public static bool Is(JsonElement m, string key, string value) =>
+        m.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == value;
+
+    /// <summary>Sends one event line to the program as the browser.</summary>
+    public void Event(object ev)
+    {
+        var port = ReadShared(Path.Combine(DataDir, "Browser", "port")).Trim();
+        using var http = new HttpClient();
+        var res = http.PostAsync($"http://127.0.0.1:{port}/event", new StringContent(JsonSerializer.Serialize(ev))).Result;
+        Assert.Equal(HttpStatusCode.OK, res.StatusCode);
+    }
+
+    private static string ReadShared(string path)
+    {
+        try
+        {
+            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return new StreamReader(fs).ReadToEnd();
+        }
+        catch (IOException) { return ""; }
+    }
+
+    public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > until) throw new TimeoutException("waited for " + what);
+            Thread.Sleep(200);
+        }
+    }
+
+    /// <summary>Waits until the browser stand-in is connected and has had the menu.</summary>
+    public HubProcess WaitReady()
+    {
+        WaitFor(() => HasReceived(m => Is(m, "type", "menu")), "the menu to reach the browser");
+        return this;
+    }
+
+    public void Dispose()
+    {
+        if (Process is { HasExited: false } p)
+        {
+            try { p.Kill(); } catch (InvalidOperationException) { }
+        }
+        foreach (var browser in BrowserPids()) try { System.Diagnostics.Process.GetProcessById(browser).Kill(); } catch (ArgumentException) { }
+        try { Directory.Delete(Home, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+
+    /// <summary>The browser stand-ins started for this data dir.</summary>
+    public List<int> BrowserPids() => Directory.GetDirectories("/proc")
+        .Select(d => int.TryParse(Path.GetFileName(d), out var id) ? id : 0).Where(id => id > 0)
+        .Where(id =>
+        {
+            try { return File.ReadAllText($"/proc/{id}/cmdline").Contains("--hub-data=" + DataDir + "\0"); }
+            catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
+        }).ToList();
+}
