@@ -1,0 +1,154 @@
+/* Stand-in for the Windows API (user32, kernel32, shell32, dwmapi, winmm) on Linux.
+ * Built by the build into libhubwin32.so beside ACServerHub.exe; Mono loads it through the
+ * <dllmap> entries in ACServerHub.exe.config (src/App.config). It answers the entry points the
+ * program calls as a Windows on which nothing optional is present, and does the real work where
+ * Linux can: the client pid of a pipe, and the process list. */
+#define _GNU_SOURCE
+#include <ctype.h>
+#include <dirent.h>
+#include <errno.h>
+#include <signal.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/socket.h>
+
+typedef int BOOL;
+enum { FALSE, TRUE };
+#define S_OK 0
+#define E_INVALIDARG ((int)0x80070057)
+#define ERROR_INVALID_PARAMETER 87
+
+/* --- shell32 --- */
+
+/* The taskbar identity has no meaning here; it is accepted. */
+int SetCurrentProcessExplicitAppUserModelID(const uint16_t *app_id) { (void)app_id; return S_OK; }
+
+/* No full-screen app, presentation or quiet time: QUNS_ACCEPTS_NOTIFICATIONS. */
+int SHQueryUserNotificationState(int *state) { *state = 5; return S_OK; }
+
+/* --- winmm --- */
+
+/* No sound device is assumed; the sound is "played" without a sound. */
+BOOL PlaySound(const uint16_t *sound, void *module, int flags) { (void)sound; (void)module; (void)flags; return TRUE; }
+
+/* --- dwmapi --- */
+
+/* Like a Windows 10 that doesn't know the dark title bar attribute; the window manager draws
+ * the title bar here. */
+int DwmSetWindowAttribute(void *hwnd, int attribute, const void *value, int size)
+{
+    (void)hwnd; (void)attribute; (void)value; (void)size;
+    return E_INVALIDARG;
+}
+
+/* --- user32 ---
+ * Mono's window handles are not something this library can act on; Mono's Windows Forms shows,
+ * restores and activates its own windows. */
+
+BOOL AllowSetForegroundWindow(int pid) { (void)pid; return TRUE; }
+BOOL SetForegroundWindow(void *hwnd) { (void)hwnd; return FALSE; }
+BOOL ShowWindow(void *hwnd, int command) { (void)hwnd; (void)command; return FALSE; }
+BOOL IsIconic(void *hwnd) { (void)hwnd; return FALSE; }
+/* No window of this library's knowing is in front. */
+void *GetForegroundWindow(void) { return NULL; }
+
+/* --- kernel32 --- */
+
+/* Under Mono a pipe handle is the fd of its Unix socket, so the kernel knows the peer. */
+BOOL GetNamedPipeClientProcessId(intptr_t pipe, int *pid)
+{
+    struct ucred cred;
+    socklen_t len = sizeof cred;
+    if (getsockopt((int)pipe, SOL_SOCKET, SO_PEERCRED, &cred, &len) != 0) return FALSE;
+    *pid = cred.pid;
+    return TRUE;
+}
+
+/* A handle from OpenProcess or CreateToolhelp32Snapshot: a block that says what it is. */
+struct handle { int snapshot; int pid; DIR *dir; };
+
+void *OpenProcess(unsigned access, BOOL inherit, int pid)
+{
+    (void)access; (void)inherit;
+    if (pid <= 0 || (kill(pid, 0) != 0 && errno != EPERM)) { errno = ERROR_INVALID_PARAMETER; return NULL; }
+    struct handle *h = calloc(1, sizeof *h);
+    h->pid = pid;
+    return h;
+}
+
+/* There is no power throttling to opt out of; the setting is taken. */
+BOOL SetProcessInformation(void *process, int info_class, void *info, int size)
+{
+    (void)info_class; (void)info; (void)size;
+    return process != NULL;
+}
+
+BOOL CloseHandle(struct handle *h)
+{
+    if (h == NULL || h == (void *)-1) return FALSE;
+    if (h->dir) closedir(h->dir);
+    free(h);
+    return TRUE;
+}
+
+/* PROCESSENTRY32W, as PowerThrottling declares it. */
+struct process_entry {
+    uint32_t size, usage, pid;
+    intptr_t heap;
+    uint32_t module, threads, parent;
+    int32_t priority;
+    uint32_t flags;
+    uint16_t exe[260];
+};
+
+/* Only TH32CS_SNAPPROCESS (2): the processes are read from /proc as the walk goes. */
+void *CreateToolhelp32Snapshot(unsigned flags, unsigned pid)
+{
+    (void)pid;
+    DIR *dir = flags == 2 ? opendir("/proc") : NULL;
+    if (dir == NULL) return (void *)-1;
+    struct handle *h = calloc(1, sizeof *h);
+    h->snapshot = 1;
+    h->dir = dir;
+    return h;
+}
+
+BOOL Process32NextW(struct handle *h, struct process_entry *e)
+{
+    struct dirent *d;
+    while ((d = readdir(h->dir)) != NULL) {
+        if (!isdigit((unsigned char)d->d_name[0])) continue;
+        char path[300], line[1024];
+        snprintf(path, sizeof path, "/proc/%s/stat", d->d_name);
+        FILE *f = fopen(path, "r");
+        if (f == NULL) continue;  /* the process has ended since */
+        size_t n = fread(line, 1, sizeof line - 1, f);
+        fclose(f);
+        line[n] = 0;
+        /* "pid (name) state ppid ... num_threads" (fields 4 and 20); the name may hold spaces and parentheses. */
+        char *open = strchr(line, '('), *close = strrchr(line, ')');
+        int parent, threads;
+        if (open == NULL || close == NULL
+            || sscanf(close + 2, "%*s %d %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %*s %d",
+                      &parent, &threads) != 2) continue;
+        e->pid = atoi(d->d_name);
+        e->parent = parent;
+        e->threads = threads;
+        e->usage = e->module = e->flags = 0;
+        e->heap = 0;
+        e->priority = 8;
+        int i = 0;
+        for (char *c = open + 1; c < close && i < 259; c++) e->exe[i++] = (unsigned char)*c;
+        e->exe[i] = 0;
+        return TRUE;
+    }
+    return FALSE;
+}
+
+BOOL Process32FirstW(struct handle *h, struct process_entry *e)
+{
+    rewinddir(h->dir);
+    return Process32NextW(h, e);
+}
