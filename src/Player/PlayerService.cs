@@ -65,7 +65,7 @@ internal sealed class PlayerService : IPlayerHost, IDisposable
         try
         {
             var binary = await MpvTool.EnsureAsync(_app.Settings.ServerUri, _app.Options.DataDir, new Progress<double>(p =>
-                _app.Main.PostPlayer("player-download", new Dictionary<string, object?> { ["progress"] = Math.Round(p, 3) })));
+                _app.Main.PostPlayer("player-download", new Dictionary<string, object?> { ["progress"] = Math.Round(p, 3) })), CancellationToken.None);
 
             // Same host as the hub only, for the film itself.
             if (PlayerMessages.Str(msg, "url") is not { } path || !Uri.TryCreate(_app.Settings.ServerUri, path, out var source) ||
