@@ -99,6 +99,11 @@ public static class UpdateChecker
             .ToList();
     }
 
+    /// Downloads the update's installer, checked against the size and digest the hub announced, and
+    /// returns where it was saved. Comes with [updates].
+    public static Task<string> DownloadAsync(AppUpdate update, IProgress<double> progress, CancellationToken ct)
+        => throw new NotImplementedException("[updates]");
+
     /// Runs the downloaded installer silently. Returns false if it couldn't be started.
     public static bool LaunchInstaller(string installerPath, bool quiet, string? relaunchArgs, bool dryRun)
     {

@@ -184,4 +184,13 @@ internal static class DolphinTool
         var c = cookies.GetCookieHeader(server);
         if (c.Length > 0) req.Headers.Add("Cookie", c);
     }
+
+    /// <summary>Sets one cookie for the server in the jar. True when its value changed, so the caller knows the
+    /// browser's copy needs it too.</summary>
+    internal static bool Cookie(ref CookieContainer cookies, Uri server, string name, string value)
+    {
+        if (cookies.GetCookies(server)[name]?.Value == value) return false;
+        cookies.Add(server, new Cookie(name, value, "/"));
+        return true;
+    }
 }

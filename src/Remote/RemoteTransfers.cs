@@ -336,8 +336,8 @@ internal sealed class RemoteTransfers : IDisposable
         try
         {
             var cookies = await CookiesAsync();
-            StorageTool.Ensure(_app.Settings, StorageTool.Remote);
-            var dest = Path.Combine(_app.Settings.DataPath, StorageTool.Remote, t.Name);
+            StorageTool.Ensure(_app.Options.DataDir, StorageTool.Remote);
+            var dest = Path.Combine(_app.Options.DataDir, StorageTool.Remote, t.Name);
             // Never overwrites an existing file. "a.txt" becomes "a (1).txt", then "a (2).txt". A
             // name starting with its only dot, like ".cfg", gets the number after it.
             for (int n = 1; File.Exists(dest); n++)
@@ -345,7 +345,7 @@ internal sealed class RemoteTransfers : IDisposable
                 var dot = t.Name.LastIndexOf('.');
                 var stem = dot > 0 ? t.Name[..dot] : t.Name;
                 var ext = dot > 0 ? t.Name[dot..] : "";
-                dest = Path.Combine(_app.Settings.DataPath, StorageTool.Remote, $"{stem} ({n}){ext}");
+                dest = Path.Combine(_app.Options.DataDir, StorageTool.Remote, $"{stem} ({n}){ext}");
             }
             var routes = await RoutesAsync(cookies, ct);
             long done = 0;

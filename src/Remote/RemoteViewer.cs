@@ -335,7 +335,7 @@ internal sealed class RemoteWindow : PageWindow
                 // Paths the page handed over, else the native dialog.
                 var paths = Handed(msg) ?? Pick("Send to the PC");
                 if (paths is not { Length: > 0 }) break; // Cancel really cancels
-                App.RemoteTransfers.Send(id, paths);
+                App.RemoteTransfers.Send(id, paths, fromHost: false);
                 // An empty note clears any earlier per-host error, so a stale failure doesn't sit
                 // beside the new transfer.
                 Note(id, "");
@@ -356,7 +356,7 @@ internal sealed class RemoteWindow : PageWindow
                 // that can't go anywhere.
                 paths ??= Pick("Send from this PC");
                 if (paths is not { Length: > 0 }) break;
-                App.RemoteTransfers.Send(me, paths, hostOut: true);
+                App.RemoteTransfers.Send(me, paths, fromHost: true);
                 HostNote("");
                 break;
             }
