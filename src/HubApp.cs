@@ -304,9 +304,10 @@ internal sealed class HubApp : ApplicationContext
             _disposed = true;
             Exiting = true;
             foreach (var window in _windows.Values.ToList()) Try(window.Close);
+            Try(RemoteDesktop.Close);
             foreach (var service in new IDisposable?[]
             {
-                Tray, RemoteDesktop, RemoteHost, RemoteTransfers, RemoteViewer, Player, Downloads, Encodes, Precache,
+                Tray, RemoteHost, RemoteTransfers, RemoteViewer, Player, Encodes, Precache,
                 Discord, Native, Games, Replay, Screenshots, Streams, Updates, _power, Browser,
             })
                 if (service != null) Try(service.Dispose);
