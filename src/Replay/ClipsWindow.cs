@@ -81,8 +81,8 @@ internal sealed class ClipsWindow : PageWindow
         // A folder that does not exist yet is the normal state of a machine that has never made a clip, not a fault.
         Directory.CreateDirectory(_folder);
         Directory.CreateDirectory(_thumbs);
-        Open("clips.html", "Clips - AC-Server Hub", 1040, 700, fixedSize: true, minW: 640, minH: 440,
-            query: new { folder = _folder, thumbs = _thumbs });
+        Open("clips.html", "Clips - AC-Server Hub", 1040, 700, resizable: true, minWidth: 640, minHeight: 440,
+            media: new { folder = _folder, thumbs = _thumbs });
     }
 
     public void Show(string? select = null)

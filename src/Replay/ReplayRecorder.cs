@@ -62,7 +62,7 @@ internal sealed class ReplayRecorder : IDisposable
                  || encoderArgs.Any(a => a.StartsWith("hevc", StringComparison.Ordinal) || a == "libx265");
         // With hub audio off, the pipe is created even when no device is present, so ffmpeg still
         // has its 1:a input to map.
-        _audio = await AudioCapturePipe.CreateAsync(deviceId: "", emptyIfUnavailable: !hubAudio);
+        _audio = await AudioCapturePipe.CreateAsync(deviceId: "", excludeHub: !hubAudio);
         var fmt = _audio.Format;
 
         var args = new List<string>
