@@ -35,6 +35,9 @@ public sealed class DesktopDuplicationCapture : IFrameSource, IDisposable
 
     public ID3D11Texture2D HoldTexture { get; }
 
+    /// <summary>A monitor's duplication keeps one texture for its whole life.</summary>
+    public int SizeGeneration => 0;
+
     /// <summary>
     /// monitorIndex counts outputs across all adapters in enumeration order, so index 2 may be the
     /// first output of the second adapter.

@@ -8,7 +8,7 @@ internal static class FrameClock
 {
     /// <summary>A timer per thread that needs the break.</summary>
     [ThreadStatic]
-    private static IntPtr _timer;
+    private static nint _timer;
 
     private const uint CREATE_WAITABLE_TIMER_HIGH_RESOLUTION = 2;
     private const uint TIMER_ALL_ACCESS = 0x1F0003;

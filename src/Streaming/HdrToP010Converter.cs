@@ -104,6 +104,16 @@ public sealed class HdrToP010Converter : IDisposable
         _context.PSSetShaderResource(0, null!);
     }
 
+    private readonly ID3D11DeviceContext _context;
+    private readonly ID3D11VertexShader _vs;
+    private readonly ID3D11PixelShader _psLuma;
+    private readonly ID3D11PixelShader _psChroma;
+    private readonly ID3D11SamplerState _sampler;
+    private readonly ID3D11RenderTargetView _lumaView;
+    private readonly ID3D11RenderTargetView _chromaView;
+    private ID3D11ShaderResourceView? _sourceView;
+    private ID3D11Texture2D? _sourceViewTexture;
+
     public void Dispose()
     {
         _sourceView?.Dispose();

@@ -22,7 +22,7 @@ public interface IFrameSource : IDisposable
 
     /// <summary>Default 0. Override on impls that may swap their backing
     /// texture mid-stream.</summary>
-    public int SizeGeneration => 0;
+    int SizeGeneration { get; }
 
     /// <summary>The current texture held for encode read-back.</summary>
     ID3D11Texture2D? HoldTexture { get; }

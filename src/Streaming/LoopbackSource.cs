@@ -23,7 +23,7 @@ internal static class LoopbackSource
             {
                 // Whatever Windows throws is treated as unsupported and falls through to the next
                 // source.
-                var capture = await ProcessLoopbackCapture.CreateAsync(selected).ConfigureAwait(false);
+                var capture = await ProcessLoopbackCapture.CreateAsync(selected, exclude: false).ConfigureAwait(false);
                 Log.Info("stream sound: only the streamed window's program");
                 return (capture, null);
             }
@@ -38,7 +38,7 @@ internal static class LoopbackSource
             try
             {
                 // excludeTree leaves out child processes of the Hub as well as the Hub itself.
-                var capture = await ProcessLoopbackCapture.CreateAsync(HubAudioProcessId(), excludeTree: true).ConfigureAwait(false);
+                var capture = await ProcessLoopbackCapture.CreateAsync(HubAudioProcessId(), exclude: true).ConfigureAwait(false);
                 Log.Info("stream sound: everything except AC-Server Hub");
                 return (capture, null);
             }

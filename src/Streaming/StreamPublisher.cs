@@ -411,7 +411,7 @@ public sealed class StreamPublisher : IDisposable
         var token = await MintWhipTokenAsync(ct);
 
         string? preamblePath = null;
-        string? audioFormat = null;
+        WaveFormatInfo? audioFormat = null;
         // A created audio pipe is owned by the instance from here on. On any failure before
         // return, it is disposed.
         AudioCapturePipe? audioPipe = settings.AudioEnabled

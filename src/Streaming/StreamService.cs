@@ -8,7 +8,10 @@ namespace HubDesktop.Streaming;
 internal sealed class StreamService : IDisposable
 {
     private readonly HubApp _app;
-    private StreamWindow? _window;
+    /// <summary>Kept in an object field: Mono loads every field's type with the class, and WPF isn't
+    /// there, so a StreamWindow field would make constructing this service throw.</summary>
+    private StreamWindow? _window { get => (StreamWindow?)_windowObject; set => _windowObject = value; }
+    private object? _windowObject;
     private StreamState _lastState;
     private bool _wasInCall;
 
@@ -72,7 +75,7 @@ internal sealed class StreamService : IDisposable
             _app.Tray.SetStreaming(IsActive);
             // The notice shows only when a running broadcast fails and no stream window is open;
             // an error while connecting, or one the window already shows, stays quiet.
-            if (state == StreamState.Error && wasStreaming && _window == null)
+            if (state == StreamState.Error && wasStreaming && _windowObject == null)
             {
                 _app.Notifier.ShowInfo("Your stream stopped", Publisher.LastError ?? "The stream isn't running.", "stream", null);
             }
