@@ -153,7 +153,7 @@ internal sealed class BrowserHost : IDisposable
     async Task RunPipeAsync(NamedPipeServerStream pipe, Process process)
     {
         // The pipe must be closed even when connecting it fails.
-        await using (pipe)
+        using (pipe)
         {
             try
             {

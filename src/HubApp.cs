@@ -94,7 +94,7 @@ internal sealed class HubApp : ApplicationContext
         _single.CommandReceived += command => RunOnUi(() => OnCommand(command));
         _power = new PowerThrottling();
 
-        if (!Settings.BrowserMigrated) _ = BrowserMigration.RunAsync(this);
+        if (!Settings.BrowserMigrated) _ = BrowserMigration.RunAsync(this, Browser);
         NativeMessaging.Register(options);
         ApplyAutostart();
         if (options.SendFiles is { Count: > 0 } files) SendFiles.Add(files);
@@ -225,7 +225,9 @@ internal sealed class HubApp : ApplicationContext
             case nameof(AppSettings.AutoUpdate): Updates.OnAutoUpdateChanged(); break;
             case nameof(AppSettings.ScreenshotHotkey): Screenshots.ApplyHotkey(); break;
             case nameof(AppSettings.PrecacheKeepHours) or nameof(AppSettings.PrecacheFolder): Precache.OnSettingsChanged(); break;
-            case nameof(AppSettings.ServerUrl): Browser.Restart(); break;
+            // The server is one of the browser's launch arguments: it is asked to quit, and comes
+            // back with the new one when BrowserHost starts it again.
+            case nameof(AppSettings.ServerUrl): Browser.Send(new { cmd = "quit" }); break;
             case var d when d.StartsWith("Discord", StringComparison.Ordinal) || d == nameof(AppSettings.ShareGameActivity): Discord.Update(); break;
             case var r when r.StartsWith("Replay", StringComparison.Ordinal) || r == nameof(AppSettings.AwayAfterMinutes): Replay.Apply(); break;
         }

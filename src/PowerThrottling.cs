@@ -94,7 +94,7 @@ internal sealed class PowerThrottling : IDisposable
         var snap = CreateToolhelp32Snapshot(2, 0);
         // Both a zero handle and -1 mean the snapshot failed. The pass then covers only this
         // process.
-        if (snap == nint.Zero || snap == new nint(-1)) return new() { Environment.ProcessId };
+        if (snap == nint.Zero || snap == (nint)(-1)) return new() { Environment.ProcessId };
         try
         {
             var entry = new ProcessEntry { Size = Marshal.SizeOf<ProcessEntry>() };

@@ -200,7 +200,7 @@ sealed partial class EncodeDownloadService : IDisposable
         {
             // FileMode.Create empties any ".part" left from before. FileShare.Read lets others
             // read the partial file but not write to it.
-            await using var file = new FileStream(part, FileMode.Create, FileAccess.ReadWrite,
+            using var file = new FileStream(part, FileMode.Create, FileAccess.ReadWrite,
                 FileShare.Read, 1 << 20, useAsync: true);
             var view = await WaitForCopyAsync(job, ct);
             // This is not awaited. It runs beside the download and stops by itself once the state

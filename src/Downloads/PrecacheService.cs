@@ -516,8 +516,8 @@ sealed class PrecacheService : IDisposable
             // Reset here so the progress shown drops to zero at once when the server restarts the
             // body instead of resuming.
             Interlocked.Exchange(ref _receivedNow, got);
-            await using var body = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
-            await using var file = new FileStream(part, got > 0 ? FileMode.Append : FileMode.Create,
+            using var body = await response.Content.ReadAsStreamAsync(cancel).ConfigureAwait(false);
+            using var file = new FileStream(part, got > 0 ? FileMode.Append : FileMode.Create,
                 FileAccess.Write, FileShare.Read, 1 << 16, FileOptions.Asynchronous);
             var buffer = new byte[1 << 20];
             while (true)

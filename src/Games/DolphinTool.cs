@@ -108,8 +108,8 @@ internal static class DolphinTool
                     // With no Content-Length the offer's size is used. If that is zero too, no
                     // progress is reported.
                     long total = res.Content.Headers.ContentLength ?? offer.SizeBytes;
-                    await using var input = await res.Content.ReadAsStreamAsync(ct);
-                    await using var output = File.Create(zipPath);
+                    using var input = await res.Content.ReadAsStreamAsync(ct);
+                    using var output = File.Create(zipPath);
                     using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                     var buffer = new byte[1 << 20];
                     long done = 0;

@@ -242,8 +242,8 @@ internal sealed class GameFiles
         // held and 700 MB sent, total comes to 1000 MB.
         var total = (res.Content.Headers.ContentLength ?? 0) + have;
 
-        await using var input = await res.Content.ReadAsStreamAsync(ct);
-        await using var output = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create,
+        using var input = await res.Content.ReadAsStreamAsync(ct);
+        using var output = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create,
             FileAccess.Write, FileShare.None, 1 << 20);
         var buffer = new byte[1 << 20];   // 1 MB of disk-sized bites
         var done = have;

@@ -1,5 +1,4 @@
 using System.IO;
-using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -56,8 +55,8 @@ internal static class MpvTool
                     // Falls back to the size the offer states when the response has no
                     // Content-Length; with neither, progress stays silent.
                     var total = response.Content.Headers.ContentLength ?? offer.SizeBytes;
-                    await using var input = await response.Content.ReadAsStreamAsync(ct);
-                    await using var output = File.Create(zipPath);
+                    using var input = await response.Content.ReadAsStreamAsync(ct);
+                    using var output = File.Create(zipPath);
                     using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                     var buffer = new byte[1024 * 1024]; long done = 0;
                     int read;

@@ -378,8 +378,8 @@ internal sealed class RemoteTransfers : IDisposable
                     }
                     // The Hub was left reading this; a cancel that doesn't close our
                     // stream is a server copy that quietly finishes for nobody.
-                    await using (var stream = await res.Content.ReadAsStreamAsync(ct))
-                    await using (var fs = File.OpenWrite(dest))
+                    using (var stream = await res.Content.ReadAsStreamAsync(ct))
+                    using (var fs = File.OpenWrite(dest))
                     {
                         var buf = new byte[1 << 20];
                         while (true)

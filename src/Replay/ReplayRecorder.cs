@@ -355,13 +355,13 @@ internal sealed class ReplayRecorder : IDisposable
         // Join the segments in stream order; one that changed size since it was listed starts the join over.
         var cat = Path.Combine(_folder, "clip.ts");
         double made = 0;
-        await using (var joined = new FileStream(cat, FileMode.Create, FileAccess.Write))
+        using (var joined = new FileStream(cat, FileMode.Create, FileAccess.Write))
         {
             foreach (var s in chosen)
             {
                 try
                 {
-                    await using var fs = new FileStream(Path.Combine(_folder, s.File),
+                    using var fs = new FileStream(Path.Combine(_folder, s.File),
                         FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
                     // If any file changed size while being joined, everything already written is
                     // dropped and the join goes on from that segment. Only a contiguous tail ends

@@ -47,9 +47,9 @@ internal static class FfmpegTool
                 // Without a Content-Length header the offer's size stands in for the total; when
                 // both are zero or missing no progress is reported at all.
                 long total = response.Content.Headers.ContentLength ?? offer.SizeBytes;
-                await using Stream input = await response.Content.ReadAsStreamAsync(ct);
+                using Stream input = await response.Content.ReadAsStreamAsync(ct);
                 // File.Create truncates any zip left over from an earlier failed attempt.
-                await using FileStream output = File.Create(zipPath);
+                using FileStream output = File.Create(zipPath);
                 using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 byte[] buffer = new byte[1 << 20];
                 long done = 0;

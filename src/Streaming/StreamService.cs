@@ -192,10 +192,13 @@ internal sealed class StreamService : IDisposable
     {
         try
         {
-            if (_window != null) _window.Close();
+            if (_windowObject != null) CloseWindow();
         }
         catch { /* window may already be gone */ }
         // The publisher is disposed even if closing the window threw.
         Publisher.Dispose();
     }
+
+    /// <summary>Apart from Dispose, so that where WPF can't load (Mono) only this call fails.</summary>
+    private void CloseWindow() => _window!.Close();
 }
