@@ -105,10 +105,18 @@ internal sealed class HubApp : ApplicationContext
             OnCommand(first);
     }
 
-    /// <summary>Queues the action onto the UI thread, always after the current message, from any thread.</summary>
+    /// <summary>Queues the action onto the UI thread, always after the current message, from any thread.
+    /// Its failure is logged (Mono doesn't raise ThreadException for a queued action).</summary>
     public void RunOnUi(Action action)
     {
-        try { _ui.BeginInvoke(action); }
+        try
+        {
+            _ui.BeginInvoke(() =>
+            {
+                try { action(); }
+                catch (Exception ex) { HubDesktop.Log.Error("UI thread", ex); }
+            });
+        }
         catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
         {
             // the UI is gone: shutting down

@@ -104,7 +104,7 @@ public class StartTests
 
     private static bool Dismiss()
     {
-        var xdotool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", "search --name \"^AC-Server Hub$\" windowactivate --sync key Return")
+        var xdotool = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdotool", "search --name \"^AC-Server Hub$\" windowfocus key Return")
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true })!;
         xdotool.WaitForExit();
         return xdotool.ExitCode == 0;

@@ -17,7 +17,8 @@ internal sealed class GameDetector : IDisposable
 
     public event Action? Changed;
     public event Action? RegistryChanged;
-    public Game? Current => throw new NotImplementedException("[settings]");
+    /// <summary>The game being played, or null.</summary>
+    public Game? Current { get; private set; }
     public IEnumerable<RegisteredGame> Registered => throw new NotImplementedException("[settings]");
     public void SetOff(string exe, bool off) => throw new NotImplementedException("[settings]");
     public void Rename(string exe, string? name) => throw new NotImplementedException("[settings]");

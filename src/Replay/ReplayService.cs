@@ -10,12 +10,13 @@ internal sealed class ReplayService : IDisposable
 
     public event Action? Changed;
     public string ClipsFolder => throw new NotImplementedException("[replay]");
-    public string? HotkeyText => throw new NotImplementedException("[replay]");
-    public string? HotkeyError => throw new NotImplementedException("[replay]");
+    /// <summary>The registered shortcut, or null when none is.</summary>
+    public string? HotkeyText { get; private set; }
+    public string? HotkeyError { get; private set; }
     /// <summary>What the running recorder records, or null when none runs.</summary>
-    public string? Recording => throw new NotImplementedException("[replay]");
-    public string? Note => throw new NotImplementedException("[replay]");
-    public string? Error => throw new NotImplementedException("[replay]");
+    public string? Recording { get; private set; }
+    public string? Note { get; private set; }
+    public string? Error { get; private set; }
     public string Describe() => throw new NotImplementedException("[replay]");
     /// <summary>Follows the Replay* settings (and AwayAfterMinutes) after a change.</summary>
     public void Apply() => throw new NotImplementedException("[replay]");
