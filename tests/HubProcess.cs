@@ -14,13 +14,47 @@ internal sealed class HubProcess : IDisposable
     public string Home { get; }
     public string DataDir { get; }
     public Process? Process { get; private set; }
+    /// <summary>The hub server stand-in this copy talks to (its ServerUrl), with its data folder.</summary>
+    public string ServerData { get; }
+    public Uri Server { get; }
+    private readonly Process _server;
 
-    public HubProcess(string? dataDir = null)
+    /// <summary>A home of its own, and the server stand-in with a signed-up admin "demo" (password "demo")
+    /// and a user "guest" (password "guest"), or the server of <paramref name="shared"/>.</summary>
+    public HubProcess(HubProcess? shared = null)
     {
         Home = Path.Combine(Path.GetTempPath(), "hubtest-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(Home);
-        DataDir = dataDir ?? Path.Combine(Home, "data");
+        DataDir = Path.Combine(Home, "data");
+        ServerData = shared?.ServerData ?? Path.Combine(Home, "server");
+        if (shared == null)
+        {
+            _server = System.Diagnostics.Process.Start(new ProcessStartInfo("mono",
+                $"\"{Path.Combine(Root, "stubs", "server", "bin", "Debug", "net48", "HubServer.exe")}\" --data \"{ServerData}\" --user demo:demo:admin:videostream --user guest:guest")
+                { UseShellExecute = false, RedirectStandardOutput = true })!;
+            WaitFor(() => File.Exists(Path.Combine(ServerData, "port")), "the server stand-in");
+        }
+        else _server = shared._server;
+        Server = new Uri($"http://127.0.0.1:{File.ReadAllText(Path.Combine(ServerData, "port")).Trim()}/");
+        _ownsServer = shared == null;
+        Directory.CreateDirectory(DataDir);
+        WriteSettings(new() { ["ServerUrl"] = Server.ToString() });
     }
+
+    private readonly bool _ownsServer;
+
+    /// <summary>Sets these in settings.json, as a person would in Preferences before this start.</summary>
+    public void WriteSettings(Dictionary<string, object?> values)
+    {
+        var path = Path.Combine(DataDir, "settings.json");
+        var settings = File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(path))! : [];
+        foreach (var pair in values) settings[pair.Key] = JsonSerializer.SerializeToElement(pair.Value);
+        File.WriteAllText(path, JsonSerializer.Serialize(settings));
+    }
+
+    /// <summary>Signs in through the browser stand-in, as a person does on the page.</summary>
+    public void SignIn(string user = "demo", string password = "demo") =>
+        Control("login", new { username = user, password });
 
     private static string FindRoot()
     {
@@ -74,11 +108,13 @@ internal sealed class HubProcess : IDisposable
         m.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String && v.GetString() == value;
 
     /// <summary>Sends one event line to the program as the browser.</summary>
-    public void Event(object ev)
+    public void Event(object ev) => Control("event", ev);
+
+    private void Control(string what, object body)
     {
         var port = ReadShared(Path.Combine(DataDir, "Browser", "port")).Trim();
         using var http = new HttpClient();
-        var res = http.PostAsync($"http://127.0.0.1:{port}/event", new StringContent(JsonSerializer.Serialize(ev))).Result;
+        var res = http.PostAsync($"http://127.0.0.1:{port}/{what}", new StringContent(JsonSerializer.Serialize(body))).Result;
         Assert.Equal(HttpStatusCode.OK, res.StatusCode);
     }
 
@@ -116,6 +152,7 @@ internal sealed class HubProcess : IDisposable
             try { p.Kill(); } catch (InvalidOperationException) { }
         }
         foreach (var browser in BrowserPids()) try { System.Diagnostics.Process.GetProcessById(browser).Kill(); } catch (ArgumentException) { }
+        if (_ownsServer && !_server.HasExited) _server.Kill();
         try { Directory.Delete(Home, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 

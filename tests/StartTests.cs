@@ -14,7 +14,7 @@ public class StartTests
         Assert.Contains("starting ", hub.Log);
         Assert.True(File.Exists(Path.Combine(hub.DataDir, "settings.json")));
         var browser = File.ReadAllText($"/proc/{hub.BrowserPids().Single()}/cmdline");
-        foreach (var arg in new[] { "--hub-pipe=SolraTix-", "--hub-server=https://media.hubserver.example/", "--hub-exe=", "--hub-aumid=SolraTix.Test" })
+        foreach (var arg in new[] { "--hub-pipe=SolraTix-", "--hub-server=" + hub.Server, "--hub-exe=" + Exe, "--hub-aumid=SolraTix.Test" })
             Assert.Contains(arg, browser);
         WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "main-show")), "the main window to be shown");
     }

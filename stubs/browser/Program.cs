@@ -3,10 +3,12 @@
 // every line it receives in <hub-data>/Browser/received.jsonl, answers requests, keeps cookies, windows
 // and the main window's state, and runs spawn-player. A control server on 127.0.0.1 (port in
 // <hub-data>/Browser/port) lets a person or a test act as the browser: POST /event, GET /received,
-// GET /windows, GET /window/<id> (the window's page with the hub bridge), POST /page/<id>, GET /posts/<id>.
+// GET /windows, GET /window/<id> (the window's page with the hub bridge), POST /page/<id>, GET /posts/<id>,
+// POST /login ({username, password}: signs in at the server as its web page does and keeps the cookie).
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -26,6 +28,7 @@ internal sealed class Program
     private StreamWriter? _writer;
     private bool _visible, _focused;
     private string? _focusedWindow;
+    private string? _server;
 
     Program(string dir)
     {
@@ -45,7 +48,7 @@ internal sealed class Program
             Console.Error.WriteLine("usage: SolraTixBrowser --hub-pipe=<name> --hub-data=<dir> [--hub-server=<url> --hub-exe=<exe> --hub-aumid=<id>]");
             return 2;
         }
-        return new Program(Path.Combine(data, "Browser")).Run(pipe);
+        return new Program(Path.Combine(data, "Browser")) { _server = Arg("hub-server") }.Run(pipe);
     }
 
     int Run(string pipeName)
@@ -228,6 +231,7 @@ internal sealed class Program
         var (status, type, text) = (c.Request.HttpMethod, parts[0]) switch
         {
             ("POST", "event") => Forward(body.Trim()),
+            ("POST", "login") => SignIn(body),
             ("POST", "page") => Forward(new JsonObject { ["ev"] = "page", ["id"] = id, ["json"] = body }.ToJsonString()),
             ("GET", "received") => Json(Snapshot(() => _received)),
             ("GET", "posts") => Json(Snapshot(() => _posts.TryGetValue(id, out var p) ? p.Skip(int.TryParse(c.Request.QueryString["after"], out var n) ? n : 0) : Enumerable.Empty<string>())),
@@ -250,6 +254,24 @@ internal sealed class Program
         c.Response.ContentLength64 = bytes.Length;
         c.Response.OutputStream.Write(bytes, 0, bytes.Length);
         c.Response.Close();
+    }
+
+    /// <summary>Signs in at the server as its web page does (POST /api/login), keeping the session
+    /// cookie it sets, as the browser's cookie jar would.</summary>
+    (int, string, string) SignIn(string body)
+    {
+        using var http = new HttpClient(new HttpClientHandler { UseCookies = false });
+        var res = http.PostAsync(new Uri(new Uri(_server!), "/api/login"), new StringContent(body, Encoding.UTF8, "application/json")).Result;
+        var text = res.Content.ReadAsStringAsync().Result;
+        if (!res.IsSuccessStatusCode) return ((int)res.StatusCode, "application/json", text);
+        var cookies = new JsonArray();
+        foreach (var header in res.Headers.TryGetValues("Set-Cookie", out var values) ? values : [])
+        {
+            var pair = header.Split(';')[0].Split(['='], 2);
+            cookies.Add(new JsonObject { ["name"] = pair[0].Trim(), ["value"] = pair.Length > 1 ? pair[1].Trim() : "", ["httpOnly"] = true });
+        }
+        SetCookies(new JsonObject { ["url"] = _server, ["cookies"] = cookies });
+        return (200, "application/json", text);
     }
 
     (int, string, string) Forward(string line)
