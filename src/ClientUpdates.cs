@@ -100,9 +100,64 @@ public static class UpdateChecker
     }
 
     /// Downloads the update's installer, checked against the size and digest the hub announced, and
-    /// returns where it was saved. Comes with [updates].
-    public static Task<string> DownloadAsync(AppUpdate update, IProgress<double> progress, CancellationToken ct)
-        => throw new NotImplementedException("[updates]");
+    /// returns where it was saved. It is written under a .part name and only gets its own name once
+    /// it checks out, so a refused or broken download leaves no installer behind.
+    public static async Task<string> DownloadAsync(AppUpdate update, IProgress<double> progress, CancellationToken ct)
+    {
+        // The installer runs silently, so one the hub gave no digest for can't be trusted.
+        if (update.Sha256 is not { Length: > 0 } expected)
+            throw new InvalidDataException("The server didn't say what the update's checksum is.");
+        var folder = Path.Combine(Path.GetTempPath(), "ACServerHub-update");
+        Directory.CreateDirectory(folder);
+        var name = Path.GetFileName(update.DownloadUri.LocalPath);
+        var path = Path.Combine(folder, name.Length > 0 ? name : $"ACServerHubSetup-{update.Version.ToString(3)}.exe");
+        var part = path + ".part";
+        try
+        {
+            // No overall timeout: an installer on a slow line may take minutes; ct ends it instead.
+            using var http = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+            using var response = await http.GetAsync(update.DownloadUri, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            response.EnsureSuccessStatusCode();
+            var total = update.SizeBytes ?? response.Content.Headers.ContentLength ?? 0;
+            using var sha = System.Security.Cryptography.SHA256.Create();
+            long received = 0;
+            long percent = -1;
+            using (var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+            using (var output = File.Create(part))
+            {
+                var buffer = new byte[81920];
+                int n;
+                while ((n = await input.ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)) > 0)
+                {
+                    await output.WriteAsync(buffer, 0, n, ct).ConfigureAwait(false);
+                    sha.TransformBlock(buffer, 0, n, null, 0);
+                    received += n;
+                    // A file that grows past the announced size is stopped there.
+                    if (update.SizeBytes is { } most && received > most) break;
+                    // Reported once per whole percent, so the windows aren't re-sent their state per chunk.
+                    if (total > 0 && received * 100 / total != percent)
+                    {
+                        percent = received * 100 / total;
+                        progress.Report(Math.Min(1.0, (double)received / total));
+                    }
+                }
+            }
+            sha.TransformFinalBlock([], 0, 0);
+            if (update.SizeBytes is { } size && received != size)
+                throw new InvalidDataException("The download isn't the size the server announced.");
+            if (!string.Equals(Convert.ToHexString(sha.Hash!), expected, StringComparison.OrdinalIgnoreCase))
+                throw new InvalidDataException("The download doesn't match the checksum the server announced.");
+            File.Move(part, path, overwrite: true);
+            progress.Report(1.0);
+            return path;
+        }
+        catch
+        {
+            try { File.Delete(part); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+            throw;
+        }
+    }
 
     /// Runs the downloaded installer silently. Returns false if it couldn't be started.
     public static bool LaunchInstaller(string installerPath, bool quiet, string? relaunchArgs, bool dryRun)

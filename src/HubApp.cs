@@ -91,6 +91,9 @@ internal sealed class HubApp : ApplicationContext
         Browser.Connected += Main.OnConnected;
         Notifier.Clicked += OnNotificationClick;
         Notifier.Replied += (to, text) => Browser.Send(new { type = "notify-reply", to, text });
+        // The news poll from their own timers; the menu's news button follows what they find.
+        News.Changed += MenuBar.Update;
+        AndroidNews.Changed += MenuBar.Update;
         _single.CommandReceived += command => RunOnUi(() => OnCommand(command));
         _power = new PowerThrottling();
 
@@ -101,6 +104,7 @@ internal sealed class HubApp : ApplicationContext
 
         if (!options.Background) Main.Show();
         Browser.Start();
+        Updates.Start();
         if (options.InstanceCommand() is { } first and not "show" && !first.StartsWith("send ", StringComparison.Ordinal))
             OnCommand(first);
     }
@@ -280,17 +284,29 @@ internal sealed class HubApp : ApplicationContext
     public void ShowRemote() => Open("remote", () => new HubDesktop.Remote.RemoteWindow(this), w => w.Open());
     public void ShowSend() => Open("send", () => new SendWindow(this, SendFiles), w => w.Open());
 
+    /// <summary>What's new on the app tab (the update's notes and the server news). <paramref name="showNews"/>:
+    /// the caller takes the user to the server news too, so they count as seen. <paramref name="userInitiated"/>
+    /// false (the About window's link) brings an open window forward on whichever tab it shows.</summary>
     public void ShowWhatsNew(bool showNews = false, bool userInitiated = true)
     {
         if (showNews) News?.MarkSeen();
-        Open("whatsnew", () => new WhatsNewWindow(this), w => w.Open());
+        ShowWhatsNewOn(userInitiated ? "app" : null);
     }
 
+    /// <summary>The news button: What's new on the tab of the newest unseen news, which then counts as seen.
+    /// The other feed keeps its own marker, so its news stay new.</summary>
     public void ShowNewsWhatsNew()
     {
-        News?.MarkSeen();
-        AndroidNews?.MarkSeen();
-        Open("whatsnew", () => new WhatsNewWindow(this, AndroidNews?.ShowButton == true && News?.ShowButton != true ? "android" : "app"), w => w.Open());
+        var android = AndroidNews?.NewestUnseen is { } a && !(News?.NewestUnseen >= a);
+        (android ? AndroidNews : News)?.MarkSeen();
+        ShowWhatsNewOn(android ? "android" : "app");
+    }
+
+    /// <summary>Opens What's new on the tab, or switches the open one to it (null keeps its tab).</summary>
+    private void ShowWhatsNewOn(string? tab)
+    {
+        if (_windows.TryGetValue("whatsnew", out var open)) ((WhatsNewWindow)open).ShowTab(tab!);
+        Open("whatsnew", () => new WhatsNewWindow(this, tab ?? "app"), w => w.Open());
     }
 
     /// <summary>Ends the program. <paramref name="askFirst"/> asks before cutting a stream or a
@@ -313,6 +329,8 @@ internal sealed class HubApp : ApplicationContext
         {
             _disposed = true;
             Exiting = true;
+            // A downloaded update installs as the program closes (with Automatic updates on).
+            Try(Updates.InstallOnExit);
             foreach (var window in _windows.Values.ToList()) Try(window.Close);
             Try(RemoteDesktop.Close);
             foreach (var service in new IDisposable?[]

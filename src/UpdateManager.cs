@@ -245,6 +245,8 @@ sealed class UpdateManager : IDisposable
             SetState(Phase.Failed);
             return false;
         }
+        // The installer is running: the exit's InstallOnExit mustn't start it a second time.
+        if (!_app.Options.UpdateDryRun) _installerPath = null;
         // In dry-run mode the installer call still runs, but the app keeps running.
         if (!_app.Options.UpdateDryRun) _app.Exit(askFirst: true, persistAutostart: false);
         return true;
