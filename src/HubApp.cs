@@ -95,12 +95,14 @@ internal sealed class HubApp : ApplicationContext
         _power = new PowerThrottling();
 
         if (!Settings.BrowserMigrated) _ = BrowserMigration.RunAsync(this, Browser);
+        else BrowserMigration.TidyUp(this);
         NativeMessaging.Register(options);
         ApplyAutostart();
         if (options.SendFiles is { Count: > 0 } files) SendFiles.Add(files);
 
         if (!options.Background) Main.Show();
         Browser.Start();
+        // The same flags as a second launch forwards; what is for the page waits until it is ready.
         if (options.InstanceCommand() is { } first and not "show" && !first.StartsWith("send ", StringComparison.Ordinal))
             OnCommand(first);
     }
@@ -135,7 +137,7 @@ internal sealed class HubApp : ApplicationContext
         switch (verb)
         {
             case "show": Main.ShowFromTray(); break;
-            case "youtube" when arg.Length > 0: Main.Post("open-youtube", new() { ["value"] = arg }); break;
+            case "youtube" when arg.Length > 0: Main.ShowFromTray(); Main.PostToPage("open-youtube", new() { ["value"] = arg }); break;
             case "send":
                 try
                 {
@@ -144,13 +146,13 @@ internal sealed class HubApp : ApplicationContext
                 catch (JsonException) { }
                 break;
             // Any local program can write to the pipe, so the ids are checked again here.
-            case "game" when LaunchOptions.IsGameId(arg): Main.Post("open-game", new() { ["id"] = arg }); break;
-            case "room" when LaunchOptions.IsGameId(arg): Main.Post("open-room", new() { ["id"] = arg }); break;
+            case "game" when LaunchOptions.IsGameId(arg): Main.ShowFromTray(); Main.PostToPage("open-game", new() { ["id"] = arg }); break;
+            case "room" when LaunchOptions.IsGameId(arg): Main.ShowFromTray(); Main.PostToPage("open-room", new() { ["id"] = arg }); break;
             case "go" when LaunchOptions.IsTabId(arg): Main.GoToTab(arg); break;
             case "stream": Streams.ShowWindow(); break;
             case "preferences": ShowSettings(); break;
             case "clips": ShowClips(); break;
-            case "couch": Main.Post("go", new() { ["tab"] = "couch" }); break;
+            case "couch": Main.GoToTab("couch"); break;
             case "remote": ShowRemote(); break;
         }
     }

@@ -43,6 +43,8 @@ internal sealed class HubMainWindow
                 return true;
             case "page-ready":
                 PageReady = true;
+                foreach (var (type, fields) in _waiting) Post(type, fields);
+                _waiting.Clear();
                 return false;
             case "page-gone":
                 PageReady = false;
@@ -100,6 +102,16 @@ internal sealed class HubMainWindow
         }
     }
 
+    private readonly List<(string Type, Dictionary<string, object?> Fields)> _waiting = [];
+
+    /// <summary>Posts what the page itself must act on (open a tab, a game, a link) once it is ready:
+    /// a fresh page would miss it before then.</summary>
+    public void PostToPage(string type, Dictionary<string, object?> fields)
+    {
+        if (PageReady) Post(type, fields);
+        else _waiting.Add((type, fields));
+    }
+
     /// <summary>Posts a message to the main page.</summary>
     public void Post(string type, Dictionary<string, object?> fields)
     {
@@ -112,15 +124,15 @@ internal sealed class HubMainWindow
     public void ShowNotice(string title, string text) => Post("notice", new() { ["title"] = title, ["text"] = text });
     public void ToggleSidebar() => Post("toggle-sidebar", []);
     public void SetTheme(string? id) => Post("set-theme", new() { ["id"] = id });
-    public void EditCustomTheme() { ShowFromTray(); Post("edit-custom-theme", []); }
-    public void ShowDownloads() { ShowFromTray(); Post("go", new() { ["tab"] = "downloads" }); }
-    public void JoinParty(string room) { ShowFromTray(); Post("join-party", new() { ["room"] = room }); }
+    public void EditCustomTheme() { ShowFromTray(); PostToPage("edit-custom-theme", []); }
+    public void ShowDownloads() { ShowFromTray(); PostToPage("go", new() { ["tab"] = "downloads" }); }
+    public void JoinParty(string room) { ShowFromTray(); PostToPage("join-party", new() { ["room"] = room }); }
     public void PostSendTargetsRequest() => Post("send-targets-request", []);
 
     public void GoToTab(string tab)
     {
         ShowFromTray();
-        Post("go", new() { ["tab"] = tab });
+        PostToPage("go", new() { ["tab"] = tab });
     }
 
     public void PostStreamState() => Post("stream-state", new()

@@ -17,7 +17,9 @@ internal sealed class ReplayService : IDisposable
     public string? Recording { get; private set; }
     public string? Note { get; private set; }
     public string? Error { get; private set; }
-    public string Describe() => throw new NotImplementedException("[replay]");
+    /// <summary>What the recorder is doing, for Preferences and the diagnostics.</summary>
+    public string Describe() =>
+        Recording is { } what ? "recording " + what : Error is { } error ? "not recording: " + error : _app.Settings.ReplayEnabled ? "not recording" : "off";
     /// <summary>Follows the Replay* settings (and AwayAfterMinutes) after a change.</summary>
     public void Apply() => throw new NotImplementedException("[replay]");
     public void Suspend(bool suspend) => throw new NotImplementedException("[replay]");
