@@ -241,8 +241,8 @@ internal sealed class HubApp : ApplicationContext
             case var d when d.StartsWith("Discord", StringComparison.Ordinal) || d == nameof(AppSettings.ShareGameActivity): Discord.Update(); break;
             case var r when r.StartsWith("Replay", StringComparison.Ordinal) || r == nameof(AppSettings.AwayAfterMinutes): Replay.Apply(); break;
         }
-        // The page keeps its own copy of the settings it uses.
-        Main.Post("settings", new() { ["name"] = name });
+        // The page keeps its own copy of the settings it uses (tab order, players, status bars...).
+        Main.Post("setting", new() { ["name"] = name, ["value"] = typeof(AppSettings).GetProperty(name)?.GetValue(Settings) });
         SettingChanged?.Invoke();
         MenuBar?.Update();
     }
@@ -259,7 +259,8 @@ internal sealed class HubApp : ApplicationContext
     /// <summary>Merges a patch into the call-stage layout, or puts it back to its defaults.</summary>
     public void ChangeCallLayout(JsonElement patch, bool reset = false)
     {
-        Settings.CallLayout = reset ? null : CallLayout.Merge(Settings.CallLayout, patch);
+        // A reset replaces the layout: merged, the reset patch would keep every other setting.
+        Settings.CallLayout = reset ? CallLayout.Reset() : CallLayout.Merge(Settings.CallLayout, patch);
         Settings.Save();
         Main.Post("call-layout", new() { ["layout"] = Settings.CallLayout });
         SettingChanged?.Invoke();

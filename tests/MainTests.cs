@@ -55,6 +55,11 @@ public class MainTests
         WaitFor(() => File.ReadAllText(Path.Combine(hub.DataDir, "settings.json")).Contains("\"PzStatus\": false"), "the setting saved");
         WaitFor(() => LastMenu(hub).GetRawText().Contains("\"id\":\"pz-status\"") && !PzTicked(LastMenu(hub)), "the tick to follow");
 
+        Click(hub, "reset-tab-order");
+        Click(hub, "toggle-sidebar");
+        WaitFor(() => hub.HasReceived(m => Is(m, "type", "toggle-sidebar")), "the sidebar toggled");
+        Assert.True(hub.HasReceived(m => Is(m, "type", "setting") && Is(m, "name", "TabOrder") && m.GetProperty("value").ValueKind == JsonValueKind.Null));
+
         hub.Event(new { ev = "page-gone" });
         WaitFor(() => !Items(LastMenu(hub), "Go").Any(i => i.TryGetProperty("id", out var id) && id.GetString()!.StartsWith("go:")), "an empty Go menu");
     }
