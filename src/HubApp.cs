@@ -98,6 +98,7 @@ internal sealed class HubApp : ApplicationContext
         _power = new PowerThrottling();
 
         if (!Settings.BrowserMigrated) _ = BrowserMigration.RunAsync(this, Browser);
+        else BrowserMigration.TidyUp(this);
         NativeMessaging.Register(options);
         ApplyAutostart();
         if (options.SendFiles is { Count: > 0 } files) SendFiles.Add(files);
@@ -105,6 +106,7 @@ internal sealed class HubApp : ApplicationContext
         if (!options.Background) Main.Show();
         Browser.Start();
         Updates.Start();
+        // The same flags as a second launch forwards; what is for the page waits until it is ready.
         if (options.InstanceCommand() is { } first and not "show" && !first.StartsWith("send ", StringComparison.Ordinal))
             OnCommand(first);
     }
@@ -139,7 +141,7 @@ internal sealed class HubApp : ApplicationContext
         switch (verb)
         {
             case "show": Main.ShowFromTray(); break;
-            case "youtube" when arg.Length > 0: Main.Post("open-youtube", new() { ["value"] = arg }); break;
+            case "youtube" when arg.Length > 0: Main.ShowFromTray(); Main.PostToPage("open-youtube", new() { ["value"] = arg }); break;
             case "send":
                 try
                 {
@@ -148,13 +150,13 @@ internal sealed class HubApp : ApplicationContext
                 catch (JsonException) { }
                 break;
             // Any local program can write to the pipe, so the ids are checked again here.
-            case "game" when LaunchOptions.IsGameId(arg): Main.Post("open-game", new() { ["id"] = arg }); break;
-            case "room" when LaunchOptions.IsGameId(arg): Main.Post("open-room", new() { ["id"] = arg }); break;
+            case "game" when LaunchOptions.IsGameId(arg): Main.ShowFromTray(); Main.PostToPage("open-game", new() { ["id"] = arg }); break;
+            case "room" when LaunchOptions.IsGameId(arg): Main.ShowFromTray(); Main.PostToPage("open-room", new() { ["id"] = arg }); break;
             case "go" when LaunchOptions.IsTabId(arg): Main.GoToTab(arg); break;
             case "stream": Streams.ShowWindow(); break;
             case "preferences": ShowSettings(); break;
             case "clips": ShowClips(); break;
-            case "couch": Main.Post("go", new() { ["tab"] = "couch" }); break;
+            case "couch": Main.GoToTab("couch"); break;
             case "remote": ShowRemote(); break;
         }
     }
@@ -243,8 +245,8 @@ internal sealed class HubApp : ApplicationContext
             case var d when d.StartsWith("Discord", StringComparison.Ordinal) || d == nameof(AppSettings.ShareGameActivity): Discord.Update(); break;
             case var r when r.StartsWith("Replay", StringComparison.Ordinal) || r == nameof(AppSettings.AwayAfterMinutes): Replay.Apply(); break;
         }
-        // The page keeps its own copy of the settings it uses.
-        Main.Post("settings", new() { ["name"] = name });
+        // The page keeps its own copy of the settings it uses (tab order, players, status bars...).
+        Main.Post("setting", new() { ["name"] = name, ["value"] = typeof(AppSettings).GetProperty(name)?.GetValue(Settings) });
         SettingChanged?.Invoke();
         MenuBar?.Update();
     }
@@ -261,7 +263,8 @@ internal sealed class HubApp : ApplicationContext
     /// <summary>Merges a patch into the call-stage layout, or puts it back to its defaults.</summary>
     public void ChangeCallLayout(JsonElement patch, bool reset = false)
     {
-        Settings.CallLayout = reset ? null : CallLayout.Merge(Settings.CallLayout, patch);
+        // A reset replaces the layout: merged, the reset patch would keep every other setting.
+        Settings.CallLayout = reset ? CallLayout.Reset() : CallLayout.Merge(Settings.CallLayout, patch);
         Settings.Save();
         Main.Post("call-layout", new() { ["layout"] = Settings.CallLayout });
         SettingChanged?.Invoke();
