@@ -162,8 +162,8 @@ public static class UpdateChecker
     /// Runs the downloaded installer silently. Returns false if it couldn't be started.
     public static bool LaunchInstaller(string installerPath, bool quiet, string? relaunchArgs, bool dryRun)
     {
-        // A null relaunchArgs adds /norelaunch=1, an empty one adds no relaunch flag, and "--tray"
-        // adds /relaunch=--tray.
+        // A null relaunchArgs adds /norelaunch=1, an empty one adds no relaunch flag, and
+        // "--background" adds /relaunch=--background.
         string args = (quiet ? "/VERYSILENT" : "/SILENT") + " /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS"
                     + (relaunchArgs is null ? " /norelaunch=1"
                        : relaunchArgs.Length > 0 ? " /relaunch=" + relaunchArgs
