@@ -182,7 +182,7 @@ internal sealed class HubApp : ApplicationContext
                     break;
                 case "now-playing": Discord.OnNowPlaying(msg); break;
                 case "party-state": Discord.OnPartyState(msg); break;
-                case "send-targets": SendFiles.OnPageTargets(msg); break;
+                case "send-targets" when msg.TryGetProperty("users", out var users): SendFiles.OnPageTargets(users); break;
                 case "download-progress": Downloads.OnBrowserProgress(msg); break;
                 case "downloads-shown": Downloads.PageCanShow = true; Downloads.PostState(); break;
                 case "downloads-action" when Str(msg, "key") is { } key && Str(msg, "action") is { } action: Downloads.Act(key, action); break;

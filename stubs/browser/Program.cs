@@ -27,6 +27,8 @@ internal sealed class Program
     private readonly List<JsonObject> _cookies;
     private StreamWriter? _writer;
     private bool _visible, _focused;
+    /// <summary>The hub page is loaded in the main window (page-ready at start; the offline page or a page-gone ends it).</summary>
+    private bool _page = true;
     private string? _focusedWindow;
     private string? _server;
 
@@ -115,7 +117,7 @@ internal sealed class Program
             case "main-show": _visible = _focused = true; SendMainState(); break;
             case "main-close": _visible = _focused = false; SendMainState(); break;
             // The page itself isn't shown here; what it was asked to show is in received.jsonl.
-            case "main-html": SendMainState(); break;
+            case "main-html": _page = false; SendMainState(); break;
             case "set-cookies": SetCookies(m); break;
             case "get-cookies": reply["cookies"] = GetCookies((string?)m["url"]); break;
             case "send-files": if (SendFiles(m) is { } error) reply["error"] = error; break;
@@ -163,6 +165,7 @@ internal sealed class Program
     /// <summary>What the page would get: the files, copied under sent/&lt;target&gt;, e.g. sent/contact-bob.</summary>
     string? SendFiles(JsonObject m)
     {
+        if (!_page) return "The AC-Server Hub page isn't loaded.";
         if ((bool?)m["requireVisible"] == true && !_visible) return "The AC-Server Hub window isn't open.";
         var files = m["files"]!.AsArray().Select(f => (string)f!).ToList();
         if (files.FirstOrDefault(f => !File.Exists(f)) is { } missing) return Path.GetFileName(missing) + " isn't there.";
@@ -230,7 +233,7 @@ internal sealed class Program
         var body = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
         var (status, type, text) = (c.Request.HttpMethod, parts[0]) switch
         {
-            ("POST", "event") => Forward(body.Trim()),
+            ("POST", "event") => Forward(Track(body.Trim())),
             ("POST", "login") => SignIn(body),
             ("POST", "page") => Forward(new JsonObject { ["ev"] = "page", ["id"] = id, ["json"] = body }.ToJsonString()),
             ("GET", "received") => Json(Snapshot(() => _received)),
@@ -272,6 +275,18 @@ internal sealed class Program
         }
         SetCookies(new JsonObject { ["url"] = _server, ["cookies"] = cookies });
         return (200, "application/json", text);
+    }
+
+    /// <summary>A page event sent as the browser also says whether the hub page is there.</summary>
+    string Track(string line)
+    {
+        try
+        {
+            var ev = (string?)(JsonNode.Parse(line) as JsonObject)?["ev"];
+            if (ev is "page-ready" or "page-gone" or "page-failed") _page = ev == "page-ready";
+        }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException) { }
+        return line;
     }
 
     (int, string, string) Forward(string line)
