@@ -162,7 +162,7 @@ internal sealed class HubProcess : IDisposable
         .Select(d => int.TryParse(Path.GetFileName(d), out var id) ? id : 0).Where(id => id > 0)
         .Where(id =>
         {
-            try { return File.ReadAllText($"/proc/{id}/cmdline").Contains("--hub-data=" + DataDir + "\0"); }
+            try { return File.ReadAllText($"/proc/{id}/cmdline").Contains("--hub-data=" + Home + "/"); }
             catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
         }).ToList();
 }
