@@ -60,6 +60,13 @@ internal sealed class HubApp : ApplicationContext
         _ = _ui.Handle;
         AppIdentity.Apply(options);
         Settings = AppSettings.Load(options.DataDir);
+        // Load's migrations go by the release this profile last ran; after an upgrade, What's new is due.
+        if (Settings.LastRunVersion != UpdateChecker.CurrentVersionText)
+        {
+            Settings.WhatsNewPending |= Settings.LastRunVersion != null;
+            Settings.LastRunVersion = UpdateChecker.CurrentVersionText;
+            Settings.Save();
+        }
 
         // The browser first: almost every service posts to it. Program already checked that it exists.
         Browser = BrowserHost.Create(this)!;
@@ -104,6 +111,12 @@ internal sealed class HubApp : ApplicationContext
         if (options.SendFiles is { Count: > 0 } files) SendFiles.Add(files);
 
         if (!options.Background) Main.Show();
+        if (!options.Background && Settings.WhatsNewPending)
+        {
+            ShowWhatsNew(userInitiated: false);
+            Settings.WhatsNewPending = false;
+            Settings.Save();
+        }
         Browser.Start();
         Updates.Start();
         // The same flags as a second launch forwards; what is for the page waits until it is ready.

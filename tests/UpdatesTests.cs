@@ -262,4 +262,17 @@ public class UpdatesTests
         Page(hub, "about", new { type = "whats-new" });
         WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "whatsnew")), "What's new");
     }
+
+    [Fact]
+    public void After_an_upgrade_whats_new_opens_once_and_the_migrations_run_once()
+    {
+        using var hub = new HubProcess();
+        hub.WriteSettings(new() { ["LastRunVersion"] = "1.8.0", ["PzStatus"] = false });
+        hub.Start().WaitReady();
+        WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "whatsnew")), "What's new");
+        var settings = File.ReadAllText(Path.Combine(hub.DataDir, "settings.json"));
+        Assert.Contains($"\"LastRunVersion\": \"{Current}\"", settings);
+        Assert.Contains("\"PzStatus\": true", settings);
+        Assert.Contains("\"WhatsNewPending\": false", settings);
+    }
 }
