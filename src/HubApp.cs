@@ -17,6 +17,9 @@ internal sealed class HubApp : ApplicationContext
     /// <summary>One open window per window id: asking again focuses it.</summary>
     private readonly Dictionary<string, PageWindow> _windows = [];
     private readonly PowerThrottling? _power;
+    /// <summary>Asks the Hub for its PCs now and then: the menu's "Remote PCs" shows while the Hub lets this user
+    /// see them, and the other PCs are listened to.</summary>
+    private readonly System.Threading.Timer _remotePoll;
     private bool _disposed;
 
     public LaunchOptions Options { get; }
@@ -102,6 +105,8 @@ internal sealed class HubApp : ApplicationContext
 
         if (!options.Background) Main.Show();
         Browser.Start();
+        RemoteHost.Apply();
+        _remotePoll = new System.Threading.Timer(_ => _ = RemoteViewer.HostsAsync(), null, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(15));
         // The same flags as a second launch forwards; what is for the page waits until it is ready.
         if (options.InstanceCommand() is { } first and not "show" && !first.StartsWith("send ", StringComparison.Ordinal))
             OnCommand(first);
@@ -318,6 +323,7 @@ internal sealed class HubApp : ApplicationContext
             Exiting = true;
             foreach (var window in _windows.Values.ToList()) Try(window.Close);
             Try(RemoteDesktop.Close);
+            Try(_remotePoll.Dispose);
             foreach (var service in new IDisposable?[]
             {
                 Tray, RemoteHost, RemoteTransfers, RemoteViewer, Player, Encodes, Precache,

@@ -111,6 +111,17 @@ internal sealed class HubProcess : IDisposable
     /// <summary>Sends one event line to the program as the browser.</summary>
     public void Event(object ev) => Control("event", ev);
 
+    /// <summary>Posts a message as the window's page does with hub.post.</summary>
+    public void Page(string window, object message) => Control("page/" + Uri.EscapeDataString(window), message);
+
+    /// <summary>What the program posted to the window's page, oldest first.</summary>
+    public List<JsonElement> Posts(string window)
+    {
+        using var http = new HttpClient();
+        var port = ReadShared(Path.Combine(DataDir, "Browser", "port")).Trim();
+        return [.. JsonDocument.Parse(http.GetStringAsync($"http://127.0.0.1:{port}/posts/{Uri.EscapeDataString(window)}").Result).RootElement.EnumerateArray().Select(e => e.Clone())];
+    }
+
     private void Control(string what, object body)
     {
         var port = ReadShared(Path.Combine(DataDir, "Browser", "port")).Trim();

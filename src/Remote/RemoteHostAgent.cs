@@ -211,12 +211,17 @@ internal sealed class RemoteHostAgent : IDisposable
                 if (reason.Contains("key", StringComparison.OrdinalIgnoreCase)) throw new KeyRefusedException();
             }
         }
+        // After Reconnect a newer session may own _socket already: this one's end must not clear it (that
+        // session's hello would be dropped) nor report it down.
         finally
         {
-            _socket = null;
-            // When hosting was switched off the loop is stopping, so "Off" is shown rather than a
-            // retry message.
-            if (_running) Say("Can't reach the Hub - trying again."); else Say("Off");
+            if (_socket == socket || _socket == null)
+            {
+                _socket = null;
+                // When hosting was switched off the loop is stopping, so "Off" is shown rather than a
+                // retry message.
+                if (_running) Say("Can't reach the Hub - trying again."); else Say("Off");
+            }
         }
     }
 

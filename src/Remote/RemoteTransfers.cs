@@ -336,8 +336,9 @@ internal sealed class RemoteTransfers : IDisposable
         try
         {
             var cookies = await CookiesAsync();
-            StorageTool.Ensure(_app.Options.DataDir, StorageTool.Remote);
-            var dest = Path.Combine(_app.Options.DataDir, StorageTool.Remote, t.Name);
+            // The folder the window's "open folder" shows and the notice names (RemoteHostAgent.FilesFolder).
+            Directory.CreateDirectory(RemoteHostAgent.FilesFolder(_app));
+            var dest = Path.Combine(RemoteHostAgent.FilesFolder(_app), t.Name);
             // Never overwrites an existing file. "a.txt" becomes "a (1).txt", then "a (2).txt". A
             // name starting with its only dot, like ".cfg", gets the number after it.
             for (int n = 1; File.Exists(dest); n++)
@@ -345,7 +346,7 @@ internal sealed class RemoteTransfers : IDisposable
                 var dot = t.Name.LastIndexOf('.');
                 var stem = dot > 0 ? t.Name[..dot] : t.Name;
                 var ext = dot > 0 ? t.Name[dot..] : "";
-                dest = Path.Combine(_app.Options.DataDir, StorageTool.Remote, $"{stem} ({n}){ext}");
+                dest = Path.Combine(RemoteHostAgent.FilesFolder(_app), $"{stem} ({n}){ext}");
             }
             var routes = await RoutesAsync(cookies, ct);
             long done = 0;
@@ -394,6 +395,7 @@ internal sealed class RemoteTransfers : IDisposable
                     // A move that drops partway is tried again over the next route.
                     if (t.Size > 0 && done < t.Size)
                         throw new HttpRequestException("The move dropped before it finished.");
+                    t.Path = dest;
                     End(t, "done");
                     _app.RunOnUi(() => _app.Notifier.ShowInfo("File from " + (t.From ?? "the Hub"), Path.GetFileName(dest) + " is in Downloads › Hub Remote."));
                     return;

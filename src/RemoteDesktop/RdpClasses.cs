@@ -19,6 +19,13 @@ internal static class RdpClasses
         "8b918b82-7985-4c24-89df-c33ad2bbfbcd",
     ];
 
+    /// <summary>One [ComImport] class per CLSID above, in the same order.</summary>
+    private static readonly Func<object>[] Create = [() => new Rdp0(), () => new Rdp1(), () => new Rdp2(), () => new Rdp3()];
+    [ComImport, Guid("3f859aa3-c2d4-4faa-b0e4-fd0c9c4e5e3a")] private sealed class Rdp0;
+    [ComImport, Guid("1df7c823-b2d4-4b54-975a-f2ac5d7cf8b8")] private sealed class Rdp1;
+    [ComImport, Guid("a0c63c30-f08d-4ab4-907c-34905d770c7d")] private sealed class Rdp2;
+    [ComImport, Guid("8b918b82-7985-4c24-89df-c33ad2bbfbcd")] private sealed class Rdp3;
+
     private static string? _found;
     /// <summary>
     /// Not synchronised. Two first calls racing on different threads could both probe, and both end
@@ -38,10 +45,9 @@ internal static class RdpClasses
         {
             try
             {
-                // throwOnError makes an unregistered CLSID throw here, instead of returning null
-                // and failing later inside CreateInstance.
-                var type = Type.GetTypeFromCLSID(new Guid(clsid), throwOnError: true)!;
-                var instance = Activator.CreateInstance(type);
+                // `new` on a [ComImport] class, not Activator.CreateInstance: under Mono a COM activation that fails
+                // through Activator aborts the whole runtime, while `new` throws like any other failure.
+                var instance = Create[Array.IndexOf(Clsids, clsid)]();
                 // The probe instance is released straight away so no COM object is kept alive just
                 // from asking.
                 if (instance != null && Marshal.IsComObject(instance)) Marshal.ReleaseComObject(instance);
