@@ -110,6 +110,9 @@ internal sealed class HubProcess : IDisposable
     /// <summary>Sends one event line to the program as the browser.</summary>
     public void Event(object ev) => Control("event", ev);
 
+    /// <summary>Posts a message as the page of window <paramref name="id"/> does with hub.post.</summary>
+    public void Page(string id, object message) => Control("page/" + Uri.EscapeDataString(id), message);
+
     private void Control(string what, object body)
     {
         var port = ReadShared(Path.Combine(DataDir, "Browser", "port")).Trim();

@@ -20,7 +20,9 @@ internal sealed class ReplayService : IDisposable
     public string Describe() => throw new NotImplementedException("[replay]");
     /// <summary>Follows the Replay* settings (and AwayAfterMinutes) after a change.</summary>
     public void Apply() => throw new NotImplementedException("[replay]");
-    public void Suspend(bool suspend) => throw new NotImplementedException("[replay]");
+    /// <summary>No replay shortcut is registered before the [replay] issue, so there is nothing to stand
+    /// down yet; Preferences calls this before it stores either shortcut.</summary>
+    public void Suspend(bool suspend) { }
     public void SaveClip() => throw new NotImplementedException("[replay]");
     /// <summary>A stream is about to capture this monitor (null: the ffmpeg engine), so the recorder lets go of it.</summary>
     public Task StreamStartingAsync(int? monitor) => throw new NotImplementedException("[replay]");

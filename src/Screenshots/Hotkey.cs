@@ -19,6 +19,12 @@ internal sealed class Hotkey
         _key = key;
     }
 
+    /// <summary>RegisterHotKey's MOD_* flags.</summary>
+    public uint Modifiers => _modifiers;
+
+    /// <summary>The virtual key RegisterHotKey takes.</summary>
+    public Keys Key => _key;
+
     /// <summary>the shortcut the text names, or null when it's not one that can be used.</summary>
     public static Hotkey? Parse(string spec)
     {

@@ -53,6 +53,16 @@ BOOL ShowWindow(void *hwnd, int command) { (void)hwnd; (void)command; return FAL
 BOOL IsIconic(void *hwnd) { (void)hwnd; return FALSE; }
 /* No window of this library's knowing is in front. */
 void *GetForegroundWindow(void) { return NULL; }
+/* X has no system-wide shortcut Windows could hand out here: every one is refused as a Windows
+ * refuses a shortcut another program holds (ERROR_HOTKEY_ALREADY_REGISTERED). */
+BOOL RegisterHotKey(void *hwnd, int id, unsigned modifiers, unsigned vk)
+{
+    (void)hwnd; (void)id; (void)modifiers; (void)vk;
+    errno = 1409;
+    return FALSE;
+}
+/* Nothing was registered, so there is nothing to drop (ERROR_HOTKEY_NOT_REGISTERED). */
+BOOL UnregisterHotKey(void *hwnd, int id) { (void)hwnd; (void)id; errno = 1419; return FALSE; }
 
 /* --- kernel32 --- */
 
