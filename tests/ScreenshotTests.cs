@@ -82,7 +82,7 @@ public class ScreenshotTests
     }
 
     [Fact]
-    public void Preferences_refuses_bad_or_taken_shortcuts_stores_a_good_one_canonically_and_registers_it()
+    public void Preferences_refuses_bad_or_taken_shortcuts_stores_a_good_one_canonically_and_registers_it_until_exit()
     {
         using var hub = new HubProcess().Start("--background").WaitReady();
         // The stand-in Windows has no global shortcut to give, and the reason is what the app says.
@@ -99,6 +99,12 @@ public class ScreenshotTests
         // one ends the recording (the old one is back) before the new one is registered.
         Assert.Equal(["Alt+Shift+S", "Alt+Shift+S", "Ctrl+Shift+F5"],
             hub.Log.Split('\n').Where(l => l.Contains("screenshot shortcut ")).Select(l => l.Split(' ')[5].TrimEnd(':')));
+
+        // Quitting lets the shortcut's window go with the rest.
+        hub.Event(new { ev = "menu-click", id = "quit" });
+        Assert.True(hub.Process!.WaitForExit(30000));
+        Assert.Contains(" exited", hub.Log);
+        Assert.DoesNotContain("ScreenshotService.Dispose", hub.Log);
     }
 
     [Theory]

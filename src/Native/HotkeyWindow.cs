@@ -6,8 +6,9 @@ using HubDesktop.Screenshots;
 namespace HubDesktop.Native;
 
 /// <summary>Owns a global shortcut and says when it's pressed: Windows sends WM_HOTKEY to the window that
-/// registered it, so this is a hidden window of its own.</summary>
-internal sealed class HotkeyWindow : NativeWindow, IDisposable
+/// registered it, so this is a hidden window of its own. A Control rather than a bare NativeWindow, whose
+/// DestroyHandle Mono can't do.</summary>
+internal sealed class HotkeyWindow : Control
 {
     private const int WmHotkey = 0x0312;
     private const uint ModNoRepeat = 0x4000;
@@ -19,8 +20,7 @@ internal sealed class HotkeyWindow : NativeWindow, IDisposable
 
     public event Action? Pressed;
 
-    // A caption, even an empty one, is what Mono needs to make the window.
-    public HotkeyWindow() => CreateHandle(new CreateParams { Caption = "" });
+    public HotkeyWindow() => _ = Handle;
 
     public bool Register(Hotkey hotkey, out string? problem)
     {
@@ -57,10 +57,13 @@ internal sealed class HotkeyWindow : NativeWindow, IDisposable
         base.WndProc(ref m);
     }
 
-    public void Dispose()
+    protected override void Dispose(bool disposing)
     {
-        Unregister();
-        DestroyHandle();
+        if (disposing)
+        {
+            Unregister();
+        }
+        base.Dispose(disposing);
     }
 
     [DllImport("user32.dll", SetLastError = true)]
