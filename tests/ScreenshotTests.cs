@@ -140,6 +140,12 @@ public class ScreenshotTests
         Assert.InRange(bright[2], 0.95, 1.0);
         Assert.InRange(bright[1] / bright[2], 0.47, 0.53);
         Assert.InRange(bright[0] / bright[2], 0.22, 0.28);
+        // The same pixels as the bitmap that is pasted and saved as PNG.
+        using (var pasted = HubDesktop.Native.ScreenGrab.ToBitmap(tone.Bgra, region.Width, region.Height))
+        {
+            Assert.Equal(Color.FromArgb(255, 137, 137, 137), pasted.GetPixel(0, 0));
+            Assert.Equal(Color.FromArgb(255, tone.Bgra[^2], tone.Bgra[^3], tone.Bgra[^4]), pasted.GetPixel(99, 99));
+        }
 
         var map = tone.GainMap!;
         Assert.Equal(0f, map.MinLog2);
