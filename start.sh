@@ -20,5 +20,6 @@ settings = json.load(open(path)) if os.path.exists(path) else {}
 settings["ServerUrl"] = url
 json.dump(settings, open(path, "w"), indent=2)
 PY
+export PATH="$PWD/stubs/explorer:$PATH"
 run=(mono src/bin/Debug/net48/ACServerHub.exe --data-dir "$data" "$@")
 if [ -n "${DISPLAY:-}" ]; then "${run[@]}"; else xvfb-run -a -s "-screen 0 1280x800x24" "${run[@]}"; fi

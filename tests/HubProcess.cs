@@ -86,6 +86,7 @@ internal sealed class HubProcess : IDisposable
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Exe);
+        psi.EnvironmentVariables["PATH"] = Path.Combine(Root, "stubs", "explorer") + ":" + Environment.GetEnvironmentVariable("PATH");
         var p = System.Diagnostics.Process.Start(psi)!;
         if (stdin != null) { p.StandardInput.BaseStream.Write(stdin, 0, stdin.Length); p.StandardInput.Close(); }
         if (!wait) return (p, []);
