@@ -210,4 +210,30 @@ public class DownloadsTests
         Assert.False(File.Exists(Path.Combine(hub.Home, "Film (smaller).mkv")));
         Assert.False(File.Exists(Path.Combine(hub.Home, "Film (smaller).mkv.part")));
     }
+
+    [Fact]
+    public void A_copy_the_server_starts_again_is_downloaded_anew()
+    {
+        using var hub = new HubProcess().Start().WaitReady();
+        var id = EncodeJob(hub);
+        SaveCopy(hub, id);
+        var copy = Path.Combine(hub.Home, "Film (smaller).mkv");
+        WaitFor(() => File.Exists(copy + ".part") && new FileInfo(copy + ".part").Length > 100_000, "the copy to come");
+        // The server dies mid-encode and comes back on its address; the encode begins again.
+        var server = Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(p => p.All(char.IsDigit)).Single(p =>
+        {
+            try { return File.ReadAllText($"/proc/{p}/cmdline").Contains("HubServer.exe\0--data\0" + hub.ServerData + "\0"); }
+            catch (IOException) { return false; }
+        });
+        Process.GetProcessById(int.Parse(server)).Kill();
+        using var again = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "stubs", "server", "bin", "Debug", "net48", "HubServer.exe")}\" --data \"{hub.ServerData}\" --port {hub.Server.Port}")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        try
+        {
+            WaitFor(() => File.Exists(copy), "the copy", 120);
+            Assert.Contains("the copy was started again", hub.Log);
+            Assert.Equal(0, Tool("ffprobe", $"-v error \"{copy}\""));
+        }
+        finally { again.Kill(); }
+    }
 }
