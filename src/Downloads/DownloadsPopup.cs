@@ -119,7 +119,7 @@ internal sealed class DownloadsPopup : Form
             var link = new LinkLabel { Text = label, AutoSize = true, LinkColor = _accent, ActiveLinkColor = _text,
                 LinkBehavior = LinkBehavior.HoverUnderline };
             link.Location = new Point(right - link.PreferredWidth, 6);
-            right -= link.PreferredWidth + 6;
+            right -= link.PreferredWidth + 10;
             // After the click has returned: acting can drop this very row and its controls.
             link.LinkClicked += (_, _) => BeginInvoke(new Action(() => _service.Act(row.Key, action)));
             panel.Controls.Add(link);

@@ -198,7 +198,13 @@ internal sealed partial class Server
                 + $"-cluster_time_limit 1000 -flush_packets 1 -f matroska \"{copy}\" -progress pipe:1")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
             lock (_encodeStats) { _ffmpeg = ffmpeg; ffmpeg.Start(); }
-            Update<JsonArray>(Jobs, jobs => { if (Find(jobs, id) is { } j) j["pid"] = ffmpeg.Id; return jobs; });
+            // A job deleted before its ffmpeg began has no one to stop that ffmpeg but this.
+            Update<JsonArray>(Jobs, jobs =>
+            {
+                if (Find(jobs, id) is { } j) j["pid"] = ffmpeg.Id;
+                else try { ffmpeg.Kill(); } catch (InvalidOperationException) { }
+                return jobs;
+            });
             var problem = ffmpeg.StandardError.ReadToEndAsync();
             var stats = new JsonObject();
             while (ffmpeg.StandardOutput.ReadLine() is { } line)
