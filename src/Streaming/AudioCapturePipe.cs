@@ -80,7 +80,8 @@ public sealed class AudioCapturePipe : IDisposable
 
         try
         {
-            await _pipe.WaitForConnectionAsync(timeoutCts.Token);
+            // WaitAsync: Mono's pipe wait doesn't end on cancellation, so a dead ffmpeg would hang it.
+            await _pipe.WaitForConnectionAsync(timeoutCts.Token).WaitAsync(timeoutCts.Token);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {

@@ -157,6 +157,11 @@ internal sealed class StreamService : IDisposable
     {
         try
         {
+            // A method of its own, so that where WPF can't load (Mono) calling it fails within this
+            // try and the message below says so; compiled into ShowWindow, ShowWindow itself failed.
+            Open();
+            void Open()
+            {
             // Under the tray alone no WPF Application may exist yet; one is made that won't quit
             // when this window closes.
             if (Application.Current == null)
@@ -178,6 +183,7 @@ internal sealed class StreamService : IDisposable
             _window.Closed += (_, _) => _window = null;
             _window.Show();
             _window.Activate();
+            }
         }
         catch (Exception ex)
         {

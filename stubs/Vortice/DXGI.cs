@@ -54,7 +54,10 @@ public abstract class IDXGIDevice : ComObject
     public abstract Result SetGPUThreadPriority(int priority);
 }
 
-public abstract class IDXGIOutput : ComObject { }
+public abstract class IDXGIOutput : ComObject
+{
+    public abstract OutputDescription Description { get; }
+}
 
 public abstract class IDXGIOutput1 : IDXGIOutput
 {
@@ -81,6 +84,12 @@ public struct AdapterDescription1
 {
     public string Description;
     public uint VendorId;
+}
+
+public struct OutputDescription
+{
+    /// <summary>The GDI name of the monitor, as Screen.DeviceName gives it (\\.\DISPLAY1).</summary>
+    public string DeviceName;
 }
 
 public struct OutputDescription1
