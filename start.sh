@@ -21,5 +21,6 @@ settings["ServerUrl"] = url
 json.dump(settings, open(path, "w"), indent=2)
 PY
 export PATH="$PWD/stubs/explorer:$PATH"
+export LD_LIBRARY_PATH="$PWD/src/bin/Debug/net48${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 run=(mono src/bin/Debug/net48/ACServerHub.exe --data-dir "$data" "$@")
 if [ -n "${DISPLAY:-}" ]; then "${run[@]}"; else xvfb-run -a -s "-screen 0 1280x800x24" "${run[@]}"; fi

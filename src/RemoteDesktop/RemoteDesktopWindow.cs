@@ -48,6 +48,9 @@ internal sealed class RemoteDesktopWindow : Form
 
         _rdp = new RdpControl(clsid, _events) { Dock = DockStyle.Fill };
         Controls.Add(_rdp);
+        // The control's window is made here, before the form shows, so a control that can't be hosted fails this
+        // constructor and the caller's catch reports it; Mono's Forms would instead wait forever in Show.
+        _ = _rdp.Handle;
 
         _events.Connected += () => { _connected = true; StateChanged?.Invoke("connecting", null); };
         _events.LoginComplete += OnLoginComplete;
@@ -320,9 +323,12 @@ internal sealed class RemoteDesktopWindow : Form
         _resize.Start();
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    protected override void WndProc(ref Message m)
     {
-        base.OnDpiChanged(e);
+        base.WndProc(ref m);
+        // WM_DPICHANGED, which Form.OnDpiChanged reports on Windows: Mono's Forms has no OnDpiChanged, and a
+        // class that overrides it can't even load there.
+        if (m.Msg != 0x02E0) return;
         // Clearing the remembered size stops SyncSize from skipping the update when the pixel size
         // is unchanged but the scaling is new.
         _sessionSize = Size.Empty;

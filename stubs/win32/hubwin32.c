@@ -162,3 +162,55 @@ BOOL Process32FirstW(struct handle *h, struct process_entry *e)
     rewinddir(h->dir);
     return Process32NextW(h, e);
 }
+
+/* --- ole32 (also built as libole32.so: Mono's COM activation looks for it on LD_LIBRARY_PATH) ---
+ * Only Windows' Remote Desktop control is registered, as on every Windows: its classes activate into an
+ * object that answers IUnknown alone. Hosting it needs ActiveX, which Mono's Windows Forms lacks. */
+
+typedef struct { uint32_t d1; uint16_t d2, d3; uint8_t d4[8]; } GUID;
+struct com_object { const struct com_vtbl *vtbl; int refs; };
+struct com_vtbl {
+    int (*QueryInterface)(struct com_object *, const GUID *, void **);
+    uint32_t (*AddRef)(struct com_object *);
+    uint32_t (*Release)(struct com_object *);
+};
+
+static uint32_t com_add_ref(struct com_object *o) { return (uint32_t)__atomic_add_fetch(&o->refs, 1, __ATOMIC_SEQ_CST); }
+static uint32_t com_release(struct com_object *o)
+{
+    int left = __atomic_sub_fetch(&o->refs, 1, __ATOMIC_SEQ_CST);
+    if (left == 0) free(o);
+    return (uint32_t)left;
+}
+static int com_query_interface(struct com_object *o, const GUID *iid, void **out)
+{
+    static const GUID iunknown = { 0, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+    if (memcmp(iid, &iunknown, sizeof iunknown) != 0) { *out = NULL; return (int)0x80004002; /* E_NOINTERFACE */ }
+    com_add_ref(o);
+    *out = o;
+    return S_OK;
+}
+static const struct com_vtbl com_vtbl = { com_query_interface, com_add_ref, com_release };
+
+/* The Remote Desktop control's classes (MsRdpClient...NotSafeForScripting, newest first). */
+static const GUID rdp_classes[] = {
+    { 0x3f859aa3, 0xc2d4, 0x4faa, { 0xb0, 0xe4, 0xfd, 0x0c, 0x9c, 0x4e, 0x5e, 0x3a } },
+    { 0x1df7c823, 0xb2d4, 0x4b54, { 0x97, 0x5a, 0xf2, 0xac, 0x5d, 0x7c, 0xf8, 0xb8 } },
+    { 0xa0c63c30, 0xf08d, 0x4ab4, { 0x90, 0x7c, 0x34, 0x90, 0x5d, 0x77, 0x0c, 0x7d } },
+    { 0x8b918b82, 0x7985, 0x4c24, { 0x89, 0xdf, 0xc3, 0x3a, 0xd2, 0xbb, 0xfb, 0xcd } },
+};
+
+int CoCreateInstance(const GUID *clsid, void *outer, unsigned context, const GUID *iid, void **out)
+{
+    (void)outer; (void)context;
+    *out = NULL;
+    for (size_t i = 0; i < sizeof rdp_classes / sizeof *rdp_classes; i++) {
+        if (memcmp(clsid, &rdp_classes[i], sizeof *clsid) != 0) continue;
+        struct com_object *o = calloc(1, sizeof *o);
+        o->vtbl = &com_vtbl;
+        int hr = com_query_interface(o, iid, out);
+        if (hr != S_OK) free(o);
+        return hr;
+    }
+    return (int)0x80040154; /* REGDB_E_CLASSNOTREG */
+}
