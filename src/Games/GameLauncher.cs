@@ -11,7 +11,7 @@ internal sealed class GameLauncher : IDisposable
     public GameLauncher(HubApp app) => _app = app;
 
     /// <summary>Whether this PC is set up for Switch games (Lichii).</summary>
-    public bool IsSwitch => throw new NotImplementedException("[games]");
+    public bool IsSwitch { get; private set; }
     public void OpenLichii() => throw new NotImplementedException("[games]");
     /// <summary>How many Discord join requests wait for an answer.</summary>
     public void JoinRequestsWaiting(int count) => throw new NotImplementedException("[games]");

@@ -9,7 +9,8 @@ internal sealed class ReplayService : IDisposable
     public ReplayService(HubApp app) => _app = app;
 
     public event Action? Changed;
-    public string ClipsFolder => throw new NotImplementedException("[replay]");
+    /// <summary>Where the clips are saved: a folder of their own in the user's Videos.</summary>
+    public string ClipsFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "AC-Server Hub");
     /// <summary>The registered shortcut, or null when none is.</summary>
     public string? HotkeyText { get; private set; }
     public string? HotkeyError { get; private set; }
