@@ -172,7 +172,7 @@ internal sealed class HubApp : ApplicationContext
             case "room" when LaunchOptions.IsGameId(arg): Main.ShowFromTray(); Main.PostToPage("open-room", new() { ["id"] = arg }); break;
             case "go" when LaunchOptions.IsTabId(arg): Main.GoToTab(arg); break;
             case "stream": Streams.ShowWindow(); break;
-            case "preferences": ShowSettings(); break;
+            case "preferences": ShowSettings(LaunchOptions.IsTabId(arg) ? arg : null); break;
             case "clips": ShowClips(); break;
             case "couch": Main.GoToTab("couch"); break;
             case "remote": ShowRemote(); break;
@@ -298,7 +298,12 @@ internal sealed class HubApp : ApplicationContext
         open(window);
     }
 
-    public void ShowSettings() => Open("settings", () => new SettingsWindow(this), w => w.Open());
+    /// <summary>Opens Preferences, or focuses it, on the given page when one is named.</summary>
+    public void ShowSettings(string? page = null)
+    {
+        Open("settings", () => new SettingsWindow(this), w => w.Open());
+        if (page != null) ((SettingsWindow)_windows["settings"]).GoTo(page);
+    }
     public void ShowAbout() => Open("about", () => new AboutWindow(this), w => w.Open());
     public void ShowUpdates() => Open("updates", () => new UpdatesWindow(this), w => w.Open());
     public void ShowClips() => Open("clips", () => new HubDesktop.Replay.ClipsWindow(this), w => w.Open());
