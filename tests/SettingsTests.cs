@@ -56,31 +56,6 @@ public class SettingsTests
         Assert.Single(hub.Received(), m => Is(m, "cmd", "window-open") && Is(m, "id", "settings"));
     }
 
-    private static void Xdotool(string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })!;
-        p.WaitForExit();
-    }
-
-    [Fact]
-    public void The_tray_menu_opens_preferences()
-    {
-        // A notification area on the tests' display, at its top left, for the icon to sit in.
-        using var tray = Process.Start(new ProcessStartInfo("trayer", "--edge top --align left --widthtype request --height 24 --SetDockType false") { UseShellExecute = false })!;
-        try
-        {
-            Thread.Sleep(1000);
-            using var hub = new HubProcess().Start("--background").WaitReady();
-            WaitFor(() =>
-            {
-                // A right click on the icon, then "Preferences", the menu's second item.
-                Xdotool("key Escape mousemove 12 12 click 3 sleep 1 mousemove 92 47 click 1 sleep 1");
-                return hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings"));
-            }, "Preferences from the tray", 30);
-        }
-        finally { tray.Kill(); }
-    }
-
     [Fact]
     public void Switches_are_saved_and_applied()
     {
@@ -102,7 +77,7 @@ public class SettingsTests
 
         hub.Event(new { ev = "menu-click", id = "reset-tab-order" });
         WaitFor(() => Saved(hub).GetProperty("TabOrder").ValueKind == JsonValueKind.Null
-            && hub.HasReceived(m => Is(m, "type", "settings") && Is(m, "name", "TabOrder")), "the tab order reset");
+            && hub.HasReceived(m => Is(m, "type", "setting") && Is(m, "name", "TabOrder")), "the tab order reset");
 
         // Closing the window ends the program once it isn't to run in the background.
         Page(hub, new { type = "set", key = "RunInBackground", value = false });
@@ -212,5 +187,25 @@ public class SettingsTests
             try { game.Kill(); } catch (InvalidOperationException) { }
             game.Dispose();
         }
+    }
+}
+
+/// <summary>Preferences from the tray icon, docked in a real system tray (trayer) as in MainTests' TrayTests.</summary>
+[Collection("tray")]
+public class SettingsTrayTests
+{
+    [Fact]
+    public void The_tray_menu_opens_preferences()
+    {
+        using var tray = Process.Start("trayer", "--edge top --align left --widthtype pixel --width 200 --height 32 --SetDockType false")!;
+        try
+        {
+            using var hub = new HubProcess().Start("--background").WaitReady();
+            Thread.Sleep(3000);
+            // A right click on the icon, then "Preferences", the menu's second item.
+            Process.Start("xdotool", "mousemove 12 14 click 3 sleep 1.5 key Down Down Return")!.WaitForExit();
+            WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings")), "Preferences from the tray");
+        }
+        finally { tray.Kill(); }
     }
 }

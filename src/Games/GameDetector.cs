@@ -1,5 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
 
 namespace HubDesktop.Games;
 
@@ -133,7 +135,8 @@ internal sealed class GameDetector : IDisposable
             using (p)
                 try
                 {
-                    var exe = p.MainModule?.FileName;
+                    // Mono's MainModule reads every module's version info: far too slow for each process.
+                    var exe = Directory.Exists("/proc") ? LinkTarget($"/proc/{p.Id}/exe") : p.MainModule?.FileName;
                     if (exe is not null && Path.GetFileName(exe).StartsWith("mono", StringComparison.Ordinal) && File.Exists($"/proc/{p.Id}/cmdline"))
                         exe = File.ReadAllText($"/proc/{p.Id}/cmdline").Split('\0')
                             .FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && Path.IsPathRooted(a)) ?? exe;
@@ -144,6 +147,16 @@ internal sealed class GameDetector : IDisposable
                 // it ended meanwhile, or isn't ours to look at
                 catch (Exception ex) when (ex is InvalidOperationException or Win32Exception or IOException or UnauthorizedAccessException or NotSupportedException) { }
         return list;
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    private static extern int readlink(string path, byte[] buffer, int size);
+
+    private static string? LinkTarget(string path)
+    {
+        var buffer = new byte[4096];
+        var length = readlink(path, buffer, buffer.Length);
+        return length > 0 ? Encoding.UTF8.GetString(buffer, 0, length) : null;
     }
 
     /// <summary>The program's own description of itself, or its file name.</summary>
