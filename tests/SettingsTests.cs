@@ -164,7 +164,7 @@ public class SettingsTests
             var running = WaitState(hub, s => s.GetProperty("running").ValueKind == JsonValueKind.Array, "the running programs").GetProperty("running");
             Assert.Equal("racer", running.EnumerateArray().Single(r => Is(r, "exe", exe)).GetProperty("name").GetString());
             Page(hub, new { type = "game-add", exe });
-            WaitState(hub, s => Is(s, "currentGame", "racer") && Game(s, g => g.GetProperty("playing").GetBoolean()), "the game being played");
+            WaitState(hub, s => Is(s, "currentGame", "racer") && Game(s, g => g.GetProperty("playing").GetBoolean()) && s.GetProperty("running").ValueKind == JsonValueKind.Null, "the game being played");
 
             Page(hub, new { type = "game-rename", exe, name = " Speedy Racer " });
             WaitState(hub, s => Is(s, "currentGame", "Speedy Racer") && Game(s, g => g.GetProperty("renamed").GetBoolean() && Is(g, "detected", "racer")), "the new name");

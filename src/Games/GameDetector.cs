@@ -87,13 +87,16 @@ internal sealed class GameDetector : IDisposable
     private RegisteredGame? Find(string exe) =>
         _app.Settings.RegisteredGames.FirstOrDefault(g => string.Equals(g.Exe, exe, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Saves the list, tells who shows it, and looks again at what is being played, since the
-    /// change may start or end it.</summary>
+    /// <summary>Saves the list, then tells who shows it and looks again at what is being played, since the
+    /// change may start or end it: after the caller is done (Preferences hides its running list after an add).</summary>
     private void Edited()
     {
         _app.Settings.Save();
-        RegistryChanged?.Invoke();
-        Poll();
+        _app.RunOnUi(() =>
+        {
+            RegistryChanged?.Invoke();
+            Poll();
+        });
     }
 
     /// <summary>The first registered game that runs and isn't switched off becomes Current; a game stops
