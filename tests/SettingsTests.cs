@@ -54,6 +54,10 @@ public class SettingsTests
         Assert.True(SingleInstance.TrySend(hub.DataDir, "preferences games"));
         WaitState(hub, s => s.GetProperty("goTo") is { ValueKind: JsonValueKind.Object } go && Is(go, "page", "games"), "the games page");
         Assert.Single(hub.Received(), m => Is(m, "cmd", "window-open") && Is(m, "id", "settings"));
+        // Once the user closed it, it opens anew.
+        hub.Event(new { ev = "window-closed", id = "settings" });
+        hub.Event(new { ev = "menu-click", id = "preferences" });
+        WaitFor(() => hub.Received().Count(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings")) == 2, "the window opened again");
     }
 
     [Fact]
@@ -163,6 +167,7 @@ public class SettingsTests
             Page(hub, new { type = "games-running" });
             var running = WaitState(hub, s => s.GetProperty("running").ValueKind == JsonValueKind.Array, "the running programs").GetProperty("running");
             Assert.Equal("racer", running.EnumerateArray().Single(r => Is(r, "exe", exe)).GetProperty("name").GetString());
+            Assert.DoesNotContain(running.EnumerateArray(), r => Is(r, "exe", Exe));
             Page(hub, new { type = "game-add", exe });
             WaitState(hub, s => Is(s, "currentGame", "racer") && Game(s, g => g.GetProperty("playing").GetBoolean()) && s.GetProperty("running").ValueKind == JsonValueKind.Null, "the game being played");
 
