@@ -56,7 +56,7 @@ internal sealed class PopupNotifier
             while (_open.Count > MaxOpen)
             {
                 // Safety cap: shed the oldest pop-up that isn't in a reply.
-                var victim = _open.FirstOrDefault(p => !p.Replying);
+                var victim = _open.FirstOrDefault(p => p != popup && !p.Replying);
                 if (victim is null) break;
                 victim.Close();
             }
