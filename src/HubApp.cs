@@ -236,7 +236,7 @@ internal sealed class HubApp : ApplicationContext
         {
             case "chat":
                 Main.ShowFromTray();
-                if (click.From != null) Main.Post("open-chat", new() { ["from"] = click.From, ["call"] = click.Call, ["action"] = click.Action });
+                if (click.From != null) Main.PostToPage("open-chat", new() { ["from"] = click.From, ["call"] = click.Call, ["action"] = click.Action });
                 break;
             case "update": Updates.InstallNow(); break;
             case "stream": Streams.ShowWindow(); break;

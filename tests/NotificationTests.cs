@@ -70,16 +70,25 @@ public class NotificationTests
     [Fact]
     public void App_notices_replace_their_own_kind_and_a_click_does_what_their_kind_says()
     {
-        using var hub = new HubProcess().Start("--background").WaitReady();
+        using var hub = new HubProcess();
+        var opened = Path.Combine(hub.Home, "opened");
+        Directory.CreateDirectory(Path.Combine(hub.Home, "bin"));
+        File.WriteAllText(Path.Combine(hub.Home, "bin", "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
+        Process.Start("chmod", "+x " + Path.Combine(hub.Home, "bin", "xdg-open"))!.WaitForExit();
+        var file = Path.Combine(Directory.CreateDirectory(Path.Combine(hub.Home, "dl")).FullName, "b.zip");
+        File.WriteAllText(file, "zip");
+        hub.Start("--background").WaitReady();
+
         hub.Event(new { ev = "menu-click", id = "close" });
         var hint = WaitWindow("AC-Server Hub is still running");
-        hub.Event(new { ev = "download-progress", id = 1, state = "completed", name = "a.zip", path = "/tmp/a.zip", received = 10, total = 10 });
+        hub.Event(new { ev = "download-progress", id = 1, state = "completed", name = "a.zip", path = file + ".a", received = 10, total = 10 });
         WaitWindow("Downloaded a.zip");
-        hub.Event(new { ev = "download-progress", id = 2, state = "completed", name = "b.zip", path = "/tmp/b.zip", received = 10, total = 10 });
-        WaitWindow("Downloaded b.zip");
+        hub.Event(new { ev = "download-progress", id = 2, state = "completed", name = "b.zip", path = file, received = 10, total = 10 });
+        var done = WaitWindow("Downloaded b.zip");
         Assert.Null(Window("Downloaded a.zip"));
-        Assert.NotNull(Window(hint.Name));
 
+        Click(done.X + 100, done.Y + 20);
+        WaitFor(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == Path.GetDirectoryName(file), "a download notice's click to show the file");
         var shows = hub.Received().Count(m => Is(m, "cmd", "main-show"));
         hint = Window(hint.Name)!;
         Click(hint.X + 100, hint.Y + 20);
