@@ -96,14 +96,22 @@ public class NotificationTests
     }
 
     [Fact]
-    public void Notice_button_raises_its_kind_with_the_button_action()
+    public void Update_notice_button_installs_the_update()
     {
-        using var popup = new NotificationPopup(new("update", "1.9.1 is available", "Update now?", null, false, "Update now", new("update")));
-        NotificationClick? clicked = null;
-        popup.Clicked += c => clicked = c;
-        popup.Show();
-        popup.Controls.OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Update now").PerformClick();
-        Assert.Equal(new NotificationClick("update", Action: "button"), clicked);
+        using var hub = new HubProcess();
+        var name = $"ACServerHubSetup-{Guid.NewGuid():N}-99.5.0.exe";
+        Directory.CreateDirectory(Path.Combine(hub.ServerData, "hub-app"));
+        File.WriteAllBytes(Path.Combine(hub.ServerData, "hub-app", name), new byte[100_000]);
+        var installer = Path.Combine(Path.GetTempPath(), "ACServerHub-update", name);
+        hub.WriteSettings(new() { ["AutoUpdate"] = false });
+        try
+        {
+            hub.Start("--background", "--update-dry-run").WaitReady();
+            var notice = WaitWindow("AC-Server Hub 99.5.0 is available", 60);
+            Click(notice.X + notice.W / 2, notice.Y + notice.H - 27);
+            WaitFor(() => hub.Log.Contains($"update dry run: would run \"{installer}\""), "the notice's button to install");
+        }
+        finally { File.Delete(installer); }
     }
 
     [Fact]
@@ -181,10 +189,10 @@ public class NotificationTests
         return new Win(long.Parse(id), shell["X"], shell["Y"], shell["WIDTH"], shell["HEIGHT"], Xdo("getwindowname", id).Trim());
     }
 
-    private static Win WaitWindow(string name)
+    private static Win WaitWindow(string name, int seconds = 20)
     {
         Win? found = null;
-        WaitFor(() => (found = Window(name)) != null, "the pop-up " + name, 20);
+        WaitFor(() => (found = Window(name)) != null, "the pop-up " + name, seconds);
         return found!;
     }
 

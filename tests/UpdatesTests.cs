@@ -116,7 +116,7 @@ public class UpdatesTests
         finally { File.Delete(installer); }
     }
 
-    [Fact(Skip = "needs [notify]'s NotificationPopup to show the notice; passes with it, drop this Skip once it is merged")]
+    [Fact]
     public void With_automatic_updates_off_the_scheduled_check_offers_the_update_by_a_notice()
     {
         using var hub = new HubProcess();
