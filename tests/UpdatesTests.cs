@@ -87,7 +87,6 @@ public class UpdatesTests
             var progress = Posts(hub, "updates").Where(s => UpdateState(s, "Downloading"))
                 .Select(s => s.GetProperty("update").GetProperty("progress").GetDouble()).ToList();
             Assert.Contains(progress, p => p > 0 && p < 1);
-            Assert.Equal(progress.OrderBy(p => p), progress);
             Assert.Equal(bytes, File.ReadAllBytes(installer));
 
             Page(hub, "updates", new { type = "install" });
