@@ -70,7 +70,7 @@ internal sealed class PlayerService : IPlayerHost, IDisposable
             // Same host as the hub only, for the film itself.
             if (PlayerMessages.Str(msg, "url") is not { } path || !Uri.TryCreate(_app.Settings.ServerUri, path, out var source) ||
                 !_app.Settings.IsServerLink(source))
-                return;
+                throw new InvalidDataException("that isn't a link to the server's films");
 
             // A precached copy on this machine is played instead when there is one.
             var fileId = PlayerMessages.Str(msg, "fileId");
@@ -223,12 +223,24 @@ internal sealed class PlayerService : IPlayerHost, IDisposable
             using var process = Process.GetProcessById(pid);
             // Paths are compared without regard to case, as Windows file paths are
             // case-insensitive.
-            return string.Equals(process.MainModule?.FileName, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(ExePath(process), Environment.ProcessPath, StringComparison.OrdinalIgnoreCase);
         }
         catch
         {
             return false; // exited already, or couldn't be opened
         }
+    }
+
+    // A process's exe. Under Mono a managed exe runs inside the runtime's binary, so MainModule is that binary; when
+    // it is the same one this process runs in, the exe is the runtime's first argument that isn't one of its
+    // options (/proc/<pid>/cmdline), e.g. "mono --debug /opt/hub/ACServerHub.exe --player ...".
+    private static string? ExePath(Process process)
+    {
+        var module = process.MainModule?.FileName;
+        using var self = Process.GetCurrentProcess();
+        if (module is null || module == Environment.ProcessPath || module != self.MainModule?.FileName || !File.Exists($"/proc/{process.Id}/cmdline"))
+            return module;
+        return File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0').Skip(1).FirstOrDefault(a => !a.StartsWith("-", StringComparison.Ordinal));
     }
 
     private async Task ReadAsync(Link link)

@@ -29,6 +29,7 @@ internal sealed class Program
     private bool _visible, _focused;
     private string? _focusedWindow;
     private string? _server;
+    private string? _hubExe;
 
     Program(string dir)
     {
@@ -48,7 +49,7 @@ internal sealed class Program
             Console.Error.WriteLine("usage: SolraTixBrowser --hub-pipe=<name> --hub-data=<dir> [--hub-server=<url> --hub-exe=<exe> --hub-aumid=<id>]");
             return 2;
         }
-        return new Program(Path.Combine(data, "Browser")) { _server = Arg("hub-server") }.Run(pipe);
+        return new Program(Path.Combine(data, "Browser")) { _server = Arg("hub-server"), _hubExe = Arg("hub-exe") }.Run(pipe);
     }
 
     int Run(string pipeName)
@@ -174,13 +175,14 @@ internal sealed class Program
         return null;
     }
 
-    /// <summary>Mono runs a managed .exe given to Process.Start through itself, so args[0] is started as is.</summary>
+    /// <summary>The player is the hub's own exe (--hub-exe) with the arguments the hub sent. Mono runs a managed
+    /// .exe given to Process.Start through itself.</summary>
     void Spawn(List<string> args)
     {
         try
         {
             static string Quote(string a) => a.Length > 0 && !a.Any(c => c is ' ' or '\t' or '"') ? a : "\"" + a.Replace("\"", "\\\"") + "\"";
-            using var _ = Process.Start(new ProcessStartInfo(args[0], string.Join(" ", args.Skip(1).Select(Quote))) { UseShellExecute = false });
+            using var _ = Process.Start(new ProcessStartInfo(_hubExe!, string.Join(" ", args.Select(Quote))) { UseShellExecute = false });
         }
         catch (Exception ex)
         {

@@ -53,6 +53,11 @@ BOOL ShowWindow(void *hwnd, int command) { (void)hwnd; (void)command; return FAL
 BOOL IsIconic(void *hwnd) { (void)hwnd; return FALSE; }
 /* No window of this library's knowing is in front. */
 void *GetForegroundWindow(void) { return NULL; }
+/* Nor under a point, nor above one: the player's full-screen controls then go by the pointer's moves over
+ * their own windows and the picture. */
+typedef struct { int x, y; } POINT;
+void *WindowFromPoint(POINT point) { (void)point; return NULL; }
+void *GetAncestor(void *hwnd, unsigned flags) { (void)hwnd; (void)flags; return NULL; }
 
 /* --- kernel32 --- */
 
