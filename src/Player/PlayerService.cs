@@ -190,9 +190,9 @@ internal sealed class PlayerService : IPlayerHost, IDisposable
 
             // If the player doesn't connect within StartTimeout, the wait throws
             // OperationCanceledException. The catch below then disposes the pipe and returns null,
-            // and the film plays in this process.
+            // and the film plays in this process. (Mono's wait doesn't heed the token, hence WaitAsync.)
             using (var timeout = new CancellationTokenSource(StartTimeout))
-                await pipe.WaitForConnectionAsync(timeout.Token);
+                await pipe.WaitForConnectionAsync(timeout.Token).WaitAsync(timeout.Token);
 
             // The client has to be this same exe.
             if (!NativeMethods.GetNamedPipeClientProcessId(pipe.SafePipeHandle, out var client) || !IsThisExe(client))
