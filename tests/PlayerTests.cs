@@ -105,13 +105,11 @@ public class PlayerTests
     /// <summary>How much of the area is vivid colour: the test film is bars of it.</summary>
     private static double Colourful(Rectangle area)
     {
-        var file = Path.Combine(Path.GetTempPath(), $"hubtest-shot-{Guid.NewGuid():N}.png");
-        Sh("import", $"-window root {file}");
-        using var shot = new Bitmap(file);
-        File.Delete(file);
+        using var shot = new Bitmap(area.Width, area.Height);
+        using (var g = Graphics.FromImage(shot)) g.CopyFromScreen(area.Location, Point.Empty, area.Size);
         int vivid = 0, all = 0;
-        for (var y = area.Top; y < area.Bottom; y += 8)
-            for (var x = area.Left; x < area.Right; x += 8, all++)
+        for (var y = 0; y < area.Height; y += 8)
+            for (var x = 0; x < area.Width; x += 8, all++)
                 if (shot.GetPixel(x, y) is var c && Math.Max(c.R, Math.Max(c.G, c.B)) - Math.Min(c.R, Math.Min(c.G, c.B)) > 100) vivid++;
         return (double)vivid / all;
     }
