@@ -31,7 +31,7 @@ public class PlayerTests
     /// and a quality menu.</summary>
     private static void AddFilm(HubProcess hub, string id)
     {
-        var dir = Path.Combine(hub.ServerData, "media", id);
+        var dir = Path.Combine(hub.ServerData, "films", id);
         Directory.CreateDirectory(Path.Combine(dir, "subs"));
         Directory.CreateDirectory(Path.Combine(dir, "trickplay"));
         File.Copy(Path.Combine(Media.Value, "film.mp4"), Path.Combine(dir, "film.mp4"));
@@ -49,7 +49,7 @@ public class PlayerTests
     private static void Open(HubProcess hub, string id, object extra)
     {
         using var http = new HttpClient();
-        var info = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(http.GetStringAsync(new Uri(hub.Server, "/api/media/" + id)).Result)!;
+        var info = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(http.GetStringAsync(new Uri(hub.Server, "/api/films/" + id)).Result)!;
         foreach (var p in JsonSerializer.SerializeToElement(extra).EnumerateObject()) info[p.Name] = p.Value;
         info["ev"] = JsonSerializer.SerializeToElement("player-open");
         hub.Event(info);
@@ -202,7 +202,7 @@ public class PlayerTests
         Command(new { cmd = "audio", value = 2 }, m => Has(m, "audio", 2), "audio track");
         Command(new { cmd = "subtitles", value = 1 }, m => Has(m, "subtitles", 1), "subtitles on");
         Command(new { cmd = "subtitles" }, m => m.TryGetProperty("subtitles", out var s) && s.ValueKind == JsonValueKind.Null, "subtitles off");
-        Command(new { cmd = "sub-add", text = "/api/media/f1/subs/English.en.vtt" }, m => Has(m, "subtitles", 2), "a file from the list");
+        Command(new { cmd = "sub-add", text = "/api/films/f1/subs/English.en.vtt" }, m => Has(m, "subtitles", 2), "a file from the list");
         Command(new { cmd = "fullscreen", value = 1 }, m => Has(m, "fullscreen", true), "full screen");
         Command(new { cmd = "play" }, m => Has(m, "paused", false), "play");
         Command(new { cmd = "close" }, m => Has(m, "closed", true) && Has(m, "session", 2), "close");
@@ -223,8 +223,8 @@ public class PlayerTests
         }));
         hub.Start().WaitReady();
         using var http = new HttpClient();
-        var open = http.GetStringAsync(new Uri(hub.Server, "/api/media/f2")).Result;
-        File.Delete(Path.Combine(hub.ServerData, "media", "f2", "film.mp4"));   // the server has it no more
+        var open = http.GetStringAsync(new Uri(hub.Server, "/api/films/f2")).Result;
+        File.Delete(Path.Combine(hub.ServerData, "films", "f2", "film.mp4"));   // the server has it no more
         hub.Event(JsonSerializer.Deserialize<Dictionary<string, object>>(open)!.Concat([new("ev", "player-open"), new("session", 3)]).ToDictionary(p => p.Key, p => p.Value));
         WaitState(hub, m => Num(m, "time") > 1, "the copy to play");
         Assert.Contains("player: playing a precached file", hub.Log);
@@ -265,7 +265,7 @@ public class PlayerTests
         using var hub = new HubProcess().Start().WaitReady();
         hub.Event(new { ev = "player-open", url = "https://films.example.org/f1.mp4", title = "Elsewhere", session = 5 });
         WaitFor(() => hub.HasReceived(m => Is(m, "type", "player-error") && Has(m, "session", 5) && Is(m, "message", "The player couldn't start: that isn't a link to the server's films")), "the foreign link's error");
-        hub.Event(new { ev = "player-open", url = "/api/media/nothere/stream", title = "Missing", session = 6 });
+        hub.Event(new { ev = "player-open", url = "/api/films/nothere/stream", title = "Missing", session = 6 });
         WaitFor(() => hub.HasReceived(m => Is(m, "type", "player-error") && Has(m, "session", 6) && Is(m, "message", "This film couldn't be played.")), "the missing film's error");
         WaitState(hub, m => Has(m, "closed", true) && Has(m, "session", 6), "the window to close");
         Assert.Equal("", X("search --onlyvisible --name \"^Missing\"").Trim());

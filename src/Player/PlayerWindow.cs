@@ -266,6 +266,8 @@ internal sealed class PlayerWindow : Form
             // own default, the GPU's, stays.
             mpv.TrySetProperty("vo", "gpu,x11");
             mpv.SetOption("hwdec", "auto-safe");
+            // Without a sound device the film still plays, on the picture's clock.
+            mpv.SetOption("audio-fallback-to-null", "yes");
             mpv.SetOption("cache", "yes");
             // What is read ahead waits on disk rather than in memory; the option's name is older in older mpv.
             mpv.SetOption("cache-on-disk", "yes");

@@ -1,10 +1,10 @@
 // The hub server stand-in's player endpoints: the player itself (libmpv, offered as the zip the program
 // downloads) and the films, from the data folder:
-//   media/<id>/film.*                     the film (any one file named film.*)
-//   media/<id>/info.json                  optional: title, subtitle (the episode line), duration, hdr, quality
-//   media/<id>/subs/<title>.<lang>.<ext>  subtitle files
-//   media/<id>/segments.json              optional: {intro:{start,end}, credits:{start,end}}
-//   media/<id>/trickplay/trickplay.json   optional: {interval,width,height,columns,rows,tiles}, with the
+//   films/<id>/film.*                     the film (any one file named film.*)
+//   films/<id>/info.json                  optional: title, subtitle (the episode line), duration, hdr, quality
+//   films/<id>/subs/<title>.<lang>.<ext>  subtitle files
+//   films/<id>/segments.json              optional: {intro:{start,end}, credits:{start,end}}
+//   films/<id>/trickplay/trickplay.json   optional: {interval,width,height,columns,rows,tiles}, with the
 //                                         sheets beside it (*.jpg, in name order)
 // The player zip is made once from Debian's libmpv (libmpv.so.2) under the name the program asks for,
 // libmpv-2.dll, and kept as hub-app/player.zip.
@@ -62,14 +62,14 @@ internal sealed partial class Server
 
     // --- films ---------------------------------------------------------------------------------------
 
-    private string MediaDir(Call call) => Path.Combine(Data, "media", Path.GetFileName(call["id"]));
+    private string MediaDir(Call call) => Path.Combine(Data, "films", Path.GetFileName(call["id"]));
 
     private static string? Film(string dir) =>
         Directory.Exists(dir) ? Directory.GetFiles(dir, "film.*").OrderBy(f => f, StringComparer.Ordinal).FirstOrDefault() : null;
 
     /// <summary>What the page opens the player with, as the server describes a film: where it streams from,
     /// its size (the precache key with its id), and its subtitles, segments, seek thumbnails and quality menu.</summary>
-    [Route("GET", "/api/media/{id}")]
+    [Route("GET", "/api/films/{id}")]
     private void MediaInfo(Call call)
     {
         var dir = MediaDir(call);
@@ -78,7 +78,7 @@ internal sealed partial class Server
         var info = File.Exists(Path.Combine(dir, "info.json")) ? JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "info.json"))) as JsonObject : null;
         var answer = new JsonObject
         {
-            ["url"] = $"/api/media/{id}/stream",
+            ["url"] = $"/api/films/{id}/stream",
             ["fileId"] = id,
             ["size"] = new FileInfo(film).Length,
             ["title"] = info?["title"]?.DeepClone() ?? id,
@@ -93,7 +93,7 @@ internal sealed partial class Server
                 var parts = Path.GetFileNameWithoutExtension(f).Split('.');
                 return (JsonNode)new JsonObject
                 {
-                    ["url"] = $"/api/media/{id}/subs/{Uri.EscapeDataString(Path.GetFileName(f))}",
+                    ["url"] = $"/api/films/{id}/subs/{Uri.EscapeDataString(Path.GetFileName(f))}",
                     ["title"] = parts[0],
                     ["lang"] = parts.Length > 1 ? parts[parts.Length - 1] : "",
                 };
@@ -112,23 +112,23 @@ internal sealed partial class Server
         if (!File.Exists(Path.Combine(folder, "trickplay.json")) || JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "trickplay.json"))) is not JsonObject trickplay)
             return null;
         trickplay["sheets"] = new JsonArray([.. Directory.GetFiles(folder, "*.jpg").OrderBy(f => f, StringComparer.Ordinal)
-            .Select(f => (JsonNode)$"/api/media/{id}/trickplay/{Uri.EscapeDataString(Path.GetFileName(f))}")]);
+            .Select(f => (JsonNode)$"/api/films/{id}/trickplay/{Uri.EscapeDataString(Path.GetFileName(f))}")]);
         return trickplay;
     }
 
-    [Route("GET", "/api/media/{id}/stream")]
+    [Route("GET", "/api/films/{id}/stream")]
     private void MediaStream(Call call)
     {
         if (Film(MediaDir(call)) is { } film) call.File(film, "video/" + Path.GetExtension(film).TrimStart('.'));
         else call.Status(404, "no such film");
     }
 
-    [Route("GET", "/api/media/{id}/subs/{name}")]
+    [Route("GET", "/api/films/{id}/subs/{name}")]
     private void MediaSubtitles(Call call) =>
         call.File(Path.Combine(MediaDir(call), "subs", Path.GetFileName(call["name"])), "text/plain; charset=utf-8");
 
     /// <summary>The segments once they are known, for a player told they were still pending.</summary>
-    [Route("GET", "/api/media/{id}/segments")]
+    [Route("GET", "/api/films/{id}/segments")]
     private void MediaSegments(Call call)
     {
         if (Segments(MediaDir(call)) is { } segments) call.Send(segments);
@@ -136,14 +136,14 @@ internal sealed partial class Server
     }
 
     /// <summary>The seek thumbnails once they are made, for a player told they were still pending.</summary>
-    [Route("GET", "/api/media/{id}/trickplay")]
+    [Route("GET", "/api/films/{id}/trickplay")]
     private void MediaTrickplay(Call call)
     {
         if (Trickplay(MediaDir(call), Path.GetFileName(MediaDir(call))) is { } trickplay) call.Send(trickplay);
         else call.Status(404, "no thumbnails yet");
     }
 
-    [Route("GET", "/api/media/{id}/trickplay/{name}")]
+    [Route("GET", "/api/films/{id}/trickplay/{name}")]
     private void MediaTrickplaySheet(Call call) =>
         call.File(Path.Combine(MediaDir(call), "trickplay", Path.GetFileName(call["name"])), "image/jpeg");
 }
