@@ -17,6 +17,9 @@ internal sealed class HubApp : ApplicationContext
     /// <summary>One open window per window id: asking again focuses it.</summary>
     private readonly Dictionary<string, PageWindow> _windows = [];
     private readonly PowerThrottling? _power;
+    /// <summary>Asks the Hub for its PCs now and then: the menu's "Remote PCs" shows while the Hub lets this user
+    /// see them, and the other PCs are listened to.</summary>
+    private readonly System.Threading.Timer _remotePoll;
     private bool _disposed;
 
     public LaunchOptions Options { get; }
@@ -60,6 +63,13 @@ internal sealed class HubApp : ApplicationContext
         _ = _ui.Handle;
         AppIdentity.Apply(options);
         Settings = AppSettings.Load(options.DataDir);
+        // Load's migrations go by the release this profile last ran; after an upgrade, What's new is due.
+        if (Settings.LastRunVersion != UpdateChecker.CurrentVersionText)
+        {
+            Settings.WhatsNewPending |= Settings.LastRunVersion != null;
+            Settings.LastRunVersion = UpdateChecker.CurrentVersionText;
+            Settings.Save();
+        }
 
         // The browser first: almost every service posts to it. Program already checked that it exists.
         Browser = BrowserHost.Create(this)!;
@@ -91,16 +101,30 @@ internal sealed class HubApp : ApplicationContext
         Browser.Connected += Main.OnConnected;
         Notifier.Clicked += OnNotificationClick;
         Notifier.Replied += (to, text) => Browser.Send(new { type = "notify-reply", to, text });
+        // The news poll from their own timers; the menu's news button follows what they find.
+        News.Changed += MenuBar.Update;
+        AndroidNews.Changed += MenuBar.Update;
         _single.CommandReceived += command => RunOnUi(() => OnCommand(command));
         _power = new PowerThrottling();
 
         if (!Settings.BrowserMigrated) _ = BrowserMigration.RunAsync(this, Browser);
+        else BrowserMigration.TidyUp(this);
         NativeMessaging.Register(options);
         ApplyAutostart();
         if (options.SendFiles is { Count: > 0 } files) SendFiles.Add(files);
 
         if (!options.Background) Main.Show();
+        if (!options.Background && Settings.WhatsNewPending)
+        {
+            ShowWhatsNew(userInitiated: false);
+            Settings.WhatsNewPending = false;
+            Settings.Save();
+        }
         Browser.Start();
+        Updates.Start();
+        RemoteHost.Apply();
+        _remotePoll = new System.Threading.Timer(_ => _ = RemoteViewer.HostsAsync(), null, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(15));
+        // The same flags as a second launch forwards; what is for the page waits until it is ready.
         if (options.InstanceCommand() is { } first and not "show" && !first.StartsWith("send ", StringComparison.Ordinal))
             OnCommand(first);
     }
@@ -135,7 +159,7 @@ internal sealed class HubApp : ApplicationContext
         switch (verb)
         {
             case "show": Main.ShowFromTray(); break;
-            case "youtube" when arg.Length > 0: Main.Post("open-youtube", new() { ["value"] = arg }); break;
+            case "youtube" when arg.Length > 0: Main.ShowFromTray(); Main.PostToPage("open-youtube", new() { ["value"] = arg }); break;
             case "send":
                 try
                 {
@@ -144,13 +168,13 @@ internal sealed class HubApp : ApplicationContext
                 catch (JsonException) { }
                 break;
             // Any local program can write to the pipe, so the ids are checked again here.
-            case "game" when LaunchOptions.IsGameId(arg): Main.Post("open-game", new() { ["id"] = arg }); break;
-            case "room" when LaunchOptions.IsGameId(arg): Main.Post("open-room", new() { ["id"] = arg }); break;
+            case "game" when LaunchOptions.IsGameId(arg): Main.ShowFromTray(); Main.PostToPage("open-game", new() { ["id"] = arg }); break;
+            case "room" when LaunchOptions.IsGameId(arg): Main.ShowFromTray(); Main.PostToPage("open-room", new() { ["id"] = arg }); break;
             case "go" when LaunchOptions.IsTabId(arg): Main.GoToTab(arg); break;
             case "stream": Streams.ShowWindow(); break;
-            case "preferences": ShowSettings(); break;
+            case "preferences": ShowSettings(LaunchOptions.IsTabId(arg) ? arg : null); break;
             case "clips": ShowClips(); break;
-            case "couch": Main.Post("go", new() { ["tab"] = "couch" }); break;
+            case "couch": Main.GoToTab("couch"); break;
             case "remote": ShowRemote(); break;
         }
     }
@@ -182,7 +206,7 @@ internal sealed class HubApp : ApplicationContext
                     break;
                 case "now-playing": Discord.OnNowPlaying(msg); break;
                 case "party-state": Discord.OnPartyState(msg); break;
-                case "send-targets": SendFiles.OnPageTargets(msg); break;
+                case "send-targets" when msg.TryGetProperty("users", out var users): SendFiles.OnPageTargets(users); break;
                 case "download-progress": Downloads.OnBrowserProgress(msg); break;
                 case "downloads-shown": Downloads.PageCanShow = true; Downloads.PostState(); break;
                 case "downloads-action" when Str(msg, "key") is { } key && Str(msg, "action") is { } action: Downloads.Act(key, action); break;
@@ -239,8 +263,8 @@ internal sealed class HubApp : ApplicationContext
             case var d when d.StartsWith("Discord", StringComparison.Ordinal) || d == nameof(AppSettings.ShareGameActivity): Discord.Update(); break;
             case var r when r.StartsWith("Replay", StringComparison.Ordinal) || r == nameof(AppSettings.AwayAfterMinutes): Replay.Apply(); break;
         }
-        // The page keeps its own copy of the settings it uses.
-        Main.Post("settings", new() { ["name"] = name });
+        // The page keeps its own copy of the settings it uses (tab order, players, status bars...).
+        Main.Post("setting", new() { ["name"] = name, ["value"] = typeof(AppSettings).GetProperty(name)?.GetValue(Settings) });
         SettingChanged?.Invoke();
         MenuBar?.Update();
     }
@@ -257,7 +281,8 @@ internal sealed class HubApp : ApplicationContext
     /// <summary>Merges a patch into the call-stage layout, or puts it back to its defaults.</summary>
     public void ChangeCallLayout(JsonElement patch, bool reset = false)
     {
-        Settings.CallLayout = reset ? null : CallLayout.Merge(Settings.CallLayout, patch);
+        // A reset replaces the layout: merged, the reset patch would keep every other setting.
+        Settings.CallLayout = reset ? CallLayout.Reset() : CallLayout.Merge(Settings.CallLayout, patch);
         Settings.Save();
         Main.Post("call-layout", new() { ["layout"] = Settings.CallLayout });
         SettingChanged?.Invoke();
@@ -273,24 +298,41 @@ internal sealed class HubApp : ApplicationContext
         open(window);
     }
 
-    public void ShowSettings() => Open("settings", () => new SettingsWindow(this), w => w.Open());
+    /// <summary>Opens Preferences, or focuses it, on the given page when one is named.</summary>
+    public void ShowSettings(string? page = null)
+    {
+        Open("settings", () => new SettingsWindow(this), w => w.Open());
+        if (page != null) ((SettingsWindow)_windows["settings"]).GoTo(page);
+    }
     public void ShowAbout() => Open("about", () => new AboutWindow(this), w => w.Open());
     public void ShowUpdates() => Open("updates", () => new UpdatesWindow(this), w => w.Open());
     public void ShowClips() => Open("clips", () => new HubDesktop.Replay.ClipsWindow(this), w => w.Open());
     public void ShowRemote() => Open("remote", () => new HubDesktop.Remote.RemoteWindow(this), w => w.Open());
     public void ShowSend() => Open("send", () => new SendWindow(this, SendFiles), w => w.Open());
 
+    /// <summary>What's new on the app tab (the update's notes and the server news). <paramref name="showNews"/>:
+    /// the caller takes the user to the server news too, so they count as seen. <paramref name="userInitiated"/>
+    /// false (the About window's link) brings an open window forward on whichever tab it shows.</summary>
     public void ShowWhatsNew(bool showNews = false, bool userInitiated = true)
     {
         if (showNews) News?.MarkSeen();
-        Open("whatsnew", () => new WhatsNewWindow(this), w => w.Open());
+        ShowWhatsNewOn(userInitiated ? "app" : null);
     }
 
+    /// <summary>The news button: What's new on the tab of the newest unseen news, which then counts as seen.
+    /// The other feed keeps its own marker, so its news stay new.</summary>
     public void ShowNewsWhatsNew()
     {
-        News?.MarkSeen();
-        AndroidNews?.MarkSeen();
-        Open("whatsnew", () => new WhatsNewWindow(this, AndroidNews?.ShowButton == true && News?.ShowButton != true ? "android" : "app"), w => w.Open());
+        var android = AndroidNews?.NewestUnseen is { } a && !(News?.NewestUnseen >= a);
+        (android ? AndroidNews : News)?.MarkSeen();
+        ShowWhatsNewOn(android ? "android" : "app");
+    }
+
+    /// <summary>Opens What's new on the tab, or switches the open one to it (null keeps its tab).</summary>
+    private void ShowWhatsNewOn(string? tab)
+    {
+        if (_windows.TryGetValue("whatsnew", out var open)) ((WhatsNewWindow)open).ShowTab(tab!);
+        Open("whatsnew", () => new WhatsNewWindow(this, tab ?? "app"), w => w.Open());
     }
 
     /// <summary>Ends the program. <paramref name="askFirst"/> asks before cutting a stream or a
@@ -313,8 +355,11 @@ internal sealed class HubApp : ApplicationContext
         {
             _disposed = true;
             Exiting = true;
+            // A downloaded update installs as the program closes (with Automatic updates on).
+            Try(Updates.InstallOnExit);
             foreach (var window in _windows.Values.ToList()) Try(window.Close);
             Try(RemoteDesktop.Close);
+            Try(_remotePoll.Dispose);
             foreach (var service in new IDisposable?[]
             {
                 Tray, RemoteHost, RemoteTransfers, RemoteViewer, Player, Encodes, Precache,
