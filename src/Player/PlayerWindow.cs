@@ -440,7 +440,8 @@ internal sealed class PlayerWindow : Form
         Add("Dropped frames", mpv.GetString("frame-drop-count"));
         var gpu = Decoders.Current;
         Add("Decoding", (mpv.GetString("hwdec-current") is { Length: > 0 } hw and not "no" ? "graphics card (" + hw + ")" : "processor")
-            + $" · the card does H.264 {gpu.H264}-bit, H.265 {gpu.Hevc}-bit, AV1 {gpu.Av1}-bit");
+            + " · the card decodes " + (string.Join(", ", new[] { ("H.264", gpu.H264), ("H.265", gpu.Hevc), ("AV1", gpu.Av1) }
+                .Where(c => c.Item2 > 0).Select(c => $"{c.Item1} {c.Item2}-bit")) is { Length: > 0 } codecs ? codecs : "none"));
         Add("From", _request?.Local == true ? "the copy on this PC" : _request?.Route ?? "the server");
         return lines;
     }
