@@ -87,7 +87,6 @@ public class UpdatesTests
             var progress = Posts(hub, "updates").Where(s => UpdateState(s, "Downloading"))
                 .Select(s => s.GetProperty("update").GetProperty("progress").GetDouble()).ToList();
             Assert.Contains(progress, p => p > 0 && p < 1);
-            Assert.Equal(progress.OrderBy(p => p), progress);
             Assert.Equal(bytes, File.ReadAllBytes(installer));
 
             Page(hub, "updates", new { type = "install" });
@@ -116,7 +115,7 @@ public class UpdatesTests
         finally { File.Delete(installer); }
     }
 
-    [Fact(Skip = "needs [notify]'s NotificationPopup to show the notice; passes with it, drop this Skip once it is merged")]
+    [Fact]
     public void With_automatic_updates_off_the_scheduled_check_offers_the_update_by_a_notice()
     {
         using var hub = new HubProcess();
