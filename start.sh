@@ -8,6 +8,10 @@ data="$(realpath -m "${1:-/tmp/hub-data}")"
 shift || true
 dotnet build tests/HubDesktop.Tests.csproj -v q -nologo > /dev/null
 mkdir -p "$data" "$data-server"
+# The emulator stand-ins, as the builds the server offers (stubs/server/Games.cs).
+mkdir -p "$data-server/hub-app/dolphin" "$data-server/hub-app/lichii"
+cp stubs/emulators/bin/Debug/net48/Dolphin.exe "$data-server/hub-app/dolphin/"
+cp stubs/emulators/bin/Debug/net48/eden-cli.exe "$data-server/hub-app/lichii/"
 rm -f "$data-server/port"
 mono stubs/server/bin/Debug/net48/HubServer.exe --data "$data-server" --user demo:demo:admin:videostream > "$data-server/server.log" 2>&1 &
 server=$!

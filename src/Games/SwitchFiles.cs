@@ -20,7 +20,7 @@ internal static class SwitchFiles
     /// Saves sit under this all-zero profile folder. Each user's saves are in a 32-hex-digit folder
     /// beneath it.
     /// </summary>
-    private const string Profiles = @"user\save\0000000000000000";
+    private static readonly string Profiles = Path.Combine("user", "save", "0000000000000000");
 
     // A title id in brackets or parentheses in a file name.
     private static readonly Regex IdTag = new(@"[\[\(](0[14][0-9A-Fa-f]{14})[\]\)]",
