@@ -86,6 +86,8 @@ internal sealed class HubProcess : IDisposable
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Exe);
+        // Mono's machine-wide registry (HKLM) of this home, not the system's.
+        psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Home, "registry");
         psi.EnvironmentVariables["PATH"] = Path.Combine(Home, "bin") + ":" + Path.Combine(Root, "stubs", "win32", "path") + ":" + Environment.GetEnvironmentVariable("PATH");
         var p = System.Diagnostics.Process.Start(psi)!;
         if (stdin != null) { p.StandardInput.BaseStream.Write(stdin, 0, stdin.Length); p.StandardInput.Close(); }

@@ -125,7 +125,7 @@ internal sealed class GameLauncher : IDisposable
         {
             // The player's own setup first, so nothing is fetched for a game Lichii can't run.
             if (isSwitch && SwitchFiles.Missing() is { } missing)
-                throw new LichiiSetupException($"Lichii needs {missing} to play Switch games. Add them in Lichii (Preferences, Open Lichii), then play again.");
+                throw new LichiiSetupException($"Lichii needs {missing} to play Switch games. Open Lichii from Preferences to set it up, then play again.");
             if (isSwitch && !SwitchFiles.HasVcRuntime())
                 throw new LichiiSetupException("Lichii needs the Microsoft Visual C++ runtime (x64). Install it from Microsoft, then play again.");
             if (!run.Pads.Ready) throw new IOException("No port is free for the controllers (UDP 26760-26769).");
