@@ -8,6 +8,10 @@ data="$(realpath -m "${1:-/tmp/hub-data}")"
 shift || true
 dotnet build tests/HubDesktop.Tests.csproj -v q -nologo > /dev/null
 mkdir -p "$data" "$data-server"
+# The emulator stand-ins, as the builds the server offers (stubs/server/Games.cs).
+mkdir -p "$data-server/hub-app/dolphin" "$data-server/hub-app/lichii"
+cp stubs/emulators/bin/Debug/net48/Dolphin.exe "$data-server/hub-app/dolphin/"
+cp stubs/emulators/bin/Debug/net48/eden-cli.exe "$data-server/hub-app/lichii/"
 rm -f "$data-server/port"
 mono stubs/server/bin/Debug/net48/HubServer.exe --data "$data-server" --user demo:demo:admin:videostream > "$data-server/server.log" 2>&1 &
 server=$!
@@ -21,5 +25,6 @@ settings["ServerUrl"] = url
 json.dump(settings, open(path, "w"), indent=2)
 PY
 export PATH="$PWD/stubs/explorer:$PATH"
+export LD_LIBRARY_PATH="$PWD/src/bin/Debug/net48${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 run=(mono src/bin/Debug/net48/ACServerHub.exe --data-dir "$data" "$@")
 if [ -n "${DISPLAY:-}" ]; then "${run[@]}"; else xvfb-run -a -s "-screen 0 1280x800x24" "${run[@]}"; fi
