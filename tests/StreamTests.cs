@@ -9,7 +9,9 @@ namespace HubDesktop.Tests;
 
 /// <summary>Issue 13's jobs, through StreamService as the stream window calls it. The window is WPF, which
 /// Mono lacks, so the program runs in this process on a UI thread of its own, with the browser and server
-/// stand-ins and the ffmpeg stand-in beside it, and the test presses the window's buttons in code.</summary>
+/// stand-ins and the ffmpeg stand-in beside it, and the test presses the window's buttons in code. The stream
+/// notice is clicked on the screen, so these run apart from the other pop-ups.</summary>
+[Collection("notification popups")]
 public sealed class StreamTests
 {
     /// <summary>One UI thread for every program these tests run in this process: Mono's Windows Forms
@@ -46,16 +48,24 @@ public sealed class StreamTests
 
         public Hub(bool signIn = true)
         {
-            UiThread.Value.Invoke(new Action(() =>
+            try
             {
-                HubDesktop.Log.Init(Process.DataDir);
-                _single = new SingleInstance(Process.DataDir);
-                App = new HubApp(LaunchOptions.Parse(["--data-dir", Process.DataDir]), _single);
-                App.ThreadExit += (_, _) => { App.Dispose(); _single.Dispose(); _exited.Set(); };
-                App.Streams.Publisher.StateChanged += () => { lock (_states) if (_states.Count == 0 || _states[^1] != Streams.Publisher.State) _states.Add(Streams.Publisher.State); };
-            }));
-            Process.WaitReady();
-            if (signIn) Process.SignIn();
+                UiThread.Value.Invoke(new Action(() =>
+                {
+                    HubDesktop.Log.Init(Process.DataDir);
+                    _single = new SingleInstance(Process.DataDir);
+                    App = new HubApp(LaunchOptions.Parse(["--data-dir", Process.DataDir]), _single);
+                    App.ThreadExit += (_, _) => { App.Dispose(); _single.Dispose(); _exited.Set(); };
+                    App.Streams.Publisher.StateChanged += () => { lock (_states) if (_states.Count == 0 || _states[^1] != Streams.Publisher.State) _states.Add(Streams.Publisher.State); };
+                }));
+                Process.WaitReady();
+                if (signIn) Process.SignIn();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>Runs on the program's UI thread, as the window's buttons do, and waits for it.</summary>
@@ -97,8 +107,8 @@ public sealed class StreamTests
 
         public void Dispose()
         {
-            if (!_exited.IsSet) Exit();
-            Process.Dispose();
+            try { if (App != null && !_exited.IsSet) Exit(); }
+            finally { Process.Dispose(); }
         }
     }
 
@@ -211,6 +221,24 @@ public sealed class StreamTests
             Assert.Equal("AC-Server Hub", hub.TrayText);
         }
         finally { other.Kill(); }
+
+        // No stream window was open, so the notice says so; clicked, it opens the window (here: says why not).
+        var notice = "";
+        WaitFor(() => (notice = Xdo("search", "--onlyvisible", "--name", "^Your stream stopped$").Trim()).Length > 0, "the notice");
+        var at = Xdo("getwindowgeometry", "--shell", notice).Split('\n').Where(l => l.Contains('=')).ToDictionary(l => l[..l.IndexOf('=')], l => l[(l.IndexOf('=') + 1)..]);
+        Xdo("mousemove", (int.Parse(at["X"]) + 60).ToString(), (int.Parse(at["Y"]) + 20).ToString(), "click", "1");
+        WaitFor(() => hub.Process.Log.Contains("error opening the stream window") && Xdo("search", "--onlyvisible", "--name", "^AC-Server Hub$").Length > 0, "the window asked for");
+        UiThread.Value.BeginInvoke(new Action(() => Application.OpenForms.Cast<Form>().Last(f => f.Text == "AC-Server Hub").Close()));
+        WaitFor(() => Xdo("search", "--onlyvisible", "--name", "^AC-Server Hub$").Length == 0, "its message closed");
+    }
+
+    private static string Xdo(params string[] args)
+    {
+        using var xdotool = System.Diagnostics.Process.Start(new ProcessStartInfo("xdotool", string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = xdotool.StandardOutput.ReadToEnd();
+        xdotool.WaitForExit();
+        return output;
     }
 
     /// <summary>Starts with the settings changed so, and the start fails: Error, no ffmpeg left; the reason.</summary>

@@ -50,6 +50,11 @@ internal sealed class StreamWindow : System.Windows.Window
     /// <summary>Set while the controls are filled from the settings, so their change events don't write back.</summary>
     private bool _loading;
     private bool _busy;
+    /// <summary>What the last button's work threw (the ffmpeg download), shown until the next one.</summary>
+    private string? _failure;
+    /// <summary>NvencSupport's answer for the chosen monitor and codec: probing opens an encoder, so it is
+    /// asked when those change, not on every refresh.</summary>
+    private string? _directProblem;
 
     public StreamWindow(StreamService service)
     {
@@ -159,7 +164,8 @@ internal sealed class StreamWindow : System.Windows.Window
                 ?? sources.FirstOrDefault(s => s.Kind == "window" && s.Exe == _settings.WindowExe)
             : sources.FirstOrDefault(s => s.Kind == "monitor" && s.Id == _settings.SourceId) ?? sources.FirstOrDefault();
         // Until an engine is chosen, the Direct one is taken where the GPU can do it.
-        if (!_settings.EngineChosen) _settings.Engine = DirectProblem() == null ? "Direct" : "Ffmpeg";
+        _directProblem = DirectProblem();
+        if (!_settings.EngineChosen) _settings.Engine = _directProblem == null ? "Direct" : "Ffmpeg";
         _engine.SelectedItem = Engines.FirstOrDefault(e => e.Key == _settings.Engine) ?? Engines[0];
         FillCodecs();
         _resolution.SelectedItem = ((List<ResolutionOption>)_resolution.ItemsSource).FirstOrDefault(r => r.Key == _settings.Resolution);
@@ -227,6 +233,7 @@ internal sealed class StreamWindow : System.Windows.Window
             _settings.BitrateKbps = kbps;
             _settings.BitrateManuallySet = true;
         }
+        if (control == _source || control == _engine || control == _codec) _directProblem = DirectProblem();
         _settings.Hdr = _hdr.IsChecked == true;
         _settings.AudioEnabled = _audio.IsChecked == true;
         _settings.ExcludeHubAudio = _excludeHub.IsChecked == true;
@@ -265,12 +272,13 @@ internal sealed class StreamWindow : System.Windows.Window
     private async Task RunAsync(Func<Task> work)
     {
         _busy = true;
+        _failure = null;
         Refresh();
         try { await work(); }
         catch (Exception ex)
         {
             Log.Error("stream window", ex);
-            _status.Text = ex.Message;
+            _failure = ex.Message;
         }
         finally
         {
@@ -291,7 +299,7 @@ internal sealed class StreamWindow : System.Windows.Window
         _stop.IsEnabled = !_busy && _service.IsActive;
         _cap.IsEnabled = streaming;
         var direct = _settings.Engine == "Direct";
-        _engineProblem.Text = direct ? DirectProblem() ?? "" : "";
+        _engineProblem.Text = direct ? _directProblem ?? "" : "";
         _hdr.IsEnabled = direct && _settings.Codec == "h265_nvenc";
         _windowAudioOnly.IsEnabled = _settings.SourceType == "window";
         _audioDevice.IsEnabled = _excludeHub.IsEnabled = _settings.AudioEnabled;
@@ -302,7 +310,7 @@ internal sealed class StreamWindow : System.Windows.Window
             ? "Private: only your call with " + _service.CallWith + " can watch."
             : "Public: anyone on the Hub can watch.";
 
-        _status.Text = publisher.State switch
+        _status.Text = _failure ?? publisher.State switch
         {
             StreamState.Connecting => "Connecting…",
             StreamState.Streaming => "Live" + (publisher.SourceLabel is { Length: > 0 } label ? ": " + label : "") + ".",
