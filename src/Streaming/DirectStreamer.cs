@@ -58,25 +58,33 @@ internal sealed class DirectStreamer
 
     public int TargetBitrateKbps => _targetKbps;
 
+    /// <summary>Why the Direct engine can't stream the settings' source on this PC - NvencSupport's answer
+    /// for the monitor and codec - or null when it can; with the capability of the monitor's GPU.</summary>
+    public static string? Problem(StreamSettings settings, out NvencCapability? capability)
+    {
+        capability = null;
+        if (settings.SourceType != "monitor")
+            return "The Direct engine streams a whole monitor - pick a monitor, or use the ffmpeg / software engine for a window or a camera.";
+        var monitor = int.TryParse(settings.SourceId, out var m) ? m : 0;
+        var capabilities = NvencSupport.ProbeMonitors();
+        if (monitor >= capabilities.Count)
+            return capabilities.Count == 0
+                ? "This PC has no graphics card with a monitor on it that the Direct engine can capture and encode on (no NVIDIA GPU with NVENC). Use the ffmpeg / software engine."
+                : $"Monitor {monitor + 1} isn't connected any more - pick another monitor.";
+        capability = capabilities[monitor];
+        return capability.ProblemWith(settings.Codec);
+    }
+
     /// <summary>
     /// Connects and starts sending. The token minter lets it reconnect with a fresh token on its
     /// own. On failure it cleans up after itself: the publisher hasn't kept a reference to stop it.
-    /// Why the GPU can't do it is NvencSupport's answer for the monitor.
     /// </summary>
     public async Task StartAsync(StreamSettings settings, int bitrateKbps, Uri whipUri, string token,
         Func<CancellationToken, Task<string>> mintToken, CancellationToken ct)
     {
-        if (settings.SourceType != "monitor")
-            throw new InvalidOperationException("The Direct engine streams a whole monitor - pick a monitor, or use the ffmpeg / software engine for a window or a camera.");
+        if (Problem(settings, out var found) is { } problem) throw new InvalidOperationException(problem);
+        var capability = found!;
         var monitor = int.TryParse(settings.SourceId, out var m) ? m : 0;
-        var capabilities = NvencSupport.ProbeMonitors();
-        if (monitor >= capabilities.Count)
-            throw new InvalidOperationException(capabilities.Count == 0
-                ? "This PC has no graphics card with a monitor on it that the Direct engine can capture and encode on (no NVIDIA GPU with NVENC). Use the ffmpeg / software engine."
-                : $"Monitor {monitor + 1} isn't connected any more - pick another monitor.");
-        var capability = capabilities[monitor];
-        if (capability.ProblemWith(settings.Codec) is { } problem) throw new InvalidOperationException(problem);
-
         var codec = settings.Codec == "h265_nvenc" ? VideoCodec.H265 : VideoCodec.H264;
         _settings = settings;
         _whipUri = whipUri;

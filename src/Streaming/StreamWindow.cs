@@ -189,16 +189,9 @@ internal sealed class StreamWindow : System.Windows.Window
         _settings.Codec = ((CodecOption)_codec.SelectedItem).Key;
     }
 
-    /// <summary>Why the Direct engine can't stream the chosen monitor, as NvencSupport says; null when it can.</summary>
     private string? DirectProblem()
     {
-        try
-        {
-            var capabilities = NvencSupport.ProbeMonitors();
-            var monitor = int.TryParse(_settings.SourceId, out var m) ? m : 0;
-            return monitor < capabilities.Count ? capabilities[monitor].ProblemWith(_settings.Codec)
-                : "This PC has no graphics card the Direct engine can capture and encode on.";
-        }
+        try { return DirectStreamer.Problem(_settings, out _); }
         catch (Exception ex) { return "NVENC couldn't be checked: " + ex.Message; }
     }
 
