@@ -2,6 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 
+// The tests drive one X display with the mouse and keys (trays, pickers, dialogs, popups): one at a time,
+// so no other test's window takes the focus from under them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace HubDesktop.Tests;
 
 /// <summary>The program run the way the README starts it: mono, its own data dir and HOME, under the

@@ -152,10 +152,14 @@ public class TrayTests
             Thread.Sleep(3000);
             Xdotool("mousemove 12 14 click 1");
             WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "main-show")), "the window from the tray");
-            // The menu's last item is Exit.
-            Xdotool("mousemove 12 14 click 3");
-            Thread.Sleep(1500);
-            Xdotool("key Up Return");
+            // The menu's last item is Exit. A menu that opens too slowly to take the keys is opened again.
+            for (var tries = 0; tries < 3 && !hub.Process!.HasExited; tries++)
+            {
+                Xdotool("mousemove 12 14 click 3");
+                Thread.Sleep(2500);
+                Xdotool("key Up Return");
+                hub.Process.WaitForExit(10000);
+            }
             Assert.True(hub.Process!.WaitForExit(30000));
             Assert.Contains("exited", hub.Log);
         }
