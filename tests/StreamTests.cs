@@ -9,9 +9,7 @@ namespace HubDesktop.Tests;
 
 /// <summary>Issue 13's jobs, through StreamService as the stream window calls it. The window is WPF, which
 /// Mono lacks, so the program runs in this process on a UI thread of its own, with the browser and server
-/// stand-ins and the ffmpeg stand-in beside it, and the test presses the window's buttons in code. The stream
-/// notice is clicked on the screen, so these run apart from the other pop-ups.</summary>
-[Collection("notification popups")]
+/// stand-ins and the ffmpeg stand-in beside it, and the test presses the window's buttons in code.</summary>
 public sealed class StreamTests
 {
     /// <summary>One UI thread for every program these tests run in this process: Mono's Windows Forms
