@@ -397,6 +397,9 @@ internal static class Polyfills
 
         private static string Quote(string arg)
         {
+            // Mono on Unix splits Arguments as a POSIX shell does: a backslash outside quotes escapes, and
+            // inside them \\ and \" do, so every argument is quoted with those two escaped.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) return "\"" + arg.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
             if (arg.Length > 0 && arg.IndexOfAny([' ', '\t', '"']) < 0) return arg;
             var sb = new StringBuilder("\"");
             var slashes = 0;

@@ -38,8 +38,28 @@ public sealed class AudioCapturePipe : IDisposable
     /// </summary>
     public static async Task<AudioCapturePipe> CreateAsync(string deviceId, bool excludeHub)
     {
-        var (capture, note) = await LoopbackSource.CreateAsync(deviceId, excludeHub);
-        return new AudioCapturePipe(capture, note);
+        // No sound device at all (a PC or VM without one): a capture that never delivers, so the writer
+        // gives ffmpeg silence and it still has its audio input.
+        try
+        {
+            var (capture, note) = await LoopbackSource.CreateAsync(deviceId, excludeHub);
+            return new AudioCapturePipe(capture, note);
+        }
+        catch (Exception e)
+        {
+            Log.Info("no sound to capture (" + e.Message + "): silence instead");
+            return new AudioCapturePipe(new Silence(), "No sound device, so the sound is silence.");
+        }
+    }
+
+    sealed class Silence : IWaveIn
+    {
+        public WaveFormat WaveFormat { get; set; } = WaveFormat.CreateIeeeFloatWaveFormat(48000, 2);
+        public event EventHandler<WaveInEventArgs>? DataAvailable { add { } remove { } }
+        public event EventHandler<StoppedEventArgs>? RecordingStopped { add { } remove { } }
+        public void StartRecording() { }
+        public void StopRecording() { }
+        public void Dispose() { }
     }
 
     AudioCapturePipe(IWaveIn capture, string note)

@@ -4,6 +4,7 @@
 // and the main window's state, and runs spawn-player. A control server on 127.0.0.1 (port in
 // <hub-data>/Browser/port) lets a person or a test act as the browser: POST /event, GET /received,
 // GET /windows, GET /window/<id> (the window's page with the hub bridge), POST /page/<id>, GET /posts/<id>,
+// GET /media/<id>/<name>/<file> (a file of a folder the window was given as media, at hub.media[name]),
 // POST /login ({username, password}: signs in at the server as its web page does and keeps the cookie).
 using System.Diagnostics;
 using System.IO.Pipes;
@@ -230,6 +231,7 @@ internal sealed class Program
     {
         var parts = c.Request.Url.AbsolutePath.Trim('/').Split('/');
         var id = parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : "";
+        if (parts[0] == "media" && parts.Length == 4) { Media(c, id, Uri.UnescapeDataString(parts[2]), Uri.UnescapeDataString(parts[3])); return; }
         var body = new StreamReader(c.Request.InputStream, Encoding.UTF8).ReadToEnd();
         var (status, type, text) = (c.Request.HttpMethod, parts[0]) switch
         {
@@ -244,7 +246,7 @@ internal sealed class Program
                 ["height"] = w["height"]?.DeepClone(), ["focused"] = (string?)w["id"] == _focusedWindow,
             }))).ToJsonString()),
             ("GET", "window") => Locked(() => _windows.TryGetValue(id, out var w) ? (string?)w["html"] : null) is { } html
-                ? (200, "text/html; charset=utf-8", WithBridge(html, id))
+                ? (200, "text/html; charset=utf-8", WithBridge(html, id, MediaUrls(id)))
                 : (404, "text/plain", "no such window"),
             ("GET", "") => (200, "text/html; charset=utf-8", "<!doctype html><title>SolraTixBrowser stand-in</title><ul>"
                 + string.Concat(Snapshot(() => _windows.Keys).Select(k => $"<li><a href=\"/window/{Uri.EscapeDataString(k)}\">{WebUtility.HtmlEncode(k)}</a>"))
@@ -309,13 +311,34 @@ internal sealed class Program
         lock (_lock) return read();
     }
 
+    /// <summary>The folders window-open named as the window's media (name: folder), as the page reaches their
+    /// files: hub.media[name] + the file's name.</summary>
+    string MediaUrls(string id) => new JsonObject(Locked(() => _windows.TryGetValue(id, out var w) && w["media"] is JsonObject media
+        ? media.Select(p => p.Key).ToList() : []).Select(name => new KeyValuePair<string, JsonNode?>(name, $"/media/{Uri.EscapeDataString(id)}/{Uri.EscapeDataString(name)}/"))).ToJsonString();
+
+    /// <summary>One file (by its plain name) of a folder the window was given as media.</summary>
+    void Media(HttpListenerContext c, string id, string name, string file)
+    {
+        var folder = Locked(() => _windows.TryGetValue(id, out var w) && w["media"] is JsonObject media && media[name] is JsonValue v ? (string?)v : null);
+        var path = folder != null && file.Length > 0 && Path.GetFileName(file) == file ? Path.Combine(folder, file) : null;
+        if (path != null && File.Exists(path))
+        {
+            c.Response.ContentType = Path.GetExtension(file).ToLowerInvariant() switch { ".jpg" => "image/jpeg", ".png" => "image/png", ".mp4" => "video/mp4", _ => "application/octet-stream" };
+            using var f = File.OpenRead(path);
+            c.Response.ContentLength64 = f.Length;
+            f.CopyTo(c.Response.OutputStream);
+        }
+        else c.Response.StatusCode = 404;
+        c.Response.Close();
+    }
+
     /// <summary>The bridge the Electron preload gives a window: hub.post goes out as "page", and
     /// window-post messages come in through hub.onmessage. Posts are sent one after another so they
     /// keep their order.</summary>
-    static string WithBridge(string html, string id)
+    static string WithBridge(string html, string id, string media)
     {
         var script = "<script>(function(){var id=" + JsonSerializer.Serialize(id) + ",n=0,q=Promise.resolve(),u=encodeURIComponent(id);"
-            + "window.hub={post:function(o){var b=JSON.stringify(o);q=q.then(function(){return fetch('/page/'+u,{method:'POST',body:b});}).catch(function(){});},onmessage:null};"
+            + "window.hub={post:function(o){var b=JSON.stringify(o);q=q.then(function(){return fetch('/page/'+u,{method:'POST',body:b});}).catch(function(){});},onmessage:null,media:" + media + "};"
             + "function poll(){fetch('/posts/'+u+'?after='+n).then(function(r){return r.json();}).then(function(a){n+=a.length;"
             + "a.forEach(function(m){if(window.hub.onmessage)window.hub.onmessage(m);});}).catch(function(){}).then(function(){setTimeout(poll,250);});}"
             + "poll();})();</script>";

@@ -2,7 +2,7 @@
  * Built by the build into libhubwin32.so beside ACServerHub.exe; Mono loads it through the
  * <dllmap> entries in ACServerHub.exe.config (src/App.config). It answers the entry points the
  * program calls as a Windows on which nothing optional is present, and does the real work where
- * Linux can: the client pid of a pipe, and the process list. */
+ * Linux can: the client pid of a pipe, the process list, and the time of the last input. */
 #define _GNU_SOURCE
 #include <ctype.h>
 #include <dirent.h>
@@ -13,6 +13,8 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/socket.h>
+#include <dlfcn.h>
+#include <time.h>
 
 typedef int BOOL;
 enum { FALSE, TRUE };
@@ -63,6 +65,36 @@ BOOL RegisterHotKey(void *hwnd, int id, unsigned modifiers, unsigned vk)
 }
 /* Nothing was registered, so there is nothing to drop (ERROR_HOTKEY_NOT_REGISTERED). */
 BOOL UnregisterHotKey(void *hwnd, int id) { (void)hwnd; (void)id; errno = 1419; return FALSE; }
+
+/* LASTINPUTINFO: when the last key or mouse input came, in GetTickCount's milliseconds (Mono's
+ * Environment.TickCount counts CLOCK_MONOTONIC). The X server knows how long it has gone without
+ * input (the MIT-SCREEN-SAVER extension); libX11 and libXss are opened only when asked. */
+struct last_input_info { uint32_t size, time; };
+struct xss_info { unsigned long window; int state, kind; unsigned long til_or_since, idle, event_mask; };
+BOOL GetLastInputInfo(struct last_input_info *info)
+{
+    static void *display;
+    static void *(*alloc_info)(void);
+    static int (*query)(void *, unsigned long, void *);
+    static unsigned long root;
+    static struct xss_info *xss;
+    if (display == NULL) {
+        void *x11 = dlopen("libX11.so.6", RTLD_LAZY), *ext = dlopen("libXss.so.1", RTLD_LAZY);
+        void *(*open_display)(const char *) = x11 ? (void *(*)(const char *))dlsym(x11, "XOpenDisplay") : NULL;
+        unsigned long (*root_of)(void *) = x11 ? (unsigned long (*)(void *))dlsym(x11, "XDefaultRootWindow") : NULL;
+        alloc_info = ext ? (void *(*)(void))dlsym(ext, "XScreenSaverAllocInfo") : NULL;
+        query = ext ? (int (*)(void *, unsigned long, void *))dlsym(ext, "XScreenSaverQueryInfo") : NULL;
+        if (open_display == NULL || root_of == NULL || alloc_info == NULL || query == NULL
+            || (display = open_display(NULL)) == NULL) return FALSE;
+        root = root_of(display);
+        xss = alloc_info();
+    }
+    if (!query(display, root, xss)) return FALSE;
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    info->time = (uint32_t)((uint64_t)now.tv_sec * 1000 + now.tv_nsec / 1000000 - xss->idle);
+    return TRUE;
+}
 
 /* --- kernel32 --- */
 
