@@ -57,6 +57,7 @@ public class ReplayTests
             // Whole 2-s segments: 15 s asked for gives 16.
             Assert.InRange(Duration(clip), 14.5, 18.5);
             Assert.Contains("instant replay: saved 16 s", hub.Log);
+            WaitFor(() => X("xdotool", "search --name \"^Replay saved$\"").Code == 0, "the notice", 15);
         }
         finally { Quit(hub); }
     }
@@ -138,6 +139,8 @@ public class ReplayTests
         hub.Page("clips", new { type = "reveal", name = "Best lap.mp4" });
         WaitFor(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == folder, "the folder to be shown");
         hub.Page("clips", new { type = "send", name = "Best lap.mp4" });
+        WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "send")), "the Send window");
+        hub.Page("send", new { type = "ready" });
         WaitFor(() => hub.Posts("send").Any(p => p.GetProperty("files").EnumerateArray().Any(f => f.GetProperty("name").GetString() == "Best lap.mp4")), "the Send window with the clip");
         hub.Page("clips", new { type = "delete", name = "Best lap.mp4" });
         WaitState(hub, s => !s.Clips().Any());

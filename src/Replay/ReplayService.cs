@@ -251,7 +251,7 @@ internal sealed class ReplayService : IDisposable
             if (made is { } clip)
             {
                 Log.Info($"instant replay: saved {clip.seconds:0} s");
-                _app.Notifier.ShowInfo("Replay saved", $"The last {clip.seconds:0} seconds are in {Path.GetFileName(clip.path)}.", "clips");
+                _app.Notifier.ShowInfo("Replay saved", $"The last {clip.seconds:0} seconds are in {Path.GetFileName(clip.path)}.", "replay");
             }
             else _app.Notifier.ShowInfo("No replay to save", "Nothing has been recorded since you came back.", "replay");
         }
