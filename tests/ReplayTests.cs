@@ -121,11 +121,10 @@ public class ReplayTests
         Assert.Equal(3, listed.GetProperty("duration").GetDouble(), 1);
         Assert.Equal(320, listed.GetProperty("width").GetInt32());
         Assert.Equal(new FileInfo(clip).Length, listed.GetProperty("size").GetInt64());
-        using (var http = new HttpClient())
+        using (var web = new System.Net.WebClient())
         {
             var port = File.ReadAllText(Path.Combine(hub.DataDir, "Browser", "port")).Trim();
-            var picture = http.GetAsync($"http://127.0.0.1:{port}/media/clips/thumbs/{listed.GetProperty("thumb").GetString()}").Result;
-            Assert.Equal("image/jpeg", picture.Content.Headers.ContentType!.MediaType);
+            Assert.Equal(0xFF_D8, web.DownloadData($"http://127.0.0.1:{port}/media/clips/thumbs/{listed.GetProperty("thumb").GetString()}") is var jpg ? jpg[0] << 8 | jpg[1] : 0);
         }
 
         var name = Path.GetFileName(clip);
