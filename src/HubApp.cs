@@ -220,7 +220,7 @@ internal sealed class HubApp : ApplicationContext
             case "stream": Streams.ShowWindow(); break;
             case "download": Downloads.ShowLast(); break;
             case "download-failed": Downloads.Show(); break;
-            case var k when k.StartsWith("discord-join:", StringComparison.Ordinal): Discord.AcceptJoin(k["discord-join:".Length..]); break;
+            case var k when k.StartsWith("discord-join:", StringComparison.Ordinal) && click.Action == "button": Discord.AcceptJoin(k["discord-join:".Length..]); break;
             default: Main.ShowFromTray(); break;
         }
     }

@@ -87,6 +87,7 @@ internal sealed class HubProcess : IDisposable
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Exe);
         psi.EnvironmentVariables["PATH"] = Path.Combine(Home, "bin") + ":" + Path.Combine(Root, "stubs", "win32", "path") + ":" + Environment.GetEnvironmentVariable("PATH");
+        foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         var p = System.Diagnostics.Process.Start(psi)!;
         if (stdin != null) { p.StandardInput.BaseStream.Write(stdin, 0, stdin.Length); p.StandardInput.Close(); }
         if (!wait) return (p, []);
@@ -95,6 +96,9 @@ internal sealed class HubProcess : IDisposable
         Assert.True(p.WaitForExit(60000), "the program didn't exit");
         return (p, output.ToArray());
     }
+
+    /// <summary>More environment for the program's launches (e.g. its own TMPDIR).</summary>
+    public Dictionary<string, string> Env { get; } = [];
 
     public string Log => ReadShared(Path.Combine(DataDir, "app.log"));
 

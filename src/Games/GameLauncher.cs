@@ -13,8 +13,8 @@ internal sealed class GameLauncher : IDisposable
     /// <summary>Whether this PC is set up for Switch games (Lichii).</summary>
     public bool IsSwitch => throw new NotImplementedException("[games]");
     public void OpenLichii() => throw new NotImplementedException("[games]");
-    /// <summary>How many Discord join requests wait for an answer.</summary>
-    public void JoinRequestsWaiting(int count) => throw new NotImplementedException("[games]");
+    /// <summary>How many Discord join requests wait for an answer: the page shows it with the party.</summary>
+    public void JoinRequestsWaiting(int count) => _app.Main.Post("join-requests", new() { ["count"] = count });
     /// <summary>The page's <c>game-play</c>.</summary>
     public void Play(JsonElement msg) => throw new NotImplementedException("[games]");
     public void Dispose() { }
