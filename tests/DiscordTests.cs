@@ -1,0 +1,184 @@
+using System.Diagnostics;
+using System.Text.Json;
+using static HubDesktop.Tests.HubProcess;
+
+namespace HubDesktop.Tests;
+
+/// <summary>Issue 8's jobs: Discord presence, parties and joins, against the Discord client stand-in.</summary>
+public class DiscordTests
+{
+    [Fact]
+    public void A_film_YouTube_and_music_show_with_their_times_and_each_switch_takes_away_what_it_covers()
+    {
+        using var hub = new HubProcess();
+        using var discord = new DiscordStandIn(hub);
+        hub.Start("--preferences").WaitReady();
+
+        hub.Event(new { ev = "player-open", session = 1, title = "Heat", subtitle = "1995", start = 60, duration = 6000, url = "/films/heat.mkv" });
+        var film = discord.WaitActivity(a => Type(a) == 3 && Text(a, "details") == "Heat", "the film");
+        Assert.Equal("1995", Text(film, "state"));
+        Assert.Equal(6000, Span(film));
+
+        Set(hub, "DiscordWatching", false);
+        discord.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the film to go");
+        hub.Event(new { ev = "now-playing", kind = "youtube", title = "Cats", subtitle = "A channel", positionMs = 5000 });
+        var video = discord.WaitActivity(a => Type(a) == 3 && Text(a, "details") == "Cats", "the video");
+        Assert.False(video.GetProperty("timestamps").TryGetProperty("end", out _));
+        Set(hub, "DiscordYouTube", false);
+        discord.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the video to go");
+
+        hub.Event(new { ev = "now-playing", kind = "music", title = "Blue Monday", subtitle = "New Order", durationMs = 448000, positionMs = 30000 });
+        var song = discord.WaitActivity(a => Type(a) == 2 && Text(a, "details") == "Blue Monday", "the song");
+        Assert.Equal("New Order", Text(song, "state"));
+        Assert.Equal(448, Span(song));
+        Set(hub, "DiscordTimes", false);
+        discord.WaitActivity(a => Type(a) == 2 && !a.TryGetProperty("timestamps", out _), "the song without times");
+        Set(hub, "DiscordTitles", false);
+        discord.WaitActivity(a => Type(a) == 2 && Text(a, "details") == "Music" && Text(a, "state") == "Music Player", "the song without its title");
+        Set(hub, "DiscordMusic", false);
+        discord.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the song to go");
+        Set(hub, "DiscordMusic", true);
+        discord.WaitActivity(a => Type(a) == 2, "the song again");
+
+        // Off clears the profile and lets go of Discord: a new track sends nothing more.
+        Set(hub, "DiscordPresence", false);
+        discord.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the status to clear");
+        WaitFor(() => hub.Log.Contains("discord: status cleared"), "the log");
+        var sent = discord.Commands("SET_ACTIVITY").Count;
+        hub.Event(new { ev = "now-playing", kind = "music", title = "Atmosphere", positionMs = 0 });
+        Thread.Sleep(3000);
+        Assert.Equal(sent, discord.Commands("SET_ACTIVITY").Count);
+    }
+
+    [Fact]
+    public void A_party_from_the_page_gets_its_join_code_from_the_server()
+    {
+        using var hub = new HubProcess();
+        using var discord = new DiscordStandIn(hub);
+        File.WriteAllText(Path.Combine(hub.ServerData, "parties.json"), """{"r-1":{"members":["demo","guest"],"max":4}}""");
+        hub.Start().WaitReady();
+        hub.SignIn();
+        // A room that can't be a path segment is no party: nothing is asked of the server.
+        hub.Event(new { ev = "party-state", room = "../r-1", size = 2, max = 4 });
+        hub.Event(new { ev = "party-state", room = "r-1", size = 2, max = 4, gameId = "smw" });
+        WaitFor(() => File.ReadAllText(Path.Combine(hub.ServerData, "parties.json")).Contains("discordCode"), "the join code");
+        Assert.DoesNotContain("no join code", hub.Log);
+    }
+
+    [Fact]
+    public void A_join_request_is_counted_for_the_page_and_declined_when_the_party_ends()
+    {
+        using var hub = new HubProcess();
+        using var discord = new DiscordStandIn(hub);
+        hub.Start().WaitReady();
+        hub.Event(new { ev = "party-state", room = "r-1", size = 1, max = 4 });
+        WaitFor(() => hub.Log.Contains("discord: connected"), "Discord");
+        discord.Dispatch("ACTIVITY_JOIN_REQUEST", new { user = new { id = "4242", username = "bob", global_name = "Bob" } });
+        WaitFor(() => Waiting(hub) == 1, "the count of waiting requests");
+        hub.Event(new { ev = "party-state" });
+        WaitFor(() => discord.Commands("CLOSE_ACTIVITY_REQUEST").Any(c => Text(c.GetProperty("args"), "user_id") == "4242"), "the request to close");
+        WaitFor(() => Waiting(hub) == 0, "no waiting requests");
+        Assert.Empty(discord.Commands("SEND_ACTIVITY_JOIN_INVITE"));
+    }
+
+    [Fact]
+    public void A_join_secret_is_redeemed_at_the_server_and_takes_the_user_into_the_room()
+    {
+        using var hub = new HubProcess();
+        using var discord = new DiscordStandIn(hub);
+        File.WriteAllText(Path.Combine(hub.ServerData, "parties.json"), """{"r-2":{"members":["demo"],"max":4,"discordCode":"s3cret"}}""");
+        hub.Start("--background").WaitReady();
+        hub.SignIn();
+        WaitFor(() => hub.Log.Contains("discord: connected"), "Discord");
+        discord.Dispatch("ACTIVITY_JOIN", new { secret = "wrong" });
+        discord.Dispatch("ACTIVITY_JOIN", new { secret = "s3cret" });
+        WaitFor(() => hub.HasReceived(m => Is(m, "type", "join-party")), "the join");
+        Assert.Equal(["r-2"], hub.Received().Where(m => Is(m, "type", "join-party")).Select(m => Text(m, "room")));
+        Assert.Contains(hub.Received(), m => Is(m, "cmd", "main-show"));
+    }
+
+    [Fact]
+    public void Without_Discord_the_program_goes_on_and_connects_once_Discord_runs()
+    {
+        using var hub = new HubProcess();
+        DiscordStandIn.OwnTmp(hub);
+        hub.Start().WaitReady();
+        hub.Event(new { ev = "now-playing", kind = "music", title = "Blue Monday", positionMs = 0 });
+        // The first look for Discord is 5 s after start; the page is still answered meanwhile.
+        Thread.Sleep(8000);
+        hub.Event(new { ev = "menu-click", id = "toggle-sidebar" });
+        WaitFor(() => hub.HasReceived(m => Is(m, "type", "toggle-sidebar")), "the menu to work");
+        Assert.DoesNotContain("discord: connected", hub.Log);
+        using var discord = new DiscordStandIn(hub);
+        discord.WaitActivity(a => Text(a, "details") == "Blue Monday", "the retry to find Discord", 40);
+    }
+
+    private static int? Type(JsonElement a) => a.ValueKind == JsonValueKind.Object && a.TryGetProperty("type", out var t) ? t.GetInt32() : null;
+    private static string? Text(JsonElement e, string name) =>
+        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+    private static long Span(JsonElement a) =>
+        a.GetProperty("timestamps").GetProperty("end").GetInt64() - a.GetProperty("timestamps").GetProperty("start").GetInt64();
+    private static int Waiting(HubProcess hub) =>
+        hub.Received().LastOrDefault(m => Is(m, "type", "join-requests")) is { ValueKind: JsonValueKind.Object } m ? m.GetProperty("count").GetInt32() : -1;
+
+    /// <summary>Flips a switch in Preferences, as its page does.</summary>
+    private static void Set(HubProcess hub, string key, bool value)
+    {
+        var port = File.ReadAllText(Path.Combine(hub.DataDir, "Browser", "port")).Trim();
+        using var http = new HttpClient();
+        http.PostAsync($"http://127.0.0.1:{port}/page/settings", new StringContent(JsonSerializer.Serialize(new { type = "set", key, value }))).Result.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>stubs/discord on the program's own TMPDIR, where its pipe client looks, so runs side by side don't meet.</summary>
+    private sealed class DiscordStandIn : IDisposable
+    {
+        private readonly Process _process;
+        private readonly string _dir;
+
+        public DiscordStandIn(HubProcess hub)
+        {
+            _dir = Path.Combine(hub.Home, "discord");
+            var tmp = OwnTmp(hub);
+            var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(Root, "stubs", "discord", "bin", "Debug", "net48", "Discord.exe")}\" --dir \"{_dir}\"")
+            { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["TMPDIR"] = tmp;
+            _process = Process.Start(psi)!;
+            WaitFor(() => File.Exists(Path.Combine(_dir, "port")), "the Discord stand-in");
+        }
+
+        /// <summary>Gives the program its own TMPDIR; set before it starts.</summary>
+        public static string OwnTmp(HubProcess hub) =>
+            hub.Env["TMPDIR"] = Directory.CreateDirectory(Path.Combine(hub.Home, "tmp")).FullName;
+
+        public List<JsonElement> Commands(string cmd)
+        {
+            var path = Path.Combine(_dir, "commands.jsonl");
+            if (!File.Exists(path)) return [];
+            using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(file).ReadToEnd().Split('\n').Where(l => l.Length > 0)
+                .Select(l => JsonDocument.Parse(l).RootElement.Clone()).Where(c => Text(c, "cmd") == cmd).ToList();
+        }
+
+        /// <summary>Waits until the last activity set is the one asked for.</summary>
+        public JsonElement WaitActivity(Func<JsonElement, bool> match, string what, int seconds = 30)
+        {
+            JsonElement last = default;
+            WaitFor(() => Commands("SET_ACTIVITY").LastOrDefault() is { ValueKind: JsonValueKind.Object } c
+                && match(last = c.GetProperty("args").GetProperty("activity")), what, seconds);
+            return last;
+        }
+
+        public void Dispatch(string evt, object data)
+        {
+            using var http = new HttpClient();
+            http.PostAsync($"http://127.0.0.1:{File.ReadAllText(Path.Combine(_dir, "port"))}/dispatch",
+                new StringContent(JsonSerializer.Serialize(new { evt, data }))).Result.EnsureSuccessStatusCode();
+        }
+
+        public void Dispose()
+        {
+            try { _process.Kill(); } catch (InvalidOperationException) { }
+            _process.WaitForExit(5000);
+        }
+    }
+}
