@@ -185,7 +185,7 @@ internal sealed class DiscordPresence : IDisposable
             if (label != Showing)
             {
                 Showing = label;
-                StatusChanged?.Invoke();
+                _app.RunOnUi(() => StatusChanged?.Invoke());
             }
         }
         catch (Exception ex) when (ex is IOException or TimeoutException or ObjectDisposedException or InvalidOperationException or OperationCanceledException)
