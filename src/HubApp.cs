@@ -17,6 +17,9 @@ internal sealed class HubApp : ApplicationContext
     /// <summary>One open window per window id: asking again focuses it.</summary>
     private readonly Dictionary<string, PageWindow> _windows = [];
     private readonly PowerThrottling? _power;
+    /// <summary>Asks the Hub for its PCs now and then: the menu's "Remote PCs" shows while the Hub lets this user
+    /// see them, and the other PCs are listened to.</summary>
+    private readonly System.Threading.Timer _remotePoll;
     private bool _disposed;
 
     public LaunchOptions Options { get; }
@@ -60,6 +63,13 @@ internal sealed class HubApp : ApplicationContext
         _ = _ui.Handle;
         AppIdentity.Apply(options);
         Settings = AppSettings.Load(options.DataDir);
+        // Load's migrations go by the release this profile last ran; after an upgrade, What's new is due.
+        if (Settings.LastRunVersion != UpdateChecker.CurrentVersionText)
+        {
+            Settings.WhatsNewPending |= Settings.LastRunVersion != null;
+            Settings.LastRunVersion = UpdateChecker.CurrentVersionText;
+            Settings.Save();
+        }
 
         // The browser first: almost every service posts to it. Program already checked that it exists.
         Browser = BrowserHost.Create(this)!;
@@ -91,6 +101,9 @@ internal sealed class HubApp : ApplicationContext
         Browser.Connected += Main.OnConnected;
         Notifier.Clicked += OnNotificationClick;
         Notifier.Replied += (to, text) => Browser.Send(new { type = "notify-reply", to, text });
+        // The news poll from their own timers; the menu's news button follows what they find.
+        News.Changed += MenuBar.Update;
+        AndroidNews.Changed += MenuBar.Update;
         _single.CommandReceived += command => RunOnUi(() => OnCommand(command));
         _power = new PowerThrottling();
 
@@ -101,7 +114,16 @@ internal sealed class HubApp : ApplicationContext
         if (options.SendFiles is { Count: > 0 } files) SendFiles.Add(files);
 
         if (!options.Background) Main.Show();
+        if (!options.Background && Settings.WhatsNewPending)
+        {
+            ShowWhatsNew(userInitiated: false);
+            Settings.WhatsNewPending = false;
+            Settings.Save();
+        }
         Browser.Start();
+        Updates.Start();
+        RemoteHost.Apply();
+        _remotePoll = new System.Threading.Timer(_ => _ = RemoteViewer.HostsAsync(), null, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(15));
         // The same flags as a second launch forwards; what is for the page waits until it is ready.
         if (options.InstanceCommand() is { } first and not "show" && !first.StartsWith("send ", StringComparison.Ordinal))
             OnCommand(first);
@@ -283,17 +305,29 @@ internal sealed class HubApp : ApplicationContext
     public void ShowRemote() => Open("remote", () => new HubDesktop.Remote.RemoteWindow(this), w => w.Open());
     public void ShowSend() => Open("send", () => new SendWindow(this, SendFiles), w => w.Open());
 
+    /// <summary>What's new on the app tab (the update's notes and the server news). <paramref name="showNews"/>:
+    /// the caller takes the user to the server news too, so they count as seen. <paramref name="userInitiated"/>
+    /// false (the About window's link) brings an open window forward on whichever tab it shows.</summary>
     public void ShowWhatsNew(bool showNews = false, bool userInitiated = true)
     {
         if (showNews) News?.MarkSeen();
-        Open("whatsnew", () => new WhatsNewWindow(this), w => w.Open());
+        ShowWhatsNewOn(userInitiated ? "app" : null);
     }
 
+    /// <summary>The news button: What's new on the tab of the newest unseen news, which then counts as seen.
+    /// The other feed keeps its own marker, so its news stay new.</summary>
     public void ShowNewsWhatsNew()
     {
-        News?.MarkSeen();
-        AndroidNews?.MarkSeen();
-        Open("whatsnew", () => new WhatsNewWindow(this, AndroidNews?.ShowButton == true && News?.ShowButton != true ? "android" : "app"), w => w.Open());
+        var android = AndroidNews?.NewestUnseen is { } a && !(News?.NewestUnseen >= a);
+        (android ? AndroidNews : News)?.MarkSeen();
+        ShowWhatsNewOn(android ? "android" : "app");
+    }
+
+    /// <summary>Opens What's new on the tab, or switches the open one to it (null keeps its tab).</summary>
+    private void ShowWhatsNewOn(string? tab)
+    {
+        if (_windows.TryGetValue("whatsnew", out var open)) ((WhatsNewWindow)open).ShowTab(tab!);
+        Open("whatsnew", () => new WhatsNewWindow(this, tab ?? "app"), w => w.Open());
     }
 
     /// <summary>Ends the program. <paramref name="askFirst"/> asks before cutting a stream or a
@@ -316,8 +350,11 @@ internal sealed class HubApp : ApplicationContext
         {
             _disposed = true;
             Exiting = true;
+            // A downloaded update installs as the program closes (with Automatic updates on).
+            Try(Updates.InstallOnExit);
             foreach (var window in _windows.Values.ToList()) Try(window.Close);
             Try(RemoteDesktop.Close);
+            Try(_remotePoll.Dispose);
             foreach (var service in new IDisposable?[]
             {
                 Tray, RemoteHost, RemoteTransfers, RemoteViewer, Player, Encodes, Precache,

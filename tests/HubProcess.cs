@@ -86,7 +86,7 @@ internal sealed class HubProcess : IDisposable
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Exe);
-        psi.EnvironmentVariables["PATH"] = Path.Combine(Home, "bin") + ":" + Path.Combine(Root, "stubs", "win32", "path") + ":" + Environment.GetEnvironmentVariable("PATH");
+        psi.EnvironmentVariables["PATH"] = Path.Combine(Home, "bin") + ":" + Path.Combine(Root, "stubs", "explorer") + ":" + Environment.GetEnvironmentVariable("PATH");
         foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         var p = System.Diagnostics.Process.Start(psi)!;
         if (stdin != null) { p.StandardInput.BaseStream.Write(stdin, 0, stdin.Length); p.StandardInput.Close(); }
@@ -114,6 +114,17 @@ internal sealed class HubProcess : IDisposable
 
     /// <summary>Sends one event line to the program as the browser.</summary>
     public void Event(object ev) => Control("event", ev);
+
+    /// <summary>Posts a message as the window's page does with hub.post.</summary>
+    public void Page(string window, object message) => Control("page/" + Uri.EscapeDataString(window), message);
+
+    /// <summary>What the program posted to the window's page, oldest first.</summary>
+    public List<JsonElement> Posts(string window)
+    {
+        using var http = new HttpClient();
+        var port = ReadShared(Path.Combine(DataDir, "Browser", "port")).Trim();
+        return [.. JsonDocument.Parse(http.GetStringAsync($"http://127.0.0.1:{port}/posts/{Uri.EscapeDataString(window)}").Result).RootElement.EnumerateArray().Select(e => e.Clone())];
+    }
 
     private void Control(string what, object body)
     {
