@@ -13,6 +13,7 @@ public class DiscordTests
         using var hub = new HubProcess();
         using var discord = new DiscordStandIn(hub);
         hub.Start("--preferences").WaitReady();
+        WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings")), "Preferences");
 
         hub.Event(new { ev = "player-open", session = 1, title = "Heat", subtitle = "1995", start = 60, duration = 6000, url = "/films/heat.mkv" });
         var film = discord.WaitActivity(a => Type(a) == 3 && Text(a, "details") == "Heat", "the film");
@@ -48,6 +49,29 @@ public class DiscordTests
         hub.Event(new { ev = "now-playing", kind = "music", title = "Atmosphere", positionMs = 0 });
         Thread.Sleep(3000);
         Assert.Equal(sent, discord.Commands("SET_ACTIVITY").Count);
+    }
+
+    /// <summary>Only the Hub's own games (the launcher's, Hub: true) go to the profile: Discord finds the
+    /// programs on this PC itself, so a game of the games list doesn't take the place of the music.</summary>
+    [Fact]
+    public void A_game_of_the_games_list_is_left_to_Discord_and_the_music_keeps_showing()
+    {
+        using var hub = new HubProcess();
+        using var discord = new DiscordStandIn(hub);
+        var exe = Path.Combine(hub.Home, "Games", "racer");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.Copy("/bin/sleep", exe);
+        using var game = Process.Start(exe, "300")!;
+        try
+        {
+            hub.WriteSettings(new() { ["RegisteredGames"] = new[] { new { Exe = exe, Name = "racer" } } });
+            hub.Start().WaitReady();
+            WaitFor(() => hub.Log.Contains("playing racer"), "the game to be played");
+            hub.Event(new { ev = "now-playing", kind = "music", title = "Blue Monday", positionMs = 0 });
+            discord.WaitActivity(a => Type(a) == 2, "the song");
+            Assert.DoesNotContain(discord.Commands("SET_ACTIVITY"), c => Type(c.GetProperty("args").GetProperty("activity")) == 0);
+        }
+        finally { game.Kill(); }
     }
 
     [Fact]
