@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using static HubDesktop.Tests.HubProcess;
+using static HubDesktop.Tests.DiscordTests;
 
 namespace HubDesktop.Tests;
 
@@ -90,38 +91,6 @@ public class DiscordTests
     }
 
     [Fact]
-    public void A_join_request_is_counted_for_the_page_and_declined_when_the_party_ends()
-    {
-        using var hub = new HubProcess();
-        using var discord = new DiscordStandIn(hub);
-        hub.Start().WaitReady();
-        hub.Event(new { ev = "party-state", room = "r-1", size = 1, max = 4 });
-        WaitFor(() => hub.Log.Contains("discord: connected"), "Discord");
-        discord.Dispatch("ACTIVITY_JOIN_REQUEST", new { user = new { id = "4242", username = "bob", global_name = "Bob" } });
-        WaitFor(() => Waiting(hub) == 1, "the count of waiting requests");
-        hub.Event(new { ev = "party-state" });
-        WaitFor(() => discord.Commands("CLOSE_ACTIVITY_REQUEST").Any(c => Text(c.GetProperty("args"), "user_id") == "4242"), "the request to close");
-        WaitFor(() => Waiting(hub) == 0, "no waiting requests");
-        Assert.Empty(discord.Commands("SEND_ACTIVITY_JOIN_INVITE"));
-    }
-
-    [Fact]
-    public void A_join_secret_is_redeemed_at_the_server_and_takes_the_user_into_the_room()
-    {
-        using var hub = new HubProcess();
-        using var discord = new DiscordStandIn(hub);
-        File.WriteAllText(Path.Combine(hub.ServerData, "parties.json"), """{"r-2":{"members":["demo"],"max":4,"discordCode":"s3cret"}}""");
-        hub.Start("--background").WaitReady();
-        hub.SignIn();
-        WaitFor(() => hub.Log.Contains("discord: connected"), "Discord");
-        discord.Dispatch("ACTIVITY_JOIN", new { secret = "wrong" });
-        discord.Dispatch("ACTIVITY_JOIN", new { secret = "s3cret" });
-        WaitFor(() => hub.HasReceived(m => Is(m, "type", "join-party")), "the join");
-        Assert.Equal(["r-2"], hub.Received().Where(m => Is(m, "type", "join-party")).Select(m => Text(m, "room")));
-        Assert.Contains(hub.Received(), m => Is(m, "cmd", "main-show"));
-    }
-
-    [Fact]
     public void Without_Discord_the_program_goes_on_and_connects_once_Discord_runs()
     {
         using var hub = new HubProcess();
@@ -138,11 +107,11 @@ public class DiscordTests
     }
 
     private static int? Type(JsonElement a) => a.ValueKind == JsonValueKind.Object && a.TryGetProperty("type", out var t) ? t.GetInt32() : null;
-    private static string? Text(JsonElement e, string name) =>
+    internal static string? Text(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
     private static long Span(JsonElement a) =>
         a.GetProperty("timestamps").GetProperty("end").GetInt64() - a.GetProperty("timestamps").GetProperty("start").GetInt64();
-    private static int Waiting(HubProcess hub) =>
+    internal static int Waiting(HubProcess hub) =>
         hub.Received().LastOrDefault(m => Is(m, "type", "join-requests")) is { ValueKind: JsonValueKind.Object } m ? m.GetProperty("count").GetInt32() : -1;
 
     /// <summary>Flips a switch in Preferences, as its page does.</summary>
@@ -154,7 +123,7 @@ public class DiscordTests
     }
 
     /// <summary>stubs/discord on the program's own TMPDIR, where its pipe client looks, so runs side by side don't meet.</summary>
-    private sealed class DiscordStandIn : IDisposable
+    internal sealed class DiscordStandIn : IDisposable
     {
         private readonly Process _process;
         private readonly string _dir;
@@ -204,5 +173,69 @@ public class DiscordTests
             try { _process.Kill(); } catch (InvalidOperationException) { }
             _process.WaitForExit(5000);
         }
+    }
+}
+
+/// <summary>Issue 8's jobs that show notices: they share the screen with the other pop-up tests.</summary>
+[Collection("notification popups")]
+public class DiscordNoticeTests
+{
+    [Fact]
+    public void A_join_request_pops_up_a_notice_whose_Accept_invites_and_the_party_ending_declines_the_rest()
+    {
+        using var hub = new HubProcess();
+        using var discord = new DiscordStandIn(hub);
+        hub.Start("--background").WaitReady();
+        hub.Event(new { ev = "party-state", room = "r-1", size = 1, max = 4 });
+        WaitFor(() => hub.Log.Contains("discord: connected"), "Discord");
+        discord.Dispatch("ACTIVITY_JOIN_REQUEST", new { user = new { id = "4242", username = "bob", global_name = "Bob" } });
+        WaitFor(() => Waiting(hub) == 1, "the count of waiting requests");
+        ClickNotice("Bob wants to join on Discord", button: true);
+        WaitFor(() => discord.Commands("SEND_ACTIVITY_JOIN_INVITE").Any(c => Text(c.GetProperty("args"), "user_id") == "4242"), "the invite");
+        WaitFor(() => Waiting(hub) == 0, "no waiting requests");
+
+        // A click on the notice's text only brings the app forward; the party ending declines the request.
+        discord.Dispatch("ACTIVITY_JOIN_REQUEST", new { user = new { id = "77", username = "cy" } });
+        WaitFor(() => Waiting(hub) == 1, "the second request");
+        ClickNotice("cy wants to join on Discord", button: false);
+        WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "main-show")), "the app to come forward");
+        hub.Event(new { ev = "party-state" });
+        WaitFor(() => discord.Commands("CLOSE_ACTIVITY_REQUEST").Any(c => Text(c.GetProperty("args"), "user_id") == "77"), "the request to close");
+        WaitFor(() => Waiting(hub) == 0, "no waiting requests");
+        Assert.Single(discord.Commands("SEND_ACTIVITY_JOIN_INVITE"));
+    }
+
+    [Fact]
+    public void A_join_secret_is_redeemed_at_the_server_and_takes_the_user_into_the_room_and_a_bad_one_cannot_join()
+    {
+        using var hub = new HubProcess();
+        using var discord = new DiscordStandIn(hub);
+        File.WriteAllText(Path.Combine(hub.ServerData, "parties.json"), """{"r-2":{"members":["demo"],"max":4,"discordCode":"s3cret"}}""");
+        hub.Start("--background").WaitReady();
+        hub.SignIn();
+        WaitFor(() => hub.Log.Contains("discord: connected"), "Discord");
+        discord.Dispatch("ACTIVITY_JOIN", new { secret = "wrong" });
+        WaitFor(() => Xdo("search --onlyvisible --name \"^Couldn't join$\"").Length > 0, "the notice that it couldn't join");
+        discord.Dispatch("ACTIVITY_JOIN", new { secret = "s3cret" });
+        WaitFor(() => hub.HasReceived(m => Is(m, "type", "join-party")), "the join");
+        Assert.Equal(["r-2"], hub.Received().Where(m => Is(m, "type", "join-party")).Select(m => Text(m, "room")));
+        Assert.Contains(hub.Received(), m => Is(m, "cmd", "main-show"));
+    }
+
+    /// <summary>Clicks the notice with this title: its button (the pop-up's bottom row) or its text.</summary>
+    private static void ClickNotice(string title, bool button)
+    {
+        var shell = "";
+        WaitFor(() => (shell = Xdo($"search --onlyvisible --name \"^{title}$\" getwindowgeometry --shell")).Contains("HEIGHT="), "the notice " + title, 20);
+        var g = shell.Split('\n').Where(l => l.Contains('=')).ToDictionary(l => l.Split('=')[0], l => int.Parse(l.Split('=')[1]));
+        Xdo($"mousemove {g["X"] + g["WIDTH"] / 2} {g["Y"] + (button ? g["HEIGHT"] - 27 : 20)} click 1");
+    }
+
+    private static string Xdo(string args)
+    {
+        using var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
     }
 }
