@@ -16,13 +16,26 @@ public class DiscordTests
         hub.Start("--preferences").WaitReady();
         WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings")), "Preferences");
 
-        hub.Event(new { ev = "player-open", session = 1, title = "Heat", subtitle = "1995", start = 60, duration = 6000, url = "/films/heat.mkv" });
+        // A ten-minute film in the server's data, opened as the page opens it: with the server's description.
+        var dir = Directory.CreateDirectory(Path.Combine(hub.ServerData, "films", "heat")).FullName;
+        using (var ffmpeg = Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x36:rate=1:duration=600 -pix_fmt yuv420p {dir}/film.mp4")!)
+            ffmpeg.WaitForExit();
+        File.WriteAllText(Path.Combine(dir, "info.json"), """{"title":"Heat","subtitle":"1995","duration":600}""");
+        using (var http = new HttpClient())
+        {
+            var open = JsonSerializer.Deserialize<Dictionary<string, object>>(http.GetStringAsync(new Uri(hub.Server, "/api/films/heat")).Result)!;
+            open["ev"] = "player-open";
+            open["session"] = 1;
+            hub.Event(open);
+        }
         var film = discord.WaitActivity(a => Type(a) == 3 && Text(a, "details") == "Heat", "the film");
         Assert.Equal("1995", Text(film, "state"));
-        Assert.Equal(6000, Span(film));
+        Assert.Equal(600, Span(film));
 
         Set(hub, "DiscordWatching", false);
         discord.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the film to go");
+        hub.Event(new { ev = "player-command", cmd = "close" });
+        WaitFor(() => hub.HasReceived(m => Is(m, "type", "player-state") && m.TryGetProperty("closed", out var c) && c.GetBoolean()), "the film to close");
         hub.Event(new { ev = "now-playing", kind = "youtube", title = "Cats", subtitle = "A channel", positionMs = 5000 });
         var video = discord.WaitActivity(a => Type(a) == 3 && Text(a, "details") == "Cats", "the video");
         Assert.False(video.GetProperty("timestamps").TryGetProperty("end", out _));
