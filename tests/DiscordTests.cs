@@ -18,7 +18,7 @@ public class DiscordTests
 
         // A ten-minute film in the server's data, opened as the page opens it: with the server's description.
         var dir = Directory.CreateDirectory(Path.Combine(hub.ServerData, "films", "heat")).FullName;
-        using (var ffmpeg = Process.Start("ffmpeg", $"-v error -f lavfi -i testsrc=size=64x36:rate=1:duration=600 -pix_fmt yuv420p {dir}/film.mp4")!)
+        using (var ffmpeg = Process.Start("ffmpeg", $"-nostdin -v error -f lavfi -i testsrc=size=64x36:rate=1:duration=600 -pix_fmt yuv420p {dir}/film.mp4")!)
             ffmpeg.WaitForExit();
         File.WriteAllText(Path.Combine(dir, "info.json"), """{"title":"Heat","subtitle":"1995","duration":600}""");
         using (var http = new HttpClient())
