@@ -93,6 +93,7 @@ internal sealed class HubProcess : IDisposable
         // Mono's machine-wide registry (HKLM) of this home, not the system's.
         psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Home, "registry");
         psi.EnvironmentVariables["PATH"] = Path.Combine(Home, "bin") + ":" + Path.Combine(Root, "stubs", "explorer") + ":" + Environment.GetEnvironmentVariable("PATH");
+        foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         var p = System.Diagnostics.Process.Start(psi)!;
         if (stdin != null) { p.StandardInput.BaseStream.Write(stdin, 0, stdin.Length); p.StandardInput.Close(); }
         if (!wait) return (p, []);
@@ -101,6 +102,9 @@ internal sealed class HubProcess : IDisposable
         Assert.True(p.WaitForExit(60000), "the program didn't exit");
         return (p, output.ToArray());
     }
+
+    /// <summary>More environment for the program's launches (e.g. its own TMPDIR).</summary>
+    public Dictionary<string, string> Env { get; } = [];
 
     public string Log => ReadShared(Path.Combine(DataDir, "app.log"));
 
