@@ -2,6 +2,10 @@ using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 
+// The tests drive one X display with the mouse and keys (trays, pickers, dialogs, popups): one at a time,
+// so no other test's window takes the focus from under them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace HubDesktop.Tests;
 
 /// <summary>The program run the way the README starts it: mono, its own data dir and HOME, under the
@@ -86,7 +90,10 @@ internal sealed class HubProcess : IDisposable
         psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(Home, ".local", "share");
         psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
         psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Path.GetDirectoryName(Exe);
+        // Mono's machine-wide registry (HKLM) of this home, not the system's.
+        psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Home, "registry");
         psi.EnvironmentVariables["PATH"] = Path.Combine(Home, "bin") + ":" + Path.Combine(Root, "stubs", "explorer") + ":" + Environment.GetEnvironmentVariable("PATH");
+        foreach (var pair in Env) psi.EnvironmentVariables[pair.Key] = pair.Value;
         var p = System.Diagnostics.Process.Start(psi)!;
         if (stdin != null) { p.StandardInput.BaseStream.Write(stdin, 0, stdin.Length); p.StandardInput.Close(); }
         if (!wait) return (p, []);
@@ -95,6 +102,9 @@ internal sealed class HubProcess : IDisposable
         Assert.True(p.WaitForExit(60000), "the program didn't exit");
         return (p, output.ToArray());
     }
+
+    /// <summary>More environment for the program's launches (e.g. its own TMPDIR).</summary>
+    public Dictionary<string, string> Env { get; } = [];
 
     public string Log => ReadShared(Path.Combine(DataDir, "app.log"));
 
