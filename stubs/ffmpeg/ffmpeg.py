@@ -7,12 +7,19 @@
 #     lavfi graph (-f lavfi -i "ddagrab=...,hwdownload,...") capture the X display in $DISPLAY (the Xvfb
 #     screen) with x11grab;
 #   - Windows named pipes (\\.\pipe\<name>) are Mono's Unix sockets for them, unix:$TMPDIR/CoreFxPipe_<name>.
+#   - the WHIP muxer (-f whip -authorization <token> <url>, FFmpeg 8): the stream goes to the URL, the server
+#     stand-in's WHIP ingest, as MPEG-TS in one HTTP POST with the token as its Bearer.
 # Every other argument goes through as it is.
 import os
 import re
 import sys
 
 FFMPEG = "/usr/bin/ffmpeg"
+
+# The WHIP stream's POST: not chunked (Mono's HttpListener ends a chunked body early) but with a length no
+# stream reaches; ffmpeg closing the connection ends it.
+WHIP_POST = ["-f", "mpegts", "-method", "POST", "-chunked_post", "0"]
+WHIP_LENGTH = "1000000000000"
 
 # ddagrab's options with an x11grab option of the same meaning; the others (output_idx: Xvfb has one
 # screen; output_fmt, dup_frames, ...: Direct3D details) have nothing to map to.
@@ -65,6 +72,14 @@ def rewrite(args):
         if arg == "-f" and value == "gdigrab":
             out += ["-f", "x11grab"]
             gdigrab = True
+            i += 2
+            continue
+        if arg == "-f" and value == "whip":
+            out += WHIP_POST
+            i += 2
+            continue
+        if arg == "-authorization" and value is not None:
+            out += ["-headers", "Authorization: Bearer " + value + "\r\nContent-Length: " + WHIP_LENGTH + "\r\n"]
             i += 2
             continue
         if arg == "-f" and value is not None:
