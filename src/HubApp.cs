@@ -85,6 +85,7 @@ internal sealed class HubApp : ApplicationContext
         Games = new HubDesktop.Games.GameDetector(this);
         Native = new HubDesktop.Games.GameLauncher(this);
         Discord = new DiscordPresence(this);
+        Games.Changed += Discord.Update;
         Precache = new HubDesktop.Downloads.PrecacheService(this);
         Encodes = new HubDesktop.Downloads.EncodeDownloadService(this);
         Downloads = new HubDesktop.Downloads.DownloadsService(this);

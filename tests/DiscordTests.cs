@@ -88,19 +88,33 @@ public class DiscordTests
         finally { game.Kill(); }
     }
 
+    /// <summary>A game the launcher plays is "Playing ..." with its system's badge; the page's party adds its size
+    /// and the join code the server gave; the game's end takes it away.</summary>
     [Fact]
-    public void A_party_from_the_page_gets_its_join_code_from_the_server()
+    public void A_launched_game_shows_as_playing_with_its_party_and_the_servers_join_code()
     {
-        using var hub = new HubProcess();
-        using var discord = new DiscordStandIn(hub);
-        File.WriteAllText(Path.Combine(hub.ServerData, "parties.json"), """{"r-1":{"members":["demo","guest"],"max":4}}""");
-        hub.Start().WaitReady();
-        hub.SignIn();
+        DiscordStandIn? discord = null;
+        using var games = GamesTests.Hub(hub => discord = new DiscordStandIn(hub));
+        using var standIn = discord!;
+        File.WriteAllText(Path.Combine(games.ServerData, "parties.json"), """{"r-1":{"members":["demo","guest"],"max":4}}""");
+        GamesTests.ServerFile(games, "games/gc1/Game.iso", GamesTests.Disc);
+        var start = GamesTests.Gc("gc1");
+        start["name"] = "Pikmin";
+        GamesTests.Play(games, "start", start);
+        var playing = standIn.WaitActivity(a => Type(a) == 0, "the game", 60);
+        Assert.Equal("Pikmin", Text(playing, "details"));
+        Assert.Equal("GameCube · Dolphin", Text(playing, "state"));
+        Assert.EndsWith("/discord/gamecube.png", Text(playing.GetProperty("assets"), "large_image"));
         // A room that can't be a path segment is no party: nothing is asked of the server.
-        hub.Event(new { ev = "party-state", room = "../r-1", size = 2, max = 4 });
-        hub.Event(new { ev = "party-state", room = "r-1", size = 2, max = 4, gameId = "smw" });
-        WaitFor(() => File.ReadAllText(Path.Combine(hub.ServerData, "parties.json")).Contains("discordCode"), "the join code");
-        Assert.DoesNotContain("no join code", hub.Log);
+        games.Event(new { ev = "party-state", room = "../r-1", size = 2, max = 4 });
+        games.Event(new { ev = "party-state", room = "r-1", size = 2, max = 4, gameId = "gc1" });
+        var party = standIn.WaitActivity(a => a.TryGetProperty("secrets", out _), "the party and its join secret");
+        Assert.Equal("[2,4]", party.GetProperty("party").GetProperty("size").GetRawText());
+        var parties = JsonDocument.Parse(File.ReadAllText(Path.Combine(games.ServerData, "parties.json"))).RootElement;
+        Assert.Equal(Text(parties.GetProperty("r-1"), "discordCode"), Text(party.GetProperty("secrets"), "join"));
+        Assert.DoesNotContain("no join code", games.Log);
+        GamesTests.Play(games, "stop");
+        standIn.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the status to clear");
     }
 
     [Fact]

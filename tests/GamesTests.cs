@@ -9,12 +9,13 @@ namespace HubDesktop.Tests;
 /// (stubs/emulators) that the server stand-in offers as its Dolphin and Lichii builds.</summary>
 public class GamesTests
 {
-    private static readonly byte[] Disc = [.. "GALE01"u8.ToArray(), .. Enumerable.Range(0, 1 << 20).Select(i => (byte)(i * 7))];
+    internal static readonly byte[] Disc = [.. "GALE01"u8.ToArray(), .. Enumerable.Range(0, 1 << 20).Select(i => (byte)(i * 7))];
 
-    /// <summary>The program signed in, with the server offering both emulator stand-ins.</summary>
-    private static HubProcess Hub()
+    /// <summary>The program signed in, with the server offering both emulator stand-ins; what runs beside it starts first.</summary>
+    internal static HubProcess Hub(Action<HubProcess>? beside = null)
     {
         var hub = new HubProcess();
+        beside?.Invoke(hub);
         foreach (var (tool, exe) in new[] { ("dolphin", "Dolphin.exe"), ("lichii", "eden-cli.exe") })
         {
             Directory.CreateDirectory(Path.Combine(hub.ServerData, "hub-app", tool));
@@ -25,7 +26,7 @@ public class GamesTests
     }
 
     /// <summary>A file of the server's data folder (a game's, a mod's).</summary>
-    private static void ServerFile(HubProcess hub, string path, byte[] bytes)
+    internal static void ServerFile(HubProcess hub, string path, byte[] bytes)
     {
         var full = Path.Combine(hub.ServerData, path);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
@@ -41,7 +42,7 @@ public class GamesTests
         return ms.ToArray();
     }
 
-    private static void Play(HubProcess hub, string action, object? fields = null)
+    internal static void Play(HubProcess hub, string action, object? fields = null)
     {
         var ev = fields is null ? [] : JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(JsonSerializer.Serialize(fields))!;
         ev["ev"] = JsonSerializer.SerializeToElement("game-play");
@@ -49,7 +50,7 @@ public class GamesTests
         hub.Event(ev);
     }
 
-    private static Dictionary<string, object?> Gc(string id, int seats = 1, object[]? mods = null, byte[]? save = null) => new()
+    internal static Dictionary<string, object?> Gc(string id, int seats = 1, object[]? mods = null, byte[]? save = null) => new()
     {
         ["id"] = id, ["system"] = "gc", ["file"] = "Game.iso", ["rev"] = "1", ["size"] = Disc.Length, ["code"] = "GALE01",
         ["seats"] = seats, ["mods"] = mods ?? [], ["save"] = save,

@@ -99,6 +99,17 @@ internal sealed class GameDetector : IDisposable
         });
     }
 
+    /// <summary>The games launcher's own game from its start, a Hub game that takes the place of a registered one;
+    /// null when it has ended, and a registered game that runs is looked for again.</summary>
+    public void PlayHub(Game? game)
+    {
+        if (game is null && Current is not { Hub: true }) return;
+        _app.Log(game is null ? "stopped playing " + Current!.Name : "playing " + game.Name);
+        Current = game;
+        Changed?.Invoke();
+        if (game is null) Poll();
+    }
+
     /// <summary>The first registered game that runs and isn't switched off becomes Current; a game stops
     /// being Current once it no longer runs. Its LastPlayed is stamped when it starts and when it ends.
     /// A Hub game (the launcher's own) is left as it is.</summary>

@@ -7,7 +7,7 @@ namespace HubDesktop.Games;
 
 /// <summary>The games launcher behind HubApp.Native: the page's <c>game-play</c> events start a game and play it.
 /// <list type="bullet">
-/// <item><c>{action:"start", id, system:"gc"|"switch", file, rev, size?, code (the GameCube disc's id, GALE01), seats,
+/// <item><c>{action:"start", id, name?, system:"gc"|"switch", file, rev, size?, code (the GameCube disc's id, GALE01), seats,
 /// mods:[{id, name, size, on}], dlcOff:[DLC keys], save? (base64 zip of the memory card or the Switch save the page
 /// keeps for this player), fullScreen?}</c>: gets the emulator and the game from the server, arranges the mods,
 /// writes the emulator's profile for this run, lays the save in and starts the game.</item>
@@ -28,7 +28,7 @@ internal sealed class GameLauncher : IDisposable
 
     /// <summary>What the page's start asks for.</summary>
     private sealed record Start(string Id, string System, string File, string Rev, long? Size, string? Code, int Seats,
-        ModChoice[]? Mods, string[]? DlcOff, byte[]? Save, bool FullScreen = true);
+        ModChoice[]? Mods, string[]? DlcOff, byte[]? Save, bool FullScreen = true, string? Name = null);
 
     private sealed record ModChoice(string Id, string Name, long Size, bool On);
 
@@ -152,6 +152,9 @@ internal sealed class GameLauncher : IDisposable
             IsSwitch = isSwitch;
             Log.Info($"games: {game.Id} started in {Path.GetFileName(exe)} for {seats} (DSU port {run.Pads.Port})");
             Post(game.Id, "playing", new() { ["fullScreen"] = run.Full });
+            // Discord shows it under the badge of its system, as played on this PC.
+            _app.Games.PlayHub(new GameDetector.Game(game.Name ?? Path.GetFileNameWithoutExtension(game.File), exe, true, null,
+                isSwitch ? "switch" : "gamecube", isSwitch ? "Nintendo Switch" : "GameCube", "native", isSwitch ? "lichii" : "dolphin", DateTime.UtcNow));
             await run.Process.WaitForExitAsync();
             Log.Info($"games: {game.Id} ended");
             Post(game.Id, "ended", new() { ["save"] = run.Save() is { } save ? Convert.ToBase64String(save) : null });
@@ -167,6 +170,7 @@ internal sealed class GameLauncher : IDisposable
         {
             _run = null;
             IsSwitch = false;
+            _app.Games.PlayHub(null);
             run.Dispose();
         }
     }
