@@ -89,7 +89,7 @@ public class DiscordTests
     }
 
     /// <summary>A game the launcher plays is "Playing ..." with its system's badge; the page's party adds its size
-    /// and the join code the server gave; the game's end takes it away.</summary>
+    /// and the join code the server gave; the switches take away what they cover, and the game's end all of it.</summary>
     [Fact]
     public void A_launched_game_shows_as_playing_with_its_party_and_the_servers_join_code()
     {
@@ -113,6 +113,14 @@ public class DiscordTests
         var parties = JsonDocument.Parse(File.ReadAllText(Path.Combine(games.ServerData, "parties.json"))).RootElement;
         Assert.Equal(Text(parties.GetProperty("r-1"), "discordCode"), Text(party.GetProperty("secrets"), "join"));
         Assert.DoesNotContain("no join code", games.Log);
+        games.Event(new { ev = "menu-click", id = "preferences" });
+        WaitFor(() => games.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings")), "Preferences");
+        Set(games, "DiscordJoin", false);
+        standIn.WaitActivity(a => Type(a) == 0 && !a.TryGetProperty("secrets", out _), "the party without its join secret");
+        Set(games, "DiscordGames", false);
+        standIn.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the game to go");
+        Set(games, "DiscordGames", true);
+        standIn.WaitActivity(a => Type(a) == 0, "the game again");
         GamesTests.Play(games, "stop");
         standIn.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the status to clear");
     }
