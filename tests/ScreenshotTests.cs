@@ -41,7 +41,13 @@ public class ScreenshotTests
         using var hub = new HubProcess().Start().WaitReady();
         hub.Event(new { ev = "menu-click", id = "screenshot" });
         WaitFor(() => X("xdotool", $"search --onlyvisible --name \"{Picker}\" windowfocus --sync key Escape").Code == 0, "the picker");
-        WaitFor(() => X("xdotool", $"search --onlyvisible --name \"{Picker}\"").Code != 0, "the picker to close", 15);
+        // Under load the picker can be shown before it takes keys: Esc again while it is still there.
+        WaitFor(() =>
+        {
+            if (X("xdotool", $"search --onlyvisible --name \"{Picker}\"").Code != 0) return true;
+            X("xdotool", $"search --onlyvisible --name \"{Picker}\" windowfocus --sync sleep 1 key Escape");
+            return false;
+        }, "the picker to close", 15);
         Thread.Sleep(1000);
         Assert.False(Directory.Exists(Path.Combine(hub.DataDir, "Screenshots")) && Directory.EnumerateFiles(Path.Combine(hub.DataDir, "Screenshots")).Any());
         Assert.DoesNotContain(hub.Received(), m => Is(m, "cmd", "send-files"));
