@@ -186,6 +186,7 @@ public class NotificationTests
         if (id == null) return null;
         var shell = Xdo("getwindowgeometry", "--shell", id).Split('\n').Where(l => l.Contains('='))
             .ToDictionary(l => l[..l.IndexOf('=')], l => int.Parse(l[(l.IndexOf('=') + 1)..]));
+        if (!shell.ContainsKey("X")) return null;   // it closed between the search and the look
         return new Win(long.Parse(id), shell["X"], shell["Y"], shell["WIDTH"], shell["HEIGHT"], Xdo("getwindowname", id).Trim());
     }
 
