@@ -309,7 +309,6 @@ internal sealed class HubApp : ApplicationContext
     public void ShowUpdates() => Open("updates", () => new UpdatesWindow(this), w => w.Open());
     public void ShowClips() => Open("clips", () => new HubDesktop.Replay.ClipsWindow(this), w => w.Open());
     public void ShowRemote() => Open("remote", () => new HubDesktop.Remote.RemoteWindow(this), w => w.Open());
-    public void ShowSend() => Open("send", () => new SendWindow(this, SendFiles), w => w.Open());
 
     /// <summary>What's new on the app tab (the update's notes and the server news). <paramref name="showNews"/>:
     /// the caller takes the user to the server news too, so they count as seen. <paramref name="userInitiated"/>
@@ -364,7 +363,7 @@ internal sealed class HubApp : ApplicationContext
             foreach (var service in new IDisposable?[]
             {
                 Tray, RemoteHost, RemoteTransfers, RemoteViewer, Player, Encodes, Precache,
-                Discord, Native, Games, Replay, Screenshots, Streams, Updates, _power, Browser,
+                Discord, Native, Games, Replay, Screenshots, Streams, News, AndroidNews, Updates, _power, Browser,
             })
                 if (service != null) Try(service.Dispose);
             Try(_ui.Dispose);

@@ -319,7 +319,8 @@ internal sealed class MenuBar
             var at = -1;
             for (var j = 0; j < label.Length && at < 0; j++)
                 if (char.IsLetterOrDigit(label[j]) && used.Add(char.ToLowerInvariant(label[j]))) at = j;
-            var caption = at >= 0 ? label.Insert(at, "&") : label; // & underlines the next letter; doubled, it's a literal &
+            // & underlines the next letter; doubled, it's a literal &, so the label's own are doubled
+            var caption = at >= 0 ? label[..at].Replace("&", "&&") + "&" + label[at..].Replace("&", "&&") : label.Replace("&", "&&");
             items.Add(new Dictionary<string, object?>
             {
                 ["id"] = "go:" + id,

@@ -15,6 +15,8 @@ internal static class Uninstaller
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
         catch (Exception ex) { Log.Error("removing the native-messaging files", ex); }
+        try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\discord-" + DiscordPresence.ApplicationId, false); }
+        catch (Exception ex) { Log.Error("removing the Discord protocol key", ex); }
         Autostart.Apply(false);
         Autostart.ApplySendTo(false);
         Notifier.Uninstall();

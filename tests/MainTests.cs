@@ -50,6 +50,7 @@ public class MainTests
         var chat = Items(LastMenu(hub), "Go").First(i => i.TryGetProperty("id", out var id) && id.GetString() == "go:chat");
         Assert.True(chat.GetProperty("checked").GetBoolean());
         Assert.Equal("Ctrl+2", chat.GetProperty("accel").GetString());
+        Assert.Equal("&Chat && Talk", chat.GetProperty("label").GetString());
 
         Click(hub, "pz-status");
         WaitFor(() => File.ReadAllText(Path.Combine(hub.DataDir, "settings.json")).Contains("\"PzStatus\": false"), "the setting saved");

@@ -51,6 +51,8 @@ public class StartTests
         WaitFor(() => File.Exists(manifest) && File.Exists(sendTo), "the registrations");
         Assert.Contains("AC-Server Hub", File.ReadAllText(Path.Combine(registry, "microsoft", "windows", "currentversion", "run", "values.xml")));
         Assert.True(Directory.Exists(Path.Combine(registry, "google", "chrome", "nativemessaginghosts", "net.ixnefen.hub")));
+        var discord = Path.Combine(registry, "classes", "discord-discord_application_id");
+        WaitFor(() => Directory.Exists(Path.Combine(discord, "shell", "open", "command")), "Discord's protocol key");
         hub.Process!.Kill();
 
         Assert.Equal(0, hub.Run(["--uninstall"], dataDirArg: false).Process.ExitCode);
@@ -58,6 +60,7 @@ public class StartTests
         Assert.False(File.Exists(sendTo));
         Assert.DoesNotContain("AC-Server Hub", File.ReadAllText(Path.Combine(registry, "microsoft", "windows", "currentversion", "run", "values.xml")));
         Assert.False(Directory.Exists(Path.Combine(registry, "google", "chrome", "nativemessaginghosts", "net.ixnefen.hub")));
+        Assert.False(Directory.Exists(discord));
     }
 
     private static JsonElement Host(HubProcess hub, object message)
