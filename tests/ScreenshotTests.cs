@@ -36,21 +36,22 @@ public class ScreenshotTests
     }
 
     [Fact]
-    public void Esc_in_the_picker_cancels_and_saves_nothing()
+    public void Esc_in_the_picker_cancels_and_saves_nothing_and_a_pick_after_two_cancels_works()
     {
         using var hub = new HubProcess().Start().WaitReady();
-        hub.Event(new { ev = "menu-click", id = "screenshot" });
-        WaitFor(() => X("xdotool", $"search --onlyvisible --name \"{Picker}\" windowfocus --sync key Escape").Code == 0, "the picker");
-        // Under load the picker can be shown before it takes keys: Esc again while it is still there.
-        WaitFor(() =>
+        for (var i = 0; i < 2; i++)
         {
-            if (X("xdotool", $"search --onlyvisible --name \"{Picker}\"").Code != 0) return true;
-            X("xdotool", $"search --onlyvisible --name \"{Picker}\" windowfocus --sync sleep 1 key Escape");
-            return false;
-        }, "the picker to close", 15);
-        Thread.Sleep(1000);
+            hub.Event(new { ev = "menu-click", id = "screenshot" });
+            WaitFor(() => X("xdotool", $"search --onlyvisible --name \"{Picker}\" windowfocus --sync key Escape").Code == 0, "the picker");
+            WaitFor(() => X("xdotool", $"search --onlyvisible --name \"{Picker}\"").Code != 0, "the picker to close", 15);
+        }
         Assert.False(Directory.Exists(Path.Combine(hub.DataDir, "Screenshots")) && Directory.EnumerateFiles(Path.Combine(hub.DataDir, "Screenshots")).Any());
         Assert.DoesNotContain(hub.Received(), m => Is(m, "cmd", "send-files"));
+
+        hub.Event(new { ev = "menu-click", id = "screenshot" });
+        Drag(100, 100, 300, 250);
+        var file = WaitForScreenshot(hub);
+        WaitFor(() => File.Exists(Path.Combine(hub.DataDir, "Browser", "sent", "paste", Path.GetFileName(file))), "the paste into the chat");
     }
 
     [Fact]

@@ -110,7 +110,9 @@ internal static class RegionPicker
             }
         }
 
-        protected override void OnKeyDown(KeyEventArgs e)
+        /// <summary>Esc on its release: closed between the press and the release, the window never gets the release,
+        /// and under Mono every later overlay then gets an Esc press that nobody made and cancels at once.</summary>
+        protected override void OnKeyUp(KeyEventArgs e)
         {
             if (e.KeyCode == Keys.Escape)
             {
