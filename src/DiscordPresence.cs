@@ -67,7 +67,7 @@ internal sealed class DiscordPresence : IDisposable
     /// <summary>The status that's actually on the profile, or null for "nothing" — the options window shows it.</summary>
     public string? Showing { get; private set; }
 
-    /// <summary>The connection or the status on the profile changed.</summary>
+    /// <summary>The connection, the status on the profile or the waiting join requests changed.</summary>
     public event Action? StatusChanged;
 
     public void OnNowPlaying(JsonElement msg)
@@ -360,7 +360,11 @@ internal sealed class DiscordPresence : IDisposable
         foreach (var id in _pendingJoins.Keys.ToList()) AnswerJoin(id, false);
     }
 
-    void PostRequests() => _app.Native.JoinRequestsWaiting(_pendingJoins.Count);
+    void PostRequests()
+    {
+        _app.Native.JoinRequestsWaiting(_pendingJoins.Count);
+        StatusChanged?.Invoke();
+    }
 
     /// <summary>
     /// Discord hands us the join secret — a short-lived invite code. Redeem it server-side for the

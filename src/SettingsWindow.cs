@@ -250,6 +250,10 @@ internal sealed class SettingsWindow : PageWindow
                     return;
                 }
 
+            case "discord-join":
+                if (Str(msg, "id") is { } who) app.Discord.AnswerJoin(who, msg.TryGetProperty("accept", out var accept) && accept.ValueKind == JsonValueKind.True);
+                return;
+
             case "lichii-open":
                 app.Native.OpenLichii();
                 return;
@@ -473,7 +477,15 @@ internal sealed class SettingsWindow : PageWindow
                 precacheKeepHours = s.PrecacheKeepHours,
                 server = s.ServerUri.GetLeftPart(UriPartial.Authority),
             },
-            discord = new { connected = App.Discord.Connected, showing = App.Discord.Showing },
+            discord = new
+            {
+                connected = App.Discord.Connected, showing = App.Discord.Showing,
+                requests = App.Discord.JoinRequests.Select(r => new
+                {
+                    id = r.Id, name = r.Name, avatar = r.Avatar,
+                    at = new DateTimeOffset(DateTime.SpecifyKind(r.At, DateTimeKind.Utc)).ToUnixTimeMilliseconds(),
+                }).ToList(),
+            },
             switchSettings = new
             {
                 values = Games.SwitchSettings.Read(),

@@ -241,6 +241,39 @@ public class DiscordNoticeTests
     }
 
     [Fact]
+    public void Preferences_list_the_join_requests_whose_Decline_closes_one_and_Accept_invites_the_other()
+    {
+        using var hub = new HubProcess();
+        using var discord = new DiscordStandIn(hub);
+        hub.Start("--preferences").WaitReady();
+        hub.Event(new { ev = "party-state", room = "r-1", size = 1, max = 4 });
+        WaitFor(() => hub.Log.Contains("discord: connected"), "Discord");
+        discord.Dispatch("ACTIVITY_JOIN_REQUEST", new { user = new { id = "4242", username = "bob", global_name = "Bob" } });
+        discord.Dispatch("ACTIVITY_JOIN_REQUEST", new { user = new { id = "77", username = "cy" } });
+        WaitFor(() => Requests(hub).SequenceEqual(["Bob", "cy"]), "both requests in Preferences");
+        WaitFor(() => Xdo("search --onlyvisible --name \"^Bob wants to join on Discord$\"").Length > 0, "Bob's notice");
+
+        hub.Page("settings", new { type = "discord-join", id = "4242", accept = false });
+        WaitFor(() => discord.Commands("CLOSE_ACTIVITY_REQUEST").Any(c => Text(c.GetProperty("args"), "user_id") == "4242"), "Bob's request to close");
+        WaitFor(() => Requests(hub).SequenceEqual(["cy"]), "cy left listed");
+        WaitFor(() => Xdo("search --onlyvisible --name \"^Bob wants to join on Discord$\"").Length == 0, "Bob's notice to close");
+
+        hub.Page("settings", new { type = "discord-join", id = "999", accept = true });
+        hub.Page("settings", new { type = "discord-join", id = "77", accept = true });
+        WaitFor(() => discord.Commands("SEND_ACTIVITY_JOIN_INVITE").Any(c => Text(c.GetProperty("args"), "user_id") == "77"), "cy's invite");
+        WaitFor(() => Requests(hub).Count == 0, "nobody waiting");
+        Assert.Single(discord.Commands("SEND_ACTIVITY_JOIN_INVITE"));
+        Assert.Single(discord.Commands("CLOSE_ACTIVITY_REQUEST"));
+    }
+
+    /// <summary>The names Preferences' newest state lists as asking to join.</summary>
+    private static List<string> Requests(HubProcess hub) => hub.Received()
+        .Where(m => Is(m, "cmd", "window-post") && Is(m, "id", "settings"))
+        .Select(m => JsonDocument.Parse(m.GetProperty("json").GetString()!).RootElement)
+        .LastOrDefault(s => Is(s, "type", "state")) is { ValueKind: JsonValueKind.Object } state
+        ? [.. state.GetProperty("discord").GetProperty("requests").EnumerateArray().Select(r => Text(r, "name")!)] : [];
+
+    [Fact]
     public void A_join_secret_is_redeemed_at_the_server_and_takes_the_user_into_the_room_and_a_bad_one_cannot_join()
     {
         using var hub = new HubProcess();
