@@ -86,6 +86,7 @@ internal sealed class HubApp : ApplicationContext
         Native = new HubDesktop.Games.GameLauncher(this);
         Discord = new DiscordPresence(this);
         Games.Changed += Discord.Update;
+        Games.Changed += PostPlaying;
         Precache = new HubDesktop.Downloads.PrecacheService(this);
         Encodes = new HubDesktop.Downloads.EncodeDownloadService(this);
         Downloads = new HubDesktop.Downloads.DownloadsService(this);
@@ -190,6 +191,7 @@ internal sealed class HubApp : ApplicationContext
             {
                 case "page-ready":
                     Screenshots.OnPageReady();
+                    PostPlaying();
                     break;
                 case "page-gone": MenuBar?.OnPageGone(); break;
                 case "page-tabs": MenuBar?.OnPageTabs(msg); break;
@@ -261,7 +263,8 @@ internal sealed class HubApp : ApplicationContext
             // The server is one of the browser's launch arguments: it is asked to quit, and comes
             // back with the new one when BrowserHost starts it again.
             case nameof(AppSettings.ServerUrl): Browser.Send(new { cmd = "quit" }); break;
-            case var d when d.StartsWith("Discord", StringComparison.Ordinal) || d == nameof(AppSettings.ShareGameActivity): Discord.Update(); break;
+            case nameof(AppSettings.ShareGameActivity): Discord.Update(); PostPlaying(); break;
+            case var d when d.StartsWith("Discord", StringComparison.Ordinal): Discord.Update(); break;
             case var r when r.StartsWith("Replay", StringComparison.Ordinal) || r == nameof(AppSettings.AwayAfterMinutes): Replay.Apply(); break;
         }
         // The page keeps its own copy of the settings it uses (tab order, players, status bars...).
@@ -278,6 +281,9 @@ internal sealed class HubApp : ApplicationContext
         Autostart.Apply(Settings.StartWithWindows);
         Autostart.ApplySendTo(Settings.ExplorerSendTo);
     }
+
+    /// <summary>The page shows contacts the game being played: its name, or null when none is or the switch is off.</summary>
+    private void PostPlaying() => Main.Post("playing", new() { ["name"] = Settings.ShareGameActivity ? Games.Current?.Name : null });
 
     /// <summary>Merges a patch into the call-stage layout, or puts it back to its defaults.</summary>
     public void ChangeCallLayout(JsonElement patch, bool reset = false)

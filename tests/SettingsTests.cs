@@ -193,6 +193,30 @@ public class SettingsTests
             game.Dispose();
         }
     }
+
+    [Fact]
+    public void The_game_being_played_reaches_the_page_while_Show_contacts_what_Im_playing_is_on()
+    {
+        using var hub = new HubProcess();
+        var exe = Path.Combine(hub.Home, "Games", "racer");
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.Copy("/bin/sleep", exe);
+        using var game = Process.Start(exe, "300")!;
+        try
+        {
+            hub.WriteSettings(new() { ["RegisteredGames"] = new[] { new { Exe = exe, Name = "racer" } } });
+            Loaded(hub.Start("--preferences"));
+            string? Playing() => hub.Received().Last(m => Is(m, "type", "playing")).GetProperty("name") is { ValueKind: JsonValueKind.String } n ? n.GetString() : null;
+            WaitFor(() => hub.HasReceived(m => Is(m, "type", "playing") && Is(m, "name", "racer")), "the game on the page");
+            Page(hub, new { type = "set", key = "ShareGameActivity", value = false });
+            WaitFor(() => Playing() == null, "no game with the switch off");
+            Page(hub, new { type = "set", key = "ShareGameActivity", value = true });
+            WaitFor(() => Playing() == "racer", "the game with the switch on again");
+            game.Kill();
+            WaitFor(() => Playing() == null, "no game once it ended");
+        }
+        finally { try { game.Kill(); } catch (InvalidOperationException) { } }
+    }
 }
 
 /// <summary>Preferences from the tray icon, docked in a real system tray (trayer) as in MainTests' TrayTests.</summary>
