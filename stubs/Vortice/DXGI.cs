@@ -90,6 +90,9 @@ public struct OutputDescription
 {
     /// <summary>The GDI name of the monitor, as Screen.DeviceName gives it (\\.\DISPLAY1).</summary>
     public string DeviceName;
+    public Vortice.RawRect DesktopCoordinates;
+    /// <summary>The HMONITOR.</summary>
+    public IntPtr Monitor;
 }
 
 public struct OutputDescription1

@@ -50,6 +50,8 @@ public abstract class ID3D11DeviceContext : ComObject
     public abstract void RSSetViewport(Vortice.Mathematics.Viewport viewport);
     public abstract void Draw(uint vertexCount, uint startVertexLocation);
     public abstract void CopyResource(ID3D11Resource destination, ID3D11Resource source);
+    public abstract MappedSubresource Map(ID3D11Resource resource, uint subresource, MapMode mode, MapFlags flags);
+    public abstract void Unmap(ID3D11Resource resource, uint subresource);
 }
 
 public abstract class ID3D11Resource : ComObject { }
@@ -88,6 +90,27 @@ public struct Texture2DDescription
     public BindFlags BindFlags;
     public CpuAccessFlags CPUAccessFlags;
     public ResourceOptionFlags MiscFlags;
+}
+
+/// <summary>A resource's memory while it is mapped; rows are RowPitch bytes apart.</summary>
+public struct MappedSubresource
+{
+    public IntPtr DataPointer;
+    public uint RowPitch;
+    public uint DepthPitch;
+}
+
+/// <summary>D3D11_MAP values.</summary>
+public enum MapMode
+{
+    Read = 1,
+}
+
+/// <summary>D3D11_MAP_FLAG bits.</summary>
+[Flags]
+public enum MapFlags
+{
+    None = 0,
 }
 
 /// <summary>The callers only pass the preset <see cref="LinearClamp"/> and read no field, and no device here
@@ -144,6 +167,7 @@ public enum FormatSupport
 [Flags]
 public enum BindFlags
 {
+    None = 0,
     ShaderResource = 0x8,
     RenderTarget = 0x20,
 }
@@ -152,6 +176,7 @@ public enum BindFlags
 public enum ResourceUsage
 {
     Default = 0,
+    Staging = 3,
 }
 
 /// <summary>D3D11_CPU_ACCESS_FLAG bits.</summary>
@@ -159,6 +184,7 @@ public enum ResourceUsage
 public enum CpuAccessFlags
 {
     None = 0,
+    Read = 0x20000,
 }
 
 /// <summary>D3D11_RESOURCE_MISC_FLAG bits.</summary>

@@ -1,4 +1,4 @@
-/* Stand-in for the Windows API (user32, kernel32, shell32, dwmapi, winmm) on Linux.
+/* Stand-in for the Windows API (user32, kernel32, shell32, shcore, dwmapi, winmm) on Linux.
  * Built by the build into libhubwin32.so beside ACServerHub.exe; Mono loads it through the
  * <dllmap> entries in ACServerHub.exe.config (src/App.config). It answers the entry points the
  * program calls as a Windows on which nothing optional is present, and does the real work where
@@ -71,6 +71,17 @@ BOOL RegisterHotKey(void *hwnd, int id, unsigned modifiers, unsigned vk)
 /* Nothing was registered, so there is nothing to drop (ERROR_HOTKEY_NOT_REGISTERED). */
 BOOL UnregisterHotKey(void *hwnd, int id) { (void)hwnd; (void)id; errno = 1419; return FALSE; }
 
+/* The display paths: there are none to list, and so no monitor's SDR white level to ask for
+ * (ERROR_NOT_SUPPORTED, as for a device that has none). */
+int GetDisplayConfigBufferSizes(unsigned flags, uint32_t *paths, uint32_t *modes) { (void)flags; *paths = 0; *modes = 0; return 0; }
+int QueryDisplayConfig(unsigned flags, uint32_t *paths, void *path_info, uint32_t *modes, void *mode_info, void *topology)
+{
+    (void)flags; (void)path_info; (void)mode_info; (void)topology;
+    *paths = 0; *modes = 0;
+    return 0;
+}
+int DisplayConfigGetDeviceInfo(void *packet) { (void)packet; return 50; }
+
 /* LASTINPUTINFO: when the last key or mouse input came, in GetTickCount's milliseconds (Mono's
  * Environment.TickCount counts CLOCK_MONOTONIC). The X server knows how long it has gone without
  * input (the MIT-SCREEN-SAVER extension); libX11 and libXss are opened only when asked. */
@@ -100,6 +111,11 @@ BOOL GetLastInputInfo(struct last_input_info *info)
     info->time = (uint32_t)((uint64_t)now.tv_sec * 1000 + now.tv_nsec / 1000000 - xss->idle);
     return TRUE;
 }
+
+/* --- shcore --- */
+
+/* Every monitor at 100% scale. */
+int GetDpiForMonitor(void *monitor, int type, unsigned *dpi_x, unsigned *dpi_y) { (void)monitor; (void)type; *dpi_x = *dpi_y = 96; return S_OK; }
 
 /* --- kernel32 --- */
 
