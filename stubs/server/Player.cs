@@ -6,8 +6,8 @@
 //   films/<id>/segments.json              optional: {intro:{start,end}, credits:{start,end}}
 //   films/<id>/trickplay/trickplay.json   optional: {interval,width,height,columns,rows,tiles}, with the
 //                                         sheets beside it (*.jpg, in name order)
-// The player zip is made once from Debian's libmpv (libmpv.so.2) under the name the program asks for,
-// libmpv-2.dll, and kept as hub-app/player.zip.
+// The player zip is made once from Debian's libmpv (libmpv.so.2, in this machine's multiarch folder) under
+// the name the program asks for, libmpv-2.dll, and kept as hub-app/player.zip.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -16,7 +16,8 @@ namespace HubServer;
 
 internal sealed partial class Server
 {
-    private const string SystemMpv = "/usr/lib/x86_64-linux-gnu/libmpv.so.2";
+    private static readonly string SystemMpv = Directory.GetDirectories("/usr/lib", "*-linux-gnu")
+        .Select(d => Path.Combine(d, "libmpv.so.2")).FirstOrDefault(File.Exists) ?? "/usr/lib/x86_64-linux-gnu/libmpv.so.2";
 
     [Route("GET", "/api/hub-app/player")]
     private void PlayerOffer(Call call)
