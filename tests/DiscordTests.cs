@@ -72,13 +72,10 @@ public class DiscordTests
     {
         using var hub = new HubProcess();
         using var discord = new DiscordStandIn(hub);
-        var exe = Path.Combine(hub.Home, "Games", "racer");
-        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
-        File.Copy("/bin/sleep", exe);
-        using var game = Process.Start(exe, "300")!;
+        using var game = hub.RunGame(Path.Combine("Games", "racer"));
         try
         {
-            hub.WriteSettings(new() { ["RegisteredGames"] = new[] { new { Exe = exe, Name = "racer" } } });
+            hub.WriteSettings(new() { ["RegisteredGames"] = new[] { new { Exe = game.StartInfo.FileName, Name = "racer" } } });
             hub.Start().WaitReady();
             WaitFor(() => hub.Log.Contains("playing racer"), "the game to be played");
             hub.Event(new { ev = "now-playing", kind = "music", title = "Blue Monday", positionMs = 0 });

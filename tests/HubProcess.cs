@@ -56,6 +56,15 @@ internal sealed class HubProcess : IDisposable
         File.WriteAllText(path, JsonSerializer.Serialize(settings));
     }
 
+    /// <summary>A program running from <paramref name="exe"/> under Home (a copy of sleep), as a game a person plays.</summary>
+    public System.Diagnostics.Process RunGame(string exe)
+    {
+        exe = Path.Combine(Home, exe);
+        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
+        File.Copy("/bin/sleep", exe);
+        return System.Diagnostics.Process.Start(exe, "300")!;
+    }
+
     /// <summary>Signs in through the browser stand-in, as a person does on the page.</summary>
     public void SignIn(string user = "demo", string password = "demo") =>
         Control("login", new { username = user, password });

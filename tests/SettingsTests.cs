@@ -154,10 +154,8 @@ public class SettingsTests
     public void A_game_is_added_renamed_played_switched_off_and_forgotten()
     {
         using var hub = new HubProcess();
-        var exe = Path.Combine(hub.Home, "Games", "Speedy Racer", "racer");
-        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
-        File.Copy("/bin/sleep", exe);
-        var game = Process.Start(exe, "300")!;
+        var game = hub.RunGame(Path.Combine("Games", "Speedy Racer", "racer"));
+        var exe = game.StartInfo.FileName;
         try
         {
             Loaded(hub.Start("--preferences"));
@@ -198,13 +196,10 @@ public class SettingsTests
     public void The_game_being_played_reaches_the_page_while_Show_contacts_what_Im_playing_is_on()
     {
         using var hub = new HubProcess();
-        var exe = Path.Combine(hub.Home, "Games", "racer");
-        Directory.CreateDirectory(Path.GetDirectoryName(exe)!);
-        File.Copy("/bin/sleep", exe);
-        using var game = Process.Start(exe, "300")!;
+        using var game = hub.RunGame(Path.Combine("Games", "racer"));
         try
         {
-            hub.WriteSettings(new() { ["RegisteredGames"] = new[] { new { Exe = exe, Name = "racer" } } });
+            hub.WriteSettings(new() { ["RegisteredGames"] = new[] { new { Exe = game.StartInfo.FileName, Name = "racer" } } });
             Loaded(hub.Start("--preferences"));
             string? Playing() => hub.Received().Last(m => Is(m, "type", "playing")).GetProperty("name") is { ValueKind: JsonValueKind.String } n ? n.GetString() : null;
             WaitFor(() => hub.HasReceived(m => Is(m, "type", "playing") && Is(m, "name", "racer")), "the game on the page");
