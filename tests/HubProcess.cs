@@ -169,6 +169,37 @@ internal sealed class HubProcess : IDisposable
         }
     }
 
+    /// <summary>Clicks the mouse button at the point and, once the menu it opens is shown there (a window that
+    /// wasn't, taller than a tip, within 40 px of the point), types the keys into it.</summary>
+    public static void ClickMenu(int x, int y, int button, string keys)
+    {
+        var before = Windows().Select(w => w.Id).ToList();
+        Xdotool($"mousemove {x} {y} click {button}");
+        WaitFor(() => Windows().Any(w => !before.Contains(w.Id) && w.Bounds.Height > 40 && System.Drawing.Rectangle.Inflate(w.Bounds, 0, 40).Contains(x, y)), "the menu to be shown");
+        Xdotool("key " + keys);
+    }
+
+    /// <summary>Waits until the program's tray icon is docked in trayer's panel, beside the panel's own window.</summary>
+    public static void WaitDocked() => WaitFor(() => Tool("xwininfo", "-name panel -children").Contains("2 children"), "the tray icon");
+
+    /// <summary>The windows shown on the X display, with their place on screen.</summary>
+    private static List<(string Id, System.Drawing.Rectangle Bounds)> Windows() =>
+        [.. Xdotool("search --onlyvisible --name \"\" getwindowgeometry --shell %@").Split(["WINDOW="], StringSplitOptions.RemoveEmptyEntries)
+            .Select(block => block.Split('\n'))
+            .Select(lines => (Id: lines[0].Trim(), At: lines.Where(l => l.Contains('=')).ToDictionary(l => l[..l.IndexOf('=')], l => int.Parse(l[(l.IndexOf('=') + 1)..]))))
+            .Where(w => w.At.ContainsKey("HEIGHT"))
+            .Select(w => (w.Id, new System.Drawing.Rectangle(w.At["X"], w.At["Y"], w.At["WIDTH"], w.At["HEIGHT"])))];
+
+    public static string Xdotool(string args) => Tool("xdotool", args);
+
+    private static string Tool(string file, string args)
+    {
+        using var p = System.Diagnostics.Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
+
     /// <summary>Waits until the browser stand-in is connected and has had the menu.</summary>
     public HubProcess WaitReady()
     {

@@ -141,8 +141,6 @@ public class TrayCollection;
 [Collection("tray")]
 public class TrayTests
 {
-    private static void Xdotool(string args) => System.Diagnostics.Process.Start("xdotool", args)!.WaitForExit();
-
     [Fact]
     public void The_tray_icon_shows_the_window_and_its_menu_quits()
     {
@@ -150,17 +148,11 @@ public class TrayTests
         try
         {
             using var hub = new HubProcess().Start("--background").WaitReady();
-            Thread.Sleep(3000);
+            WaitDocked();
             Xdotool("mousemove 12 14 click 1");
             WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "main-show")), "the window from the tray");
-            // The menu's last item is Exit. A menu that opens too slowly to take the keys is opened again.
-            for (var tries = 0; tries < 3 && !hub.Process!.HasExited; tries++)
-            {
-                Xdotool("mousemove 12 14 click 3");
-                Thread.Sleep(2500);
-                Xdotool("key Up Return");
-                hub.Process.WaitForExit(10000);
-            }
+            // The menu's last item is Exit.
+            ClickMenu(12, 14, 3, "Up Return");
             Assert.True(hub.Process!.WaitForExit(30000));
             Assert.Contains("exited", hub.Log);
         }

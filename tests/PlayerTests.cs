@@ -85,11 +85,10 @@ public class PlayerTests
         return new Rectangle(int.Parse(at[0]), int.Parse(at[1]), int.Parse(size[0]), int.Parse(size[1]));
     }
 
-    private static void Click(int x, int y, params string[] keys)
+    private static void Click(int x, int y)
     {
         X($"mousemove {x} {y} click 1");
         Thread.Sleep(700);
-        foreach (var key in keys) { X("key " + key); Thread.Sleep(300); }
     }
 
     /// <summary>A pill's width as the bar measures it: its text in the bar's font, and its padding.</summary>
@@ -164,13 +163,15 @@ public class PlayerTests
         WaitFor(() => hub.Received().Count(m => Is(m, "cmd", "main-show")) > shown, "the hub to come forward for the invitation");
         int stats = w.Right - 252, quality = stats - PillWidth("Stats for Nerds", false) - 6, subtitles = quality - PillWidth("Original", true) - 6;
         Click(stats - 20, row);
-        Click(quality - 20, row, "Down", "Down", "Return");
+        ClickMenu(quality - 20, row, 1, "Down Down Return");
         After(m => Has(m, "action", "quality") && Has(m, "quality", "t720m"), "a listed quality");
-        Click(quality - 20, row, "Down", "Down", "Down", "Return", "Return");   // the custom box, at its own bitrate
+        ClickMenu(quality - 20, row, 1, "Down Down Down Return");
+        WaitFor(() => X("search --onlyvisible --name \"^Custom quality$\"").Length > 0, "the custom bitrate box");
+        X("key Return");   // the box's Watch, at its own bitrate
         After(m => Has(m, "quality", "custom:720p:3000"), "the custom bitrate box");
-        Click(subtitles - 20, row, "Down", "Down", "Return");
+        ClickMenu(subtitles - 20, row, 1, "Down Down Return");
         After(m => Has(m, "subtitles", 1), "subtitles on");
-        Click(subtitles - 20, row, "Down", "Return");
+        ClickMenu(subtitles - 20, row, 1, "Down Return");
         After(m => m.TryGetProperty("subtitles", out var s) && s.ValueKind == JsonValueKind.Null, "subtitles off");
         Click(w.Right - 37, row);
         After(m => Has(m, "fullscreen", true), "full screen");

@@ -225,9 +225,9 @@ public class SettingsTrayTests
         try
         {
             using var hub = new HubProcess().Start("--background").WaitReady();
-            Thread.Sleep(3000);
+            WaitDocked();
             // A right click on the icon, then "Preferences", the menu's second item.
-            Process.Start("xdotool", "mousemove 12 14 click 3 sleep 1.5 key Down Down Return")!.WaitForExit();
+            ClickMenu(12, 14, 3, "Down Down Return");
             WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings")), "Preferences from the tray");
         }
         finally { tray.Kill(); }

@@ -138,7 +138,7 @@ public sealed class StreamTests
         Assert.Equal("demo", (string?)hub.Session(live)["publisher"]);
         Assert.Equal(1, Ffmpegs());
         Assert.Equal("0", settings.SourceId); // the main monitor, settled for the engine
-        Assert.Equal("AC-Server Hub - streaming", hub.TrayText);
+        WaitFor(() => hub.TrayText == "AC-Server Hub - streaming", "the tray to follow");
         WaitFor(() => hub.Process.HasReceived(m => Is(m, "type", "stream-state") && Is(m, "state", "streaming")), "the page told");
         WaitFor(() => StreamItem(hub) == "&Stream settings…", "the menu to follow");
         WaitFor(() => hub.Streams.Publisher.ActualBitrateKbps > 0, "the server's measured rate");
@@ -147,7 +147,7 @@ public sealed class StreamTests
         Assert.Equal(StreamState.Idle, hub.Streams.Publisher.State);
         WaitFor(() => Ffmpegs() == 0 && (bool?)hub.Session(live)["open"] == false, "ffmpeg to end");
         Assert.True((long)hub.Session(live)["bytes"]! > 10000);
-        Assert.Equal("AC-Server Hub", hub.TrayText);
+        WaitFor(() => hub.TrayText == "AC-Server Hub", "the tray to follow");
         WaitFor(() => hub.Process.Received().Last(m => Is(m, "type", "stream-state")).GetRawText().Contains("\"idle\"")
             && StreamItem(hub) == "&Stream your screen…", "the page and the menu told");
     }
@@ -215,8 +215,7 @@ public sealed class StreamTests
         {
             WaitFor(() => hub.Streams.Publisher.State == StreamState.Error, "the stream to end");
             Assert.Equal("guest started streaming, which ended this stream.", hub.Streams.Publisher.LastError);
-            WaitFor(() => Ffmpegs() == 1, "its ffmpeg to end");
-            Assert.Equal("AC-Server Hub", hub.TrayText);
+            WaitFor(() => Ffmpegs() == 1 && hub.TrayText == "AC-Server Hub", "its ffmpeg to end and the tray to follow");
         }
         finally { other.Kill(); }
 
