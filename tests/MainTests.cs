@@ -153,7 +153,7 @@ public class TrayTests
             WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "main-show")), "the window from the tray");
             // The menu's last item is Exit.
             ClickMenu(12, 14, 3, "Up Return");
-            Assert.True(hub.Process!.WaitForExit(30000));
+            Assert.True(hub.Process!.WaitForExit(30000), "the program didn't exit: " + hub.Log);
             Assert.Contains("exited", hub.Log);
         }
         finally { tray.Kill(); }
