@@ -25,8 +25,9 @@ internal static class Polyfills
     {
         public static void Move(string source, string destination, bool overwrite)
         {
-            if (overwrite && File.Exists(destination)) File.Delete(destination);
-            File.Move(source, destination);
+            // Replace renames over the old file in one step, as .NET 8 does, so no reader finds it gone.
+            if (overwrite && File.Exists(destination)) File.Replace(source, destination, null);
+            else File.Move(source, destination);
         }
     }
 
