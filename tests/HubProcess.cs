@@ -173,9 +173,9 @@ internal sealed class HubProcess : IDisposable
     /// wasn't, taller than a tip, within 40 px of the point), types the keys into it.</summary>
     public static void ClickMenu(int x, int y, int button, string keys)
     {
-        var before = Windows().Select(w => w.Id).ToList();
+        var before = ShownWindows().Select(w => w.Id).ToList();
         Xdotool($"mousemove {x} {y} click {button}");
-        WaitFor(() => Windows().Any(w => !before.Contains(w.Id) && w.Bounds.Height > 40 && System.Drawing.Rectangle.Inflate(w.Bounds, 0, 40).Contains(x, y)), "the menu to be shown");
+        WaitFor(() => ShownWindows().Any(w => !before.Contains(w.Id) && w.Bounds.Height > 40 && System.Drawing.Rectangle.Inflate(w.Bounds, 0, 40).Contains(x, y)), "the menu to be shown");
         Xdotool("key " + keys);
     }
 
@@ -183,7 +183,7 @@ internal sealed class HubProcess : IDisposable
     public static void WaitDocked() => WaitFor(() => Tool("xwininfo", "-name panel -children").Contains("2 children"), "the tray icon");
 
     /// <summary>The windows shown on the X display, with their place on screen.</summary>
-    private static List<(string Id, System.Drawing.Rectangle Bounds)> Windows() =>
+    public static List<(string Id, System.Drawing.Rectangle Bounds)> ShownWindows() =>
         [.. Xdotool("search --onlyvisible --name \"\" getwindowgeometry --shell %@").Split(["WINDOW="], StringSplitOptions.RemoveEmptyEntries)
             .Select(block => block.Split('\n'))
             .Select(lines => (Id: lines[0].Trim(), At: lines.Where(l => l.Contains('=')).ToDictionary(l => l[..l.IndexOf('=')], l => int.Parse(l[(l.IndexOf('=') + 1)..]))))

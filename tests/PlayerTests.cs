@@ -141,7 +141,9 @@ public class PlayerTests
         int row = w.Bottom - 82 + 53, n = States(hub).Count;
         JsonElement After(Func<JsonElement, bool> match, string what) { var m = WaitState(hub, match, what, n); n = States(hub).Count; return m; }
 
-        Click(w.Right - 32 - 20, w.Bottom - 82 - 28 - 22);   // the skip button, in the intro
+        var skip = new Point(w.Right - 32 - 20, w.Bottom - 82 - 28 - 22);   // the skip button, in the intro
+        WaitFor(() => ShownWindows().Any(b => b.Bounds.Height == 44 && b.Bounds.Contains(skip)), "the skip button");
+        Click(skip.X, skip.Y);
         After(m => Has(m, "action", "skip") && Has(m, "to", 6), "skip intro");
         Click(w.X + 37, row);
         After(m => Has(m, "paused", false), "play");
@@ -175,6 +177,7 @@ public class PlayerTests
         After(m => m.TryGetProperty("subtitles", out var s) && s.ValueKind == JsonValueKind.Null, "subtitles off");
         Click(w.Right - 37, row);
         After(m => Has(m, "fullscreen", true), "full screen");
+        WaitFor(() => ShownWindows().Any(b => b.Bounds.Height == 92 && b.Bounds.Contains(37, 33)), "the title strip");
         Click(37, 33);   // the close button of the title strip
         After(m => Has(m, "closed", true), "close");
     }
