@@ -157,7 +157,7 @@ public class DownloadsTests
         const string dialog = "search --onlyvisible --name \"^Save the smaller copy$\"";
         WaitFor(() => Tool("xdotool", dialog) == 0, "the save dialog");
         // The key closes the dialog, so xdotool's key-up can find it gone: its exit code says nothing.
-        Tool("xdotool", dialog + " windowfocus --sync key " + key);
+        Retry(() => Tool("xdotool", dialog + " windowfocus --sync key " + key), () => Tool("xdotool", dialog) != 0, "the save dialog to close");
     }
 
     [Fact]

@@ -161,22 +161,40 @@ internal sealed class HubProcess : IDisposable
 
     public static void WaitFor(Func<bool> condition, string what, int seconds = 60)
     {
+        if (!Within(seconds, condition)) throw new TimeoutException("waited for " + what);
+    }
+
+    private static bool Within(int seconds, Func<bool> condition)
+    {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
-            if (DateTime.UtcNow > until) throw new TimeoutException("waited for " + what);
+            if (DateTime.UtcNow > until) return false;
             Thread.Sleep(200);
         }
+        return true;
     }
 
+    /// <summary>Does what a person does until <paramref name="done"/>, again after 15 s without it: under load Mono
+    /// can drop a click or keys that come just as its window shows, and a person tries again.</summary>
+    public static void Retry(Action act, Func<bool> done, string what) =>
+        WaitFor(() => { act(); return Within(15, done); }, what, 120);
+
     /// <summary>Clicks the mouse button at the point and, once the menu it opens is shown there (a window that
-    /// wasn't, taller than a tip, within 40 px of the point), types the keys into it.</summary>
-    public static void ClickMenu(int x, int y, int button, string keys)
+    /// wasn't, taller than a tip, within 40 px of the point), types the keys into it; until <paramref name="done"/>,
+    /// with Esc first to close a menu that didn't take them.</summary>
+    public static void PickFromMenu(int x, int y, int button, string keys, Func<bool> done, string what)
     {
-        var before = ShownWindows().Select(w => w.Id).ToList();
-        Xdotool($"mousemove {x} {y} click {button}");
-        WaitFor(() => ShownWindows().Any(w => !before.Contains(w.Id) && w.Bounds.Height > 40 && System.Drawing.Rectangle.Inflate(w.Bounds, 0, 40).Contains(x, y)), "the menu to be shown");
-        Xdotool("key " + keys);
+        var again = false;
+        Retry(() =>
+        {
+            if (again) Xdotool("key Escape");
+            again = true;
+            var before = ShownWindows().Select(w => w.Id).ToList();
+            Xdotool($"mousemove {x} {y} click {button}");
+            if (Within(15, () => ShownWindows().Any(w => !before.Contains(w.Id) && w.Bounds.Height > 40 && System.Drawing.Rectangle.Inflate(w.Bounds, 0, 40).Contains(x, y))))
+                Xdotool("key " + keys);
+        }, done, what);
     }
 
     /// <summary>Waits until the program's tray icon is docked in trayer's panel, beside the panel's own window.</summary>

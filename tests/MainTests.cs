@@ -152,8 +152,7 @@ public class TrayTests
             Xdotool("mousemove 12 14 click 1");
             WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "main-show")), "the window from the tray");
             // The menu's last item is Exit.
-            ClickMenu(12, 14, 3, "Up Return");
-            Assert.True(hub.Process!.WaitForExit(30000), "the program didn't exit: " + hub.Log);
+            PickFromMenu(12, 14, 3, "Up Return", () => hub.Process!.HasExited, "the program to quit");
             Assert.Contains("exited", hub.Log);
         }
         finally { tray.Kill(); }

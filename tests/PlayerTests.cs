@@ -140,6 +140,7 @@ public class PlayerTests
         var w = Window("Test Film");
         int row = w.Bottom - 82 + 53, n = States(hub).Count;
         JsonElement After(Func<JsonElement, bool> match, string what) { var m = WaitState(hub, match, what, n); n = States(hub).Count; return m; }
+        void Pick(int x, string keys, Func<JsonElement, bool> match, string what) { PickFromMenu(x, row, 1, keys, () => States(hub).Skip(n).Any(match), what); After(match, what); }
 
         var skip = new Point(w.Right - 32 - 20, w.Bottom - 82 - 28 - 22);   // the skip button, in the intro
         WaitFor(() => ShownWindows().Any(b => b.Bounds.Height == 44 && b.Bounds.Contains(skip)), "the skip button");
@@ -165,16 +166,14 @@ public class PlayerTests
         WaitFor(() => hub.Received().Count(m => Is(m, "cmd", "main-show")) > shown, "the hub to come forward for the invitation");
         int stats = w.Right - 252, quality = stats - PillWidth("Stats for Nerds", false) - 6, subtitles = quality - PillWidth("Original", true) - 6;
         Click(stats - 20, row);
-        ClickMenu(quality - 20, row, 1, "Down Down Return");
-        After(m => Has(m, "action", "quality") && Has(m, "quality", "t720m"), "a listed quality");
-        ClickMenu(quality - 20, row, 1, "Down Down Down Return");
-        WaitFor(() => X("search --onlyvisible --name \"^Custom quality$\"").Length > 0, "the custom bitrate box");
-        X("key Return");   // the box's Watch, at its own bitrate
-        After(m => Has(m, "quality", "custom:720p:3000"), "the custom bitrate box");
-        ClickMenu(subtitles - 20, row, 1, "Down Down Return");
-        After(m => Has(m, "subtitles", 1), "subtitles on");
-        ClickMenu(subtitles - 20, row, 1, "Down Return");
-        After(m => m.TryGetProperty("subtitles", out var s) && s.ValueKind == JsonValueKind.Null, "subtitles off");
+        Pick(quality - 20, "Down Down Return", m => Has(m, "action", "quality") && Has(m, "quality", "t720m"), "a listed quality");
+        bool Box() => X("search --onlyvisible --name \"^Custom quality$\"").Length > 0;
+        PickFromMenu(quality - 20, row, 1, "Down Down Down Return", Box, "the custom bitrate box");
+        // The box's Watch, at its own bitrate.
+        Retry(() => { if (Box()) X("key Return"); }, () => States(hub).Skip(n).Any(m => Has(m, "quality", "custom:720p:3000")), "the custom bitrate");
+        After(m => Has(m, "quality", "custom:720p:3000"), "the custom bitrate");
+        Pick(subtitles - 20, "Down Down Return", m => Has(m, "subtitles", 1), "subtitles on");
+        Pick(subtitles - 20, "Down Return", m => m.TryGetProperty("subtitles", out var s) && s.ValueKind == JsonValueKind.Null, "subtitles off");
         Click(w.Right - 37, row);
         After(m => Has(m, "fullscreen", true), "full screen");
         WaitFor(() => ShownWindows().Any(b => b.Bounds.Height == 92 && b.Bounds.Contains(37, 33)), "the title strip");

@@ -227,8 +227,7 @@ public class SettingsTrayTests
             using var hub = new HubProcess().Start("--background").WaitReady();
             WaitDocked();
             // A right click on the icon, then "Preferences", the menu's second item.
-            ClickMenu(12, 14, 3, "Down Down Return");
-            WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings")), "Preferences from the tray");
+            PickFromMenu(12, 14, 3, "Down Down Return", () => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "settings")), "Preferences from the tray");
         }
         finally { tray.Kill(); }
     }
