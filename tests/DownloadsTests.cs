@@ -156,8 +156,9 @@ public class DownloadsTests
         hub.Event(new { ev = "encode-start", jobId = id, url = "/api/media/encfile/" + id, name = "Film (smaller)" });
         const string dialog = "search --onlyvisible --name \"^Save the smaller copy$\"";
         WaitFor(() => Tool("xdotool", dialog) == 0, "the save dialog");
-        // The key closes the dialog, so xdotool's key-up can find it gone: its exit code says nothing.
-        Retry(() => Tool("xdotool", dialog + " windowfocus --sync key " + key), () => Tool("xdotool", dialog) != 0, "the save dialog to close");
+        // The key closes the dialog, so xdotool's key-up can find it gone: its exit code says nothing. Tried again
+        // soon, as the server encodes from the job's start, for 6 s.
+        Retry(() => Tool("xdotool", dialog + " windowfocus --sync key " + key), () => Tool("xdotool", dialog) != 0, "the save dialog to close", 2);
     }
 
     [Fact]

@@ -175,10 +175,10 @@ internal sealed class HubProcess : IDisposable
         return true;
     }
 
-    /// <summary>Does what a person does until <paramref name="done"/>, again after 15 s without it: under load Mono
-    /// can drop a click or keys that come just as its window shows, and a person tries again.</summary>
-    public static void Retry(Action act, Func<bool> done, string what) =>
-        WaitFor(() => { act(); return Within(15, done); }, what, 120);
+    /// <summary>Does what a person does until <paramref name="done"/>, again after <paramref name="every"/> s without it:
+    /// under load Mono can drop a click or keys that come just as its window shows, and a person tries again.</summary>
+    public static void Retry(Action act, Func<bool> done, string what, int every = 15) =>
+        WaitFor(() => { act(); return Within(every, done); }, what, 120);
 
     /// <summary>Clicks the mouse button at the point and, once the menu it opens is shown there (a window that
     /// wasn't, taller than a tip, within 40 px of the point), types the keys into it; until <paramref name="done"/>,

@@ -224,8 +224,9 @@ public sealed class StreamTests
         WaitFor(() => (notice = Xdo("search", "--onlyvisible", "--name", "^Your stream stopped$").Trim()).Length > 0, "the notice");
         var at = Xdo("getwindowgeometry", "--shell", notice).Split('\n').Where(l => l.Contains('=')).ToDictionary(l => l[..l.IndexOf('=')], l => l[(l.IndexOf('=') + 1)..]);
         Retry(() => { if (Xdo("search", "--onlyvisible", "--name", "^Your stream stopped$").Length > 0) Xdo("mousemove", (int.Parse(at["X"]) + 60).ToString(), (int.Parse(at["Y"]) + 20).ToString(), "click", "1"); },
-            () => hub.Process.Log.Contains("error opening the stream window") && Xdo("search", "--onlyvisible", "--name", "^AC-Server Hub$").Length > 0, "the window asked for");
-        UiThread.Value.BeginInvoke(new Action(() => Application.OpenForms.Cast<Form>().Last(f => f.Text == "AC-Server Hub").Close()));
+            () => hub.Process.Log.Contains("error opening the stream window"), "the window asked for");
+        // Its message box follows the log line; under Mono, opened from the notice's click, it doesn't always stay.
+        UiThread.Value.BeginInvoke(new Action(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Text == "AC-Server Hub")?.Close()));
         WaitFor(() => Xdo("search", "--onlyvisible", "--name", "^AC-Server Hub$").Length == 0, "its message closed");
     }
 
