@@ -180,8 +180,7 @@ public class DiscordTests
             var path = Path.Combine(_dir, "commands.jsonl");
             if (!File.Exists(path)) return [];
             using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            return new StreamReader(file).ReadToEnd().Split('\n').Where(l => l.Length > 0)
-                .Select(l => JsonDocument.Parse(l).RootElement.Clone()).Where(c => Text(c, "cmd") == cmd).ToList();
+            return JsonLines(new StreamReader(file).ReadToEnd()).Where(c => Text(c, "cmd") == cmd).ToList();
         }
 
         /// <summary>Waits until the last activity set is the one asked for.</summary>

@@ -118,9 +118,12 @@ internal sealed class HubProcess : IDisposable
     public string Log => ReadShared(Path.Combine(DataDir, "app.log"));
 
     /// <summary>The lines the browser stand-in received from the program, as JSON.</summary>
-    public List<JsonElement> Received() =>
-        ReadShared(Path.Combine(DataDir, "Browser", "received.jsonl"))
-            .Split('\n').Where(l => l.Length > 0).Select(l => JsonDocument.Parse(l).RootElement.Clone()).ToList();
+    public List<JsonElement> Received() => JsonLines(ReadShared(Path.Combine(DataDir, "Browser", "received.jsonl"))).ToList();
+
+    /// <summary>The lines of a JSON-lines file that a stand-in is appending to: a last line whose newline isn't
+    /// written yet is left for the next read.</summary>
+    public static IEnumerable<JsonElement> JsonLines(string text) =>
+        text.Substring(0, text.LastIndexOf('\n') + 1).Split('\n').Where(l => l.Length > 0).Select(l => JsonDocument.Parse(l).RootElement.Clone());
 
     public bool HasReceived(Func<JsonElement, bool> match) => Received().Any(match);
 
