@@ -42,11 +42,12 @@ public class RemoteTests
     private static string Note(JsonElement state, string id) =>
         state.GetProperty("notes").TryGetProperty(id, out var n) ? n.GetString()! : "";
 
-    /// <summary>Switches sharing on in the window and waits for the line to the Hub; the PC's id.</summary>
+    /// <summary>Switches sharing on in the window and waits until the Hub has stored its hello; the PC's id.</summary>
     private static string Share(HubProcess hub)
     {
         hub.Page("remote", new { type = "set", key = "RemoteHost", value = true });
-        return Until(hub, s => s.GetProperty("host").GetProperty("hosting").GetBoolean(), "sharing").GetProperty("self").GetString()!;
+        return Until(hub, s => s.GetProperty("host").GetProperty("hosting").GetBoolean() && Host(s, s.GetProperty("self").GetString()!) != null, "sharing")
+            .GetProperty("self").GetString()!;
     }
 
     private static string MakeFile(HubProcess hub, string name, int size)
