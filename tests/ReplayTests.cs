@@ -11,10 +11,11 @@ namespace HubDesktop.Tests;
 [Collection("screen")]
 public class ReplayTests
 {
-    /// <summary>Light settings for a shared CI machine: H.264 at 720p and 30 fps.</summary>
+    /// <summary>Light settings for a shared CI machine: H.264 at 720p and 30 fps. Never away (AwayAfterMinutes 0), as the
+    /// test display may have had no input for the default 10 minutes, which would leave a clip short or empty.</summary>
     private static readonly Dictionary<string, object?> Light = new()
     {
-        ["ReplayCodec"] = "H.264", ["ReplayResolution"] = "720p", ["ReplayFps"] = 30, ["ReplaySeconds"] = 15,
+        ["ReplayCodec"] = "H.264", ["ReplayResolution"] = "720p", ["ReplayFps"] = 30, ["ReplaySeconds"] = 15, ["AwayAfterMinutes"] = 0,
     };
 
     [Fact]
