@@ -22,9 +22,9 @@ public class NotificationTests
         var ann = WaitWindow("Ann 1");
         var screen = Xdo("getdisplaygeometry").Split(' ').Select(int.Parse).ToArray();
         Assert.Equal((screen[0] - 12, screen[1] - 12), (ann.X + ann.W, ann.Y + ann.H));
-        // The round picture's middle is the picture's colour.
-        var middle = Pixels(new Win(0, ann.X + 36, ann.Y + 36, 1, 1)).Single();
-        Assert.True(Math.Abs(middle.R - 200) < 8 && Math.Abs(middle.G - 40) < 8 && Math.Abs(middle.B - 40) < 8, middle.ToString());
+        // The round picture's middle is the picture's colour, once the pop-up has painted it.
+        WaitFor(() => Pixels(new Win(0, ann.X + 36, ann.Y + 36, 1, 1)).Single() is var middle
+            && Math.Abs(middle.R - 200) < 8 && Math.Abs(middle.G - 40) < 8 && Math.Abs(middle.B - 40) < 8, "the picture's colour in its middle");
 
         hub.Event(Chat("Ann 2", "ann"));
         WaitWindow("Ann 2");
