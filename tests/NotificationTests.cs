@@ -157,7 +157,7 @@ public class NotificationTests
         foreach (var name in names) hub.Event(Chat(name, name.ToLowerInvariant()));
         WaitWindow("Jo");
         // Text in each reply box keeps those four in a reply.
-        foreach (var name in names) TypeReply(Window(name)!, "x");
+        foreach (var name in names) TypeReply(WaitWindow(name), "x");
         hub.Event(Chat("Kim", "kim"));
         WaitWindow("Kim");
         Assert.All(names, n => Assert.NotNull(Window(n)));
@@ -203,11 +203,13 @@ public class NotificationTests
         Thread.Sleep(300);
     }
 
-    /// <summary>Clicks into the pop-up's reply box and types, once the box has the keyboard.</summary>
+    /// <summary>Clicks into the pop-up's reply box and types once the box has the keyboard, i.e. its caret shows in the
+    /// empty box: the pop-up is shown without activation, so under load keys typed before Mono has handled the click go elsewhere.</summary>
     private static void TypeReply(Win w, string text)
     {
-        Click(w.X + 100, w.Y + w.H - 22);
-        Thread.Sleep(1000);
+        var inBox = new Win(0, w.X + 13, w.Y + w.H - 33, 262, 20);
+        Retry(() => Click(w.X + 100, w.Y + w.H - 22), () => Pixels(inBox).Any(c => Near(c, Color.FromArgb(0xe8, 0xe9, 0xed))),
+            "the reply box to take the keyboard");
         Xdo("type", "--delay", "30", text);
     }
 
