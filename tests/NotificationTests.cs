@@ -154,10 +154,12 @@ public class NotificationTests
     {
         using var hub = new HubProcess().Start("--background").WaitReady();
         var names = new[] { "Gus", "Hal", "Ida", "Jo" };
-        foreach (var name in names) hub.Event(Chat(name, name.ToLowerInvariant()));
-        WaitWindow("Jo");
-        // Text in each reply box keeps those four in a reply.
-        foreach (var name in names) TypeReply(WaitWindow(name), "x");
+        // Text in each reply box keeps those four in a reply, each typed into before the next notice comes.
+        foreach (var name in names)
+        {
+            hub.Event(Chat(name, name.ToLowerInvariant()));
+            TypeReply(WaitWindow(name), "Soon");
+        }
         hub.Event(Chat("Kim", "kim"));
         WaitWindow("Kim");
         Assert.All(names, n => Assert.NotNull(Window(n)));
@@ -203,14 +205,15 @@ public class NotificationTests
         Thread.Sleep(300);
     }
 
-    /// <summary>Clicks into the pop-up's reply box and types once the box has the keyboard, i.e. its caret shows in the
-    /// empty box: the pop-up is shown without activation, so under load keys typed before Mono has handled the click go elsewhere.</summary>
+    /// <summary>Clicks into the pop-up's reply box and types, again until the text shows in the box (text-coloured in more
+    /// columns than the one of an empty box's caret): the pop-up is shown without activation, so keys typed before Mono has
+    /// handled the click go elsewhere, and are lost.</summary>
     private static void TypeReply(Win w, string text)
     {
         var inBox = new Win(0, w.X + 13, w.Y + w.H - 33, 262, 20);
-        Retry(() => Click(w.X + 100, w.Y + w.H - 22), () => Pixels(inBox).Any(c => Near(c, Color.FromArgb(0xe8, 0xe9, 0xed))),
-            "the reply box to take the keyboard");
-        Xdo("type", "--delay", "30", text);
+        Retry(() => { Click(w.X + 100, w.Y + w.H - 22); Xdo("type", "--delay", "30", text); },
+            () => Pixels(inBox).Select((c, i) => (c, column: i % inBox.W)).Where(p => Near(p.c, Color.FromArgb(0xe8, 0xe9, 0xed)))
+                .Select(p => p.column).Distinct().Count() > 5, "the typed text to show in the reply box");
     }
 
     private static bool Near(Color a, Color b) => Math.Abs(a.R - b.R) + Math.Abs(a.G - b.G) + Math.Abs(a.B - b.B) < 30;
