@@ -51,14 +51,12 @@ public class NotificationTests
         // A message from the same person while typing updates this pop-up and keeps the text.
         hub.Event(Chat("Bea again", "bea"));
         WaitFor(() => Window("Bea again")?.Id == bea.Id, "the pop-up in a reply to take the new message");
-        Xdo("key", "Return");
-        WaitFor(() => Replies(hub) == 1, "the reply to reach the page");
+        SendFromBox(bea, () => Replies(hub) == 1, "the reply to reach the page");
         Assert.Contains(hub.Received(), m => Is(m, "type", "notify-reply") && Is(m, "to", "bea") && Is(m, "text", "On my way"));
 
         hub.Event(new { ev = "reply-result", to = "bea", ok = false });
         WaitFor(() => Pixels(bea).Any(c => Near(c, Color.FromArgb(0xff, 0x6b, 0x6b))), "the failure to show");
-        Xdo("key", "Return");
-        WaitFor(() => Replies(hub) == 2, "the kept text to be sent again");
+        SendFromBox(bea, () => Replies(hub) == 2, "the kept text to be sent again");
 
         hub.Event(new { ev = "reply-result", to = "bea", ok = true });
         WaitFor(() => Pixels(bea).Any(c => Near(c, Color.FromArgb(0x4c, 0xc3, 0x6b))), "the success to show");
@@ -215,6 +213,12 @@ public class NotificationTests
             () => Pixels(inBox).Select((c, i) => (c, column: i % inBox.W)).Where(p => Near(p.c, Color.FromArgb(0xe8, 0xe9, 0xed)))
                 .Select(p => p.column).Distinct().Count() > 5, "the typed text to show in the reply box");
     }
+
+    /// <summary>Clicks into the pop-up's reply box and presses Return, again until <paramref name="done"/>: a Return
+    /// can go elsewhere and be lost (seen once in CI with the typed text shown in the box), and one more while the
+    /// reply is being sent sends nothing.</summary>
+    private static void SendFromBox(Win w, Func<bool> done, string what) =>
+        Retry(() => { Click(w.X + 100, w.Y + w.H - 22); Xdo("key", "Return"); }, done, what);
 
     private static bool Near(Color a, Color b) => Math.Abs(a.R - b.R) + Math.Abs(a.G - b.G) + Math.Abs(a.B - b.B) < 30;
 
