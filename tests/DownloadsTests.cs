@@ -93,7 +93,9 @@ public class DownloadsTests
     public void Precache_resumes_after_an_interruption_and_leaves_after_the_keep_window()
     {
         using var hub = new HubProcess().Start().WaitReady();
-        var film = Film(hub, 1_000_000, ("p1", 5));
+        // Slow enough that the film is still a .part some 12 s after it is half a megabyte in, even where the server
+        // sends faster to catch up after a stall under load (at 1 MB/s, once in CI, half a megabyte of .part wasn't seen).
+        var film = Film(hub, 200_000, ("p1", 5));
         AddPrecache(hub, "p1", film.Length);
         var target = Path.Combine(hub.DataDir, "Precache", "Film [f1].mkv");
         WaitFor(() => File.Exists(target + ".part") && new FileInfo(target + ".part").Length > 500_000, "part of the film");
