@@ -28,6 +28,6 @@ internal sealed class AboutWindow : PageWindow
                 chrome = App.Main.ChromeVersion,
                 server = App.Settings.ServerUri.GetLeftPart(UriPartial.Authority),
             });
-        else if (type == "whats-new") App.ShowWhatsNew(userInitiated: false);
+        else if (type == "whats-new") App.ShowWhatsNew();
     }
 }

@@ -187,9 +187,10 @@ internal sealed class BrowserHost : IDisposable
             _app.RunOnUi(() =>
             {
                 // The browser was replaced or had exited before this ran. Its writer is not
-                // installed.
+                // installed, and the read below is called off, so its pipe is closed.
                 if (_process != process)
                 {
+                    connected.TrySetCanceled();
                     return;
                 }
                 lock (_sendLock)

@@ -95,8 +95,14 @@ internal sealed class SendFiles
         var exists = _files.Where(File.Exists).ToList();
         if (exists.Count == 0) return "Those files aren't there any more.";
         var error = await _app.Main.SendFilesToPageAsync(exists, target, true);
-        // The window closes only on success, so after an error the user can try again.
-        if (error == null) { Log.Info($"sent {exists.Count} file(s) from Explorer to {target["kind"]}"); _window?.Close(); }
+        // The window closes only on success, so after an error the user can try again. Files added
+        // while this send went stay listed, and the window with them.
+        if (error == null)
+        {
+            Log.Info($"sent {exists.Count} file(s) from Explorer to {target["kind"]}");
+            _files.RemoveAll(f => exists.Contains(f) || !File.Exists(f));
+            if (_files.Count == 0) _window?.Close(); else _window?.PostState();
+        }
         return error;
     }
 }

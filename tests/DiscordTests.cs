@@ -36,7 +36,8 @@ public class DiscordTests
         discord.WaitActivity(a => a.ValueKind == JsonValueKind.Null, "the film to go");
         hub.Event(new { ev = "player-command", cmd = "close" });
         WaitFor(() => hub.HasReceived(m => Is(m, "type", "player-state") && m.TryGetProperty("closed", out var c) && c.GetBoolean()), "the film to close");
-        hub.Event(new { ev = "now-playing", kind = "youtube", title = "Cats", subtitle = "A channel", positionMs = 5000 });
+        // A live video: the page knows no length.
+        hub.Event(new { ev = "now-playing", kind = "youtube", title = "Cats", subtitle = "A channel", durationMs = (double?)null, positionMs = 5000 });
         var video = discord.WaitActivity(a => Type(a) == 3 && Text(a, "details") == "Cats", "the video");
         Assert.False(video.GetProperty("timestamps").TryGetProperty("end", out _));
         Set(hub, "DiscordYouTube", false);

@@ -189,7 +189,11 @@ public class GamesTests
         ServerFile(hub, "games/gc2/Game.iso", Disc);
         ServerFile(hub, "games/gc2/mods/c1", "[Gecko]\n$Infinite lives [Bob]\n04000000 00000000\n"u8.ToArray());
         ServerFile(hub, "games/gc2/mods/t1", Zip(("HD/tex1_64x64_abc.png", "png")));
-        object[] Mods(bool codes) => [new { id = "c1", name = "Lives", size = 40, on = codes }, new { id = "t1", name = "HD", size = 200, on = true }];
+        // Two mods whose names make one folder name: each gets a folder of its own.
+        ServerFile(hub, "games/gc2/mods/r1", Zip(("tex1_8x8_a.png", "a")));
+        ServerFile(hub, "games/gc2/mods/r2", Zip(("tex1_8x8_b.png", "b")));
+        object[] Mods(bool codes) => [new { id = "c1", name = "Lives", size = 40, on = codes }, new { id = "t1", name = "HD", size = 200, on = true },
+            new { id = "r1", name = "Retex", size = 100, on = true }, new { id = "r2", name = "Retex.", size = 100, on = true }];
         var user = Path.Combine(hub.DataDir, "Profiles", "Dolphin");
         var settings = Path.Combine(user, "GameSettings", "GALE01.ini");
 
@@ -197,6 +201,8 @@ public class GamesTests
         Wait(hub, "playing");
         Assert.Contains("[Gecko_Enabled]\n$Infinite lives\n", Text(settings));
         Assert.True(File.Exists(Path.Combine(user, "Load", "Textures", "GALE01", "HD", "tex1_64x64_abc.png")));
+        Assert.True(File.Exists(Path.Combine(user, "Load", "Textures", "GALE01", "Retex (r1)", "tex1_8x8_a.png")));
+        Assert.True(File.Exists(Path.Combine(user, "Load", "Textures", "GALE01", "Retex (r2)", "tex1_8x8_b.png")));
         WaitLog(Path.Combine(user, "Logs", "dolphin.log"), "codes on: $Infinite lives");
         Play(hub, "stop");
         Wait(hub, "ended");
@@ -209,6 +215,42 @@ public class GamesTests
         Assert.Contains("HiresTextures = True", Text(Path.Combine(user, "Config", "GFX.ini")));
         Play(hub, "stop");
         Wait(hub, "ended", 2);
+    }
+
+    /// <summary>A build the server names by dots alone would be the folder above the tool's own, which a new build
+    /// replaces: it is refused, and the data folder stays.</summary>
+    [Fact]
+    public void A_Dolphin_build_named_by_dots_alone_is_refused()
+    {
+        var data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hubtest-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+        File.WriteAllText(Path.Combine(data, "settings.json"), "{}");
+        var zip = Zip(("Dolphin.exe", "exe"));
+        var offer = JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            name = "..", hash = "h", url = "/build.zip", sizeBytes = zip.Length,
+            sha256 = string.Concat(System.Security.Cryptography.SHA256.Create().ComputeHash(zip).Select(b => b.ToString("x2"))),
+        });
+        var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        port.Start();
+        var server = new Uri($"http://127.0.0.1:{((System.Net.IPEndPoint)port.LocalEndpoint).Port}/");
+        port.Stop();
+        using var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(server.ToString());
+        listener.Start();
+        _ = Task.Run(() =>
+        {
+            while (listener.IsListening)
+            {
+                var call = listener.GetContext();
+                var json = call.Request.Url.AbsolutePath == DolphinTool.Dolphin.Endpoint;
+                call.Response.ContentType = json ? "application/json" : "application/zip";
+                call.Response.OutputStream.Write(json ? offer : zip, 0, (json ? offer : zip).Length);
+                call.Response.Close();
+            }
+        });
+        Assert.Throws<InvalidOperationException>(() => DolphinTool.EnsureAsync(DolphinTool.Dolphin, server, new System.Net.CookieContainer(), data,
+            new Progress<double>(), CancellationToken.None).GetAwaiter().GetResult());
+        Assert.True(File.Exists(Path.Combine(data, "settings.json")));
     }
 
     [Fact]

@@ -250,7 +250,14 @@ public class UpdatesTests
     [Fact]
     public void About_shows_the_versions_and_the_server_and_opens_whats_new()
     {
-        using var hub = new HubProcess().Start("--background").WaitReady();
+        using var hub = new HubProcess();
+        Publish(hub, "ACServerHubAndroidNews.json", News(("a1", 2)));
+        hub.Start("--background").WaitReady();
+        // What's new is open on the Android app's news.
+        WaitFor(() => MenuNews(hub) is not null, "the news button");
+        Click(hub, "news-whats-new");
+        Page(hub, "whatsnew", new { type = "ready" });
+        WaitPost(hub, "whatsnew", s => Is(s, "type", "state") && Is(s, "tab", "android"), "the android tab");
         Click(hub, "about");
         Page(hub, "about", new { type = "ready" });
         var state = WaitPost(hub, "about", s => Is(s, "type", "state"), "the About state");
@@ -259,7 +266,7 @@ public class UpdatesTests
         Assert.Equal("stand-in", state.GetProperty("chrome").GetString());
         Assert.Equal(hub.Server.GetLeftPart(UriPartial.Authority), state.GetProperty("server").GetString());
         Page(hub, "about", new { type = "whats-new" });
-        WaitFor(() => hub.HasReceived(m => Is(m, "cmd", "window-open") && Is(m, "id", "whatsnew")), "What's new");
+        WaitPost(hub, "whatsnew", s => Is(s, "type", "tab") && Is(s, "tab", "app"), "What's new on the app's notes");
     }
 
     [Fact]

@@ -18,6 +18,8 @@ internal sealed class DownloadsService
     private readonly HubApp _app;
     private readonly List<Finished> _finished;
     private readonly List<Browsed> _browsed = new();
+    /// <summary>The browser's downloads whose end is recorded, kept after their rows are cleared.</summary>
+    private readonly HashSet<int> _browsedEnded = new();
     private readonly HashSet<string> _precacheShown = new();
     private readonly System.Windows.Forms.Timer _post = new() { Interval = 500 };
     private bool _dirty;
@@ -116,9 +118,12 @@ internal sealed class DownloadsService
         }
         while (_browsed.Count > 20 && _browsed.FirstOrDefault(x => x.State is not ("progressing" or "paused")) is { } old) _browsed.Remove(old);
         if (isNew && state is "progressing" or "paused") Show(auto: true, started: browsed.Name);
-        // The finished entry is written only on the change into an end state, so repeated progress
-        // messages for a completed download don't add duplicate history rows.
-        if (state != wasState && state is "completed" or "interrupted" or "cancelled")
+        // The finished entry is written only on the change into an end state, and once per download
+        // even after its row was cleared, so repeated progress messages for a completed download
+        // don't add duplicate history rows. A download going again (an id the restarted browser
+        // gives anew) can end once more.
+        if (state is "progressing" or "paused") _browsedEnded.Remove(id);
+        if (state != wasState && state is "completed" or "interrupted" or "cancelled" && _browsedEnded.Add(id))
         {
             Remember(new Finished { Kind = "file", Name = browsed.Name, Path = browsed.Path,
                 Size = browsed.Total > 0 ? browsed.Total : browsed.Received,

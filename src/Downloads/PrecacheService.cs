@@ -419,8 +419,11 @@ sealed class PrecacheService : IDisposable
                     Save();
                     Changed?.Invoke();
                     // The pause grows with the square of the try count: 10, 40, 90 and 160 seconds
-                    // for tries one to four; a fifth failure falls through to Failed.
+                    // for tries one to four; a fifth failure falls through to Failed. The item holds
+                    // the one running place through it, so a Pump meanwhile doesn't start it early.
+                    _running = item;
                     await Task.Delay(TimeSpan.FromSeconds(10 * item.Tries * item.Tries));
+                    _running = null;
                     break;
                 }
                 goto case Outcome.Failed;

@@ -202,8 +202,8 @@ internal static class DolphinConfig
     /// <summary>Replaces the game's own card files — and only those — from a received zip. A zip that
     /// holds entries but no .gci file is left alone; otherwise the game's current card files are
     /// cleared (an empty zip just clears them) and the received ones laid in. Entries with anything
-    /// but a .gci name or of 8 MiB and more are ignored, and every written path is checked to stay
-    /// under GC\ before any byte lands. Returns the files written.</summary>
+    /// but a .gci name of this game or of 8 MiB and more are ignored, and every written path is
+    /// checked to stay under GC\ before any byte lands. Returns the files written.</summary>
     public static int UnpackCard(string dir, string gameCode, byte[] zipBytes)
     {
         var gc = Path.GetFullPath(Path.Combine(dir, "GC"));
@@ -214,7 +214,8 @@ internal static class DolphinConfig
         if (zip.Entries.Count > 0 && !zip.Entries.Any(e => e.Name.EndsWith(".gci", StringComparison.OrdinalIgnoreCase)))
             return 0;
 
-        var entries = zip.Entries.Where(e => e.Name.EndsWith(".gci", StringComparison.OrdinalIgnoreCase) && e.Length < 8 * 1024 * 1024).ToList();
+        var entries = zip.Entries.Where(e => e.Name.EndsWith(".gci", StringComparison.OrdinalIgnoreCase) && e.Length < 8 * 1024 * 1024
+            && e.Name.Split('-') is { Length: >= 3 } p && string.Equals(p[1], gameCode, StringComparison.OrdinalIgnoreCase)).ToList();
         // The enumeration is materialised before deleting so the directory is not changed while it
         // is being walked. A file that cannot be deleted is left, and an entry with the same path
         // overwrites it below.

@@ -68,9 +68,9 @@ namespace HubDesktop.Games
             var name = string.Concat(mod.Name.Select(c => invalid.Contains(c) ? '_' : c)).Trim().TrimEnd('.');
             if (name.Length > 60) name = name.Substring(0, 60).Trim();
             if (name.Length == 0) name = "Mod";
-            // A suffix is added only when another mod shares this name, ignoring case and outer
-            // spaces, so two mods named alike get distinct folders, e.g. "Retex (a1b2c3)".
-            if (all.Count(m => string.Equals(m.Name.Trim(), mod.Name.Trim(), StringComparison.OrdinalIgnoreCase)) <= 1)
+            // A suffix is added only when another mod comes to this folder name too, ignoring case,
+            // so two mods named alike get distinct folders, e.g. "Retex (a1b2c3)".
+            if (all.Count(m => string.Equals(FolderName(m, []), name, StringComparison.OrdinalIgnoreCase)) <= 1)
                 return name;
             return name + " (" + mod.Id.Substring(0, Math.Min(6, mod.Id.Length)) + ")";
         }

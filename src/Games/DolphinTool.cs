@@ -80,9 +80,9 @@ internal static class DolphinTool
                 Log.Info($"games: couldn't ask the server for {kind.Name} - {e.Message}");
             }
 
-            // A missing offer or a name outside 1-40 letters, digits, '-', '.' or '_' falls back
-            // to the newest local build. The name becomes a folder, so this check also keeps it
-            // from leaving the tool's root.
+            // A missing offer or a name outside 1-40 letters, digits, '-', '.' or '_', or of dots
+            // alone, falls back to the newest local build. The name becomes a folder, so this check
+            // also keeps it from leaving the tool's root.
             if (offer is null || !IsName(offer.Name))
                 return Installed(dataDir, kind) ?? throw new InvalidOperationException($"The server doesn't have {kind.Name} for this PC yet.");
 
@@ -177,7 +177,7 @@ internal static class DolphinTool
     }
 
     private static bool IsName(string? name) => name is { Length: > 0 and <= 40 }
-        && name.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_');
+        && name.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_') && name.Trim('.').Length > 0;
 
     internal static void Cookies(HttpRequestMessage req, CookieContainer cookies, Uri server)
     {

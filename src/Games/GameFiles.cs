@@ -48,7 +48,11 @@ internal sealed class GameFiles
         var done = current is not null && File.Exists(Path.Combine(dir, current.File)) &&
                    current.Rev == rev && (!size.HasValue || current.Size == size);
         if (done)
-            return current!.Play ?? Path.Combine(dir, current.File);   // Play: where an unpacked game was opened
+        {
+            // Played now, so making room takes the games played longest ago first.
+            Write(id, current! with { Played = DateTime.UtcNow });
+            return current.Play ?? Path.Combine(dir, current.File);   // Play: where an unpacked game was opened
+        }
 
         // what an older copy left behind goes - all but a .part of this file, which resumes
         foreach (var old in Directory.GetFiles(dir).Where(f =>
@@ -73,7 +77,9 @@ internal sealed class GameFiles
                 via?.Invoke(RouteName(route, server));
                 break;
             }
-            catch (Exception ex) when (route != server && ex is HttpRequestException or IOException)
+            // A route whose headers don't come within DownloadAsync's 30 s is cancelled; that too tries the next.
+            catch (Exception ex) when (route != server && (ex is HttpRequestException or IOException
+                                       || ex is OperationCanceledException && !ct.IsCancellationRequested))
             {
                 Log.Info("games: " + route.Host + " failed (" + ex.Message + ") - trying the next way");
             }
@@ -146,7 +152,9 @@ internal sealed class GameFiles
                 via?.Invoke(RouteName(route, server));
                 return;
             }
-            catch (Exception ex) when (route != server && ex is HttpRequestException or IOException)
+            // A route whose headers don't come within DownloadAsync's 30 s is cancelled; that too tries the next.
+            catch (Exception ex) when (route != server && (ex is HttpRequestException or IOException
+                                       || ex is OperationCanceledException && !ct.IsCancellationRequested))
             {
                 Log.Info("games: " + route.Host + " failed (" + ex.Message + ") - trying the next way");
             }

@@ -66,9 +66,9 @@ internal static class SwitchMods
     private static string FolderName(Mod mod, IEnumerable<Mod> all, string sub)
     {
         string label = Safe(mod.Name, 60);
-        // The duplicate test trims names and ignores case. "Foo" and "foo " share a name and both
-        // get an id suffix, e.g. "Foo (a1b2c3)".
-        if (all.Count(m => string.Equals(m.Name.Trim(), mod.Name.Trim(), StringComparison.OrdinalIgnoreCase)) > 1)
+        // The duplicate test compares the names as folder names and ignores case. "Foo" and "foo."
+        // share a name and both get an id suffix, e.g. "Foo (a1b2c3)".
+        if (all.Count(m => string.Equals(Safe(m.Name, 60), label, StringComparison.OrdinalIgnoreCase)) > 1)
             label += " (" + mod.Id.Substring(0, Math.Min(6, mod.Id.Length)) + ")";
         return sub.Length == 0 ? label : label + " - " + Safe(sub, 60);
     }
