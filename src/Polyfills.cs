@@ -383,6 +383,12 @@ internal static class Polyfills
         public HttpStatusCode HttpStatusCode => 0;
     }
 
+    extension(ClientWebSocketOptions options)
+    {
+        /// <summary>net48 has no such option: it keeps no status to collect (HttpStatusCode above).</summary>
+        public bool CollectHttpResponseDetails { get => false; set { } }
+    }
+
     private static readonly Random SharedRandom = new();
 
     private static readonly ConditionalWeakTable<ProcessStartInfo, ArgumentCollection> ArgumentLists = new();

@@ -137,6 +137,15 @@ public class RemoteTests
         var waiting = Until(b, s => Transfer(s, "late.bin") is { } t && t.GetProperty("state").GetString() == "sending", "the waiting send");
         b.Page("remote", new { type = "transfer-cancel", id = Transfer(waiting, "late.bin")!.Value.GetProperty("id").GetString() });
         Until(b, s => Transfer(s, "late.bin") is { } t && t.GetProperty("state").GetString() == "cancelled", "the cancel");
+
+        // A receive stopped partway leaves nothing under the file's name.
+        File.WriteAllText(limits, """{"bytesPerSecond": 200000}""");
+        var slow = MakeFile(b, "slow.bin", 3_000_000);
+        b.Page("remote", new { type = "send-files", id, paths = new[] { slow } });
+        var receiving = Until(a, s => Transfer(s, "slow.bin") is { } t && t.GetProperty("done").GetInt64() > 0, "A's download under way");
+        a.Page("remote", new { type = "transfer-cancel", id = Transfer(receiving, "slow.bin")!.Value.GetProperty("id").GetString() });
+        Until(a, s => Transfer(s, "slow.bin") is { } t && t.GetProperty("state").GetString() == "cancelled", "A's download cancelled");
+        WaitFor(() => !File.Exists(Path.Combine(a.DataDir, "Hub Remote", "slow.bin")), "the cut-short file to go");
     }
 
     [Fact]

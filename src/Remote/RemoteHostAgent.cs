@@ -137,6 +137,8 @@ internal sealed class RemoteHostAgent : IDisposable
         using var socket = new ClientWebSocket();
         socket.Options.SetRequestHeader("Cookie", cookie);
         socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
+        // Without it the refused upgrade's status isn't kept, and the refusals below read as network failures.
+        socket.Options.CollectHttpResponseDetails = true;
         // The path is kept and only the scheme changes: https becomes wss, and anything else
         // becomes ws.
         var uri = new UriBuilder(new Uri(server, "/ws/remote/host"))
@@ -186,14 +188,14 @@ internal sealed class RemoteHostAgent : IDisposable
                         if (url == null) break;
                         // A missing or non-numeric size is passed as 0.
                         _app.RemoteTransfers.Receive(url, Str("name"),
-                            msg.TryGetProperty("size", out var size) && size.TryGetInt64(out var n) ? n : 0,
+                            msg.TryGetProperty("size", out var size) && size.ValueKind == JsonValueKind.Number && size.TryGetInt64(out var n) ? n : 0,
                             Str("from"), Str("sha256"));
                         break;
                     case "viewers":
                         _viewersKnown = true;
                         // A missing or non-integer count is read as 0, which makes
                         // SomeoneListening false.
-                        _viewers = msg.TryGetProperty("count", out var c) && c.TryGetInt32(out var count) ? count : 0;
+                        _viewers = msg.TryGetProperty("count", out var c) && c.ValueKind == JsonValueKind.Number && c.TryGetInt32(out var count) ? count : 0;
                         break;
                 }
             }

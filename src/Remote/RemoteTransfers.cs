@@ -333,12 +333,13 @@ internal sealed class RemoteTransfers : IDisposable
         var ct = t.Stop.Token;
         t.State = "receiving";
         Progress(t, 0);
+        string? dest = null;
         try
         {
             var cookies = await CookiesAsync();
             // The folder the window's "open folder" shows and the notice names (RemoteHostAgent.FilesFolder).
             Directory.CreateDirectory(RemoteHostAgent.FilesFolder(_app));
-            var dest = Path.Combine(RemoteHostAgent.FilesFolder(_app), t.Name);
+            dest = Path.Combine(RemoteHostAgent.FilesFolder(_app), t.Name);
             // Never overwrites an existing file. "a.txt" becomes "a (1).txt", then "a (2).txt". A
             // name starting with its only dot, like ".cfg", gets the number after it.
             for (int n = 1; File.Exists(dest); n++)
@@ -412,7 +413,13 @@ internal sealed class RemoteTransfers : IDisposable
         }
         catch (OperationCanceledException) { End(t, "cancelled"); }
         catch (Exception ex) { _app.Log("Remote receive: " + ex); End(t, "failed", ex is IOException ? "Couldn't save that file here." : ex.Message); }
-        finally { _down.Release(); }
+        finally
+        {
+            _down.Release();
+            // What came of a move that didn't finish goes, so no cut-short file sits under its name
+            // and a retry doesn't land beside it as a numbered copy.
+            if (t.State != "done" && dest is not null) try { File.Delete(dest); } catch { }
+        }
         // A move that failed says why, not only in the list.
         if (t.Error is { } message)
             _app.RunOnUi(() => _app.Notifier.ShowInfo(t.Name + " didn't arrive", message));

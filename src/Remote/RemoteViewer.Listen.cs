@@ -29,7 +29,7 @@ internal sealed partial class RemoteViewer
                     string? Str(string name) =>
                         msg.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
                     if (Str("type") == "file" && Str("url") is { } url)
-                        _app.RemoteTransfers.Receive(url, Str("name") ?? "", msg.TryGetProperty("size", out var size) && size.TryGetInt64(out var n) ? n : 0,
+                        _app.RemoteTransfers.Receive(url, Str("name") ?? "", msg.TryGetProperty("size", out var size) && size.ValueKind == JsonValueKind.Number && size.TryGetInt64(out var n) ? n : 0,
                             Str("from") ?? "the other PC", Str("sha256"));
                 }
             }

@@ -289,8 +289,9 @@ internal sealed class RemoteWindow : PageWindow
             case "wake":
                 if (id is null) break;
                 // WakeAsync returns null on success, so the success text is shown without the bad
-                // flag.
-                Note(id, await App.RemoteViewer.WakeAsync(id) ?? "Wake signal sent - it takes a moment to come up.");
+                // flag, and its failure with it.
+                var woke = await App.RemoteViewer.WakeAsync(id);
+                Note(id, woke ?? "Wake signal sent - it takes a moment to come up.", woke is not null);
                 break;
             case "forget":
                 if (id is null) break;

@@ -184,5 +184,6 @@ public sealed class AudioCapturePipe : IDisposable
     {
         try { _capture.Dispose(); } catch { }
         try { _pipe.Dispose(); } catch { }
+        _cts?.Dispose();
     }
 }

@@ -227,6 +227,8 @@ public sealed class DesktopDuplicationCapture : IFrameSource, IDisposable
         catch { }
         try { _duplication.Dispose(); }
         catch { }
+        try { _context.Dispose(); }
+        catch { }
         try { Device.Dispose(); }
         catch { }
         try { _adapter.Dispose(); }

@@ -145,7 +145,7 @@ public sealed class DirectAudioPublisher : IDisposable
                 Thread.Sleep(5);
             }
         }
-        catch (Exception) { /* capture or encoder error — stop the loop */ }
+        catch (Exception ex) { Log.Error("streaming the sound", ex); /* capture or encoder error — stop the loop */ }
     }
 
     public async Task StopAsync()

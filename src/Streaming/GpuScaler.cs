@@ -151,5 +151,6 @@ float4 Area(float2 p)
         _sampler.Dispose();
         _ps.Dispose();
         _vs.Dispose();
+        _context.Dispose();
     }
 }

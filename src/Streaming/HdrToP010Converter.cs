@@ -124,6 +124,7 @@ public sealed class HdrToP010Converter : IDisposable
         _psChroma.Dispose();
         _psLuma.Dispose();
         _vs.Dispose();
+        _context.Dispose();
     }
 
     // The conversion itself, appended below GpuScaler's area reduction.

@@ -50,143 +50,153 @@ public sealed class NvEncVideoEncoder : IDisposable
 
         _encoder = LibNvEnc.OpenEncoderForDirectX(device.NativePointer);
 
-        // Verify the hardware supports this codec...
-        if (!_encoder.GetEncodeGuids().Contains(codecGuid))
-            throw new NotSupportedException(
-                $"{(codec == VideoCodec.H265 ? "H.265" : "H.264")} is not supported by this GPU's NVENC.");
-
-        // ...and, for HDR, that it can encode the 10-bit input at all (older GPUs only take 8-bit).
-        if (hdr != null)
+        // A session that fails to set up is destroyed here: the caller gets no encoder to dispose, and
+        // the GPU has few sessions to give.
+        try
         {
-            var caps = new NvEncCapsParam
-            {
-                Version = LibNvEnc.NV_ENC_CAPS_PARAM_VER,
-                CapsToQuery = NvEncCaps.HevcEncode10bitEncode
-            };
-            int supported = 0;
-            _encoder.GetEncodeCaps(codecGuid, ref caps, ref supported);
-            if (supported == 0)
+            // Verify the hardware supports this codec...
+            if (!_encoder.GetEncodeGuids().Contains(codecGuid))
                 throw new NotSupportedException(
-                    "This GPU's NVENC can't encode 10-bit H.265, which HDR needs (GTX 10-series / Pascal or newer).");
-        }
+                    $"{(codec == VideoCodec.H265 ? "H.265" : "H.264")} is not supported by this GPU's NVENC.");
 
-        // Any unrecognised speed name falls back to index 2 (P4), so the switch always yields an
-        // index within the five-entry array below.
-        int speedIdx = encoderSpeed switch
-        {
-            "Fastest" => 0,
-            "Fast" => 1,
-            "Quality" => 3,
-            "Best Quality" => 4,
-            _ => 2 // Balanced - P4
-        };
-        Guid preset = new[] { NvEncPresetGuids.P1, NvEncPresetGuids.P2, NvEncPresetGuids.P4,
-                              NvEncPresetGuids.P6, NvEncPresetGuids.P7 }[speedIdx];
-        // Any unrecognised latency mode gets LowLatency tuning.
-        NvEncTuningInfo tuning = latencyMode switch
-        {
-            "UltraLowLatency" => NvEncTuningInfo.UltraLowLatency,
-            "Normal" => NvEncTuningInfo.HighQuality,
-            _ => NvEncTuningInfo.LowLatency
-        };
-
-        var presetConfig = _encoder.GetEncodePresetConfigEx(codecGuid, preset, tuning).PresetCfg;
-        const int intervalSec = 2;
-        // Worked example: 60 fps gives a 120-frame GOP. The IDR period is set to the same value
-        // below, so every GOP starts with a keyframe.
-        uint gop = (uint)(fps * intervalSec);
-        presetConfig.GopLength = gop;
-        presetConfig.FrameIntervalP = 1; // no B-frames, keep latency low
-
-        // Streaming rate control: the preset ships lookahead on, which buffers frames - off for low latency.
-        // VBV buffer size = how many ms of bitrate the encoder may emit at once; stays fixed across bitrate changes
-        // (same bits per frame, so decoder buffering is unchanged when the bitrate ramps).
-        presetConfig.RcParams.EnableLookahead = false;
-        // The kbps-to-bps product is computed in uint, so the input must stay below about 4.29
-        // million kbps to avoid wrapping.
-        presetConfig.RcParams.AverageBitRate = (uint)bitrateKbps * 1000;
-        // Cap the peak at the average so a scene change can't burst past what the link can move in real time.
-        presetConfig.RcParams.MaxBitRate = (uint)bitrateKbps * 1000;
-        presetConfig.RcParams.VbvBufferSize = VbvBits(bitrateKbps);
-        presetConfig.RcParams.RateControlMode = NvEncParamsRcMode.Cbr;
-
-        if (codec == VideoCodec.H265)
-        {
-            ref var hevc = ref presetConfig.EncodeCodecConfig.HevcConfig;
-            // SPS/PPS are repeated with each IDR so a receiver that joins mid-stream can start
-            // decoding at the next keyframe.
-            hevc.RepeatSPSPPS = true;
-            hevc.IdrPeriod = gop;
+            // ...and, for HDR, that it can encode the 10-bit input at all (older GPUs only take 8-bit).
             if (hdr != null)
             {
-                presetConfig.ProfileGuid = NvEncProfileGuids.HevcMain10;
-                hevc.InputBitDepth = NvEncBitDepth.Bit10;
-                hevc.OutputBitDepth = NvEncBitDepth.Bit10;
-                // HDR: BT.2020 primaries + SMPTE 2084 (PQ) transfer + BT.2020 non-const matrix, so the display tone-maps.
-                SetVui(ref hevc.HevcVUIParameters, NvEncVuiColorPrimaries.Bt2020,
-                       NvEncVuiTransferCharacteristic.Smpte2084, NvEncVuiMatrixCoeffs.Bt2020Ncl);
+                var caps = new NvEncCapsParam
+                {
+                    Version = LibNvEnc.NV_ENC_CAPS_PARAM_VER,
+                    CapsToQuery = NvEncCaps.HevcEncode10bitEncode
+                };
+                int supported = 0;
+                _encoder.GetEncodeCaps(codecGuid, ref caps, ref supported);
+                if (supported == 0)
+                    throw new NotSupportedException(
+                        "This GPU's NVENC can't encode 10-bit H.265, which HDR needs (GTX 10-series / Pascal or newer).");
+            }
+
+            // Any unrecognised speed name falls back to index 2 (P4), so the switch always yields an
+            // index within the five-entry array below.
+            int speedIdx = encoderSpeed switch
+            {
+                "Fastest" => 0,
+                "Fast" => 1,
+                "Quality" => 3,
+                "Best Quality" => 4,
+                _ => 2 // Balanced - P4
+            };
+            Guid preset = new[] { NvEncPresetGuids.P1, NvEncPresetGuids.P2, NvEncPresetGuids.P4,
+                                  NvEncPresetGuids.P6, NvEncPresetGuids.P7 }[speedIdx];
+            // Any unrecognised latency mode gets LowLatency tuning.
+            NvEncTuningInfo tuning = latencyMode switch
+            {
+                "UltraLowLatency" => NvEncTuningInfo.UltraLowLatency,
+                "Normal" => NvEncTuningInfo.HighQuality,
+                _ => NvEncTuningInfo.LowLatency
+            };
+
+            var presetConfig = _encoder.GetEncodePresetConfigEx(codecGuid, preset, tuning).PresetCfg;
+            const int intervalSec = 2;
+            // Worked example: 60 fps gives a 120-frame GOP. The IDR period is set to the same value
+            // below, so every GOP starts with a keyframe.
+            uint gop = (uint)(fps * intervalSec);
+            presetConfig.GopLength = gop;
+            presetConfig.FrameIntervalP = 1; // no B-frames, keep latency low
+
+            // Streaming rate control: the preset ships lookahead on, which buffers frames - off for low latency.
+            // VBV buffer size = how many ms of bitrate the encoder may emit at once; stays fixed across bitrate changes
+            // (same bits per frame, so decoder buffering is unchanged when the bitrate ramps).
+            presetConfig.RcParams.EnableLookahead = false;
+            // The kbps-to-bps product is computed in uint, so the input must stay below about 4.29
+            // million kbps to avoid wrapping.
+            presetConfig.RcParams.AverageBitRate = (uint)bitrateKbps * 1000;
+            // Cap the peak at the average so a scene change can't burst past what the link can move in real time.
+            presetConfig.RcParams.MaxBitRate = (uint)bitrateKbps * 1000;
+            presetConfig.RcParams.VbvBufferSize = VbvBits(bitrateKbps);
+            presetConfig.RcParams.RateControlMode = NvEncParamsRcMode.Cbr;
+
+            if (codec == VideoCodec.H265)
+            {
+                ref var hevc = ref presetConfig.EncodeCodecConfig.HevcConfig;
+                // SPS/PPS are repeated with each IDR so a receiver that joins mid-stream can start
+                // decoding at the next keyframe.
+                hevc.RepeatSPSPPS = true;
+                hevc.IdrPeriod = gop;
+                if (hdr != null)
+                {
+                    presetConfig.ProfileGuid = NvEncProfileGuids.HevcMain10;
+                    hevc.InputBitDepth = NvEncBitDepth.Bit10;
+                    hevc.OutputBitDepth = NvEncBitDepth.Bit10;
+                    // HDR: BT.2020 primaries + SMPTE 2084 (PQ) transfer + BT.2020 non-const matrix, so the display tone-maps.
+                    SetVui(ref hevc.HevcVUIParameters, NvEncVuiColorPrimaries.Bt2020,
+                           NvEncVuiTransferCharacteristic.Smpte2084, NvEncVuiMatrixCoeffs.Bt2020Ncl);
+                }
+                else
+                {
+                    presetConfig.ProfileGuid = NvEncProfileGuids.HevcMain;
+                    SetSdrVui(ref hevc.HevcVUIParameters);
+                }
             }
             else
             {
-                presetConfig.ProfileGuid = NvEncProfileGuids.HevcMain;
-                SetSdrVui(ref hevc.HevcVUIParameters);
+                ref var h264 = ref presetConfig.EncodeCodecConfig.H264Config;
+                h264.RepeatSPSPPS = true;
+                h264.IdrPeriod = gop;
+                SetSdrVui(ref h264.H264VUIParameters);
+            }
+
+            var initParams = new NvEncInitializeParams
+            {
+                Version = LibNvEnc.NV_ENC_INITIALIZE_PARAMS_VER,
+                EncodeGuid = codecGuid,
+                EncodeHeight = (uint)height,
+                EncodeWidth = (uint)width,
+                MaxEncodeHeight = (uint)height,
+                MaxEncodeWidth = (uint)width,
+                DarHeight = (uint)height,
+                DarWidth = (uint)width,
+                FrameRateNum = (uint)fps,
+                FrameRateDen = 1,
+                ReportSliceOffsets = false,
+                EnableSubFrameWrite = false,
+                PresetGuid = preset,
+                EnableEncodeAsync = 0, // synchronous
+                EnablePTD = 1,
+                EnableWeightedPrediction = true,
+                EncodeConfig = &presetConfig,
+                TuningInfo = tuning
+            };
+            _encoder.InitializeEncoder(ref initParams);
+            // The config and init params are stored only after InitializeEncoder succeeds, because
+            // Reconfigure starts from these copies.
+            _config = presetConfig;
+            _initParams = initParams;
+            BitrateKbps = bitrateKbps;
+
+            // HDR: the display's mastering-display colour volume and content light levels, on every frame, so decoders tone-map.
+            if (hdr != null)
+            {
+                var masteringSei = MasteringDisplaySei(hdr);
+                var cllSei = ContentLightLevelSei(hdr);
+                _seiBytes = (byte*)System.Runtime.InteropServices.NativeMemory.Alloc((nuint)(masteringSei.Length + cllSei.Length));
+                masteringSei.CopyTo(new Span<byte>(_seiBytes, masteringSei.Length));
+                cllSei.CopyTo(new Span<byte>(_seiBytes + masteringSei.Length, cllSei.Length));
+                // The payload array and its bytes are native memory so their addresses stay fixed for
+                // every EncodePicture call; both are freed in Dispose.
+                _seiPayloads = (NvEncSeiPayload*)System.Runtime.InteropServices.NativeMemory.Alloc(2, (nuint)sizeof(NvEncSeiPayload));
+                _seiPayloads[0] = new NvEncSeiPayload
+                {
+                    PayloadSize = (uint)masteringSei.Length, PayloadType = MasteringDisplaySeiType, payload = _seiBytes
+                };
+                _seiPayloads[1] = new NvEncSeiPayload
+                {
+                    PayloadSize = (uint)cllSei.Length, PayloadType = ContentLightLevelSeiType, payload = _seiBytes + masteringSei.Length
+                };
             }
         }
-        else
+        catch
         {
-            ref var h264 = ref presetConfig.EncodeCodecConfig.H264Config;
-            h264.RepeatSPSPPS = true;
-            h264.IdrPeriod = gop;
-            SetSdrVui(ref h264.H264VUIParameters);
-        }
-
-        var initParams = new NvEncInitializeParams
-        {
-            Version = LibNvEnc.NV_ENC_INITIALIZE_PARAMS_VER,
-            EncodeGuid = codecGuid,
-            EncodeHeight = (uint)height,
-            EncodeWidth = (uint)width,
-            MaxEncodeHeight = (uint)height,
-            MaxEncodeWidth = (uint)width,
-            DarHeight = (uint)height,
-            DarWidth = (uint)width,
-            FrameRateNum = (uint)fps,
-            FrameRateDen = 1,
-            ReportSliceOffsets = false,
-            EnableSubFrameWrite = false,
-            PresetGuid = preset,
-            EnableEncodeAsync = 0, // synchronous
-            EnablePTD = 1,
-            EnableWeightedPrediction = true,
-            EncodeConfig = &presetConfig,
-            TuningInfo = tuning
-        };
-        _encoder.InitializeEncoder(ref initParams);
-        // The config and init params are stored only after InitializeEncoder succeeds, because
-        // Reconfigure starts from these copies.
-        _config = presetConfig;
-        _initParams = initParams;
-        BitrateKbps = bitrateKbps;
-
-        // HDR: the display's mastering-display colour volume and content light levels, on every frame, so decoders tone-map.
-        if (hdr != null)
-        {
-            var masteringSei = MasteringDisplaySei(hdr);
-            var cllSei = ContentLightLevelSei(hdr);
-            _seiBytes = (byte*)System.Runtime.InteropServices.NativeMemory.Alloc((nuint)(masteringSei.Length + cllSei.Length));
-            masteringSei.CopyTo(new Span<byte>(_seiBytes, masteringSei.Length));
-            cllSei.CopyTo(new Span<byte>(_seiBytes + masteringSei.Length, cllSei.Length));
-            // The payload array and its bytes are native memory so their addresses stay fixed for
-            // every EncodePicture call; both are freed in Dispose.
-            _seiPayloads = (NvEncSeiPayload*)System.Runtime.InteropServices.NativeMemory.Alloc(2, (nuint)sizeof(NvEncSeiPayload));
-            _seiPayloads[0] = new NvEncSeiPayload
-            {
-                PayloadSize = (uint)masteringSei.Length, PayloadType = MasteringDisplaySeiType, payload = _seiBytes
-            };
-            _seiPayloads[1] = new NvEncSeiPayload
-            {
-                PayloadSize = (uint)cllSei.Length, PayloadType = ContentLightLevelSeiType, payload = _seiBytes + masteringSei.Length
-            };
+            _encoder.DestroyEncoder();
+            throw;
         }
     }
 

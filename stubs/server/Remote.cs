@@ -2,9 +2,9 @@
 // known by its id and the SHA-256 of its key), their live lines (the WebSockets /ws/remote/host of a sharing PC and
 // /ws/remote/viewer?host=<id> of an app listening to one), wake (a magic packet, logged in remote-wakes.json) and
 // forget, the files sent between them (remote-files/ and remote-files.json), and the remote desktops on offer
-// (remote-desktop-targets.json). remote.json holds this Hub's limits: "spaceBytes" (room for the files it holds)
-// and "uploads" (sends taken at once, 2 unless set). /api/media/lan and /direct are not here: this Hub has no
-// such doors, so they answer 404.
+// (remote-desktop-targets.json). remote.json holds this Hub's limits: "spaceBytes" (room for the files it holds),
+// "uploads" (sends taken at once, 2 unless set) and "bytesPerSecond" (how fast its files go out, as a slow link;
+// at once unless set). /api/media/lan and /direct are not here: this Hub has no such doors, so they answer 404.
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
@@ -335,6 +335,6 @@ internal sealed partial class Server
     {
         if (RemoteAdmin(call) is null) return;
         if (call["id"].Any(c => !Uri.IsHexDigit(c))) { call.Status(404, "no such file"); return; }
-        call.File(Path.Combine(Data, "remote-files", call["id"]));
+        call.File(Path.Combine(Data, "remote-files", call["id"]), bytesPerSecond: (long?)Read<JsonObject>("remote.json")["bytesPerSecond"] ?? 0);
     }
 }
