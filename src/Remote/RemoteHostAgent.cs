@@ -58,8 +58,8 @@ internal sealed class RemoteHostAgent : IDisposable
                 _app.Settings.RemoteHostId = Guid.NewGuid().ToString("N");
                 _app.Settings.Save();
             }
-            _stop = new CancellationTokenSource();
-            _ = Task.Run(() => RunAsync(_stop.Token));
+            var stop = _stop = new CancellationTokenSource();
+            _ = Task.Run(() => RunAsync(stop.Token));
         }
         else
         {

@@ -239,7 +239,7 @@ internal sealed class RemoteTransfers : IDisposable
                 if (ct.IsCancellationRequested) break;
                 try
                 {
-                    if (t.Route.Length == 0) t.Route = RouteName(server);
+                    t.Route = RouteName(server);
                     // The route cookie names the chosen door's authority. The stored cookies are
                     // only updated when the call reports a change.
                     if (DolphinTool.Cookie(ref cookies, _app.Settings.ServerUri, SharedServer.RouteCookie,
@@ -356,7 +356,7 @@ internal sealed class RemoteTransfers : IDisposable
                 if (ct.IsCancellationRequested) break;
                 try
                 {
-                    if (t.Route.Length == 0) t.Route = RouteName(server);
+                    t.Route = RouteName(server);
                     if (DolphinTool.Cookie(ref cookies, _app.Settings.ServerUri, SharedServer.RouteCookie,
                         Uri.EscapeDataString(server.GetLeftPart(UriPartial.Authority))))
                         _app.Main.SetServerCookies(cookies);

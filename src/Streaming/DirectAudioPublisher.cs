@@ -156,7 +156,7 @@ public sealed class DirectAudioPublisher : IDisposable
         if (_writerTask != null) { try { await _writerTask.ConfigureAwait(false); } catch { } }
     }
 
-    public void Dispose() { try { _capture.Dispose(); } catch { } }
+    public void Dispose() { try { _capture.Dispose(); } catch { } _cts?.Dispose(); }
 }
 
 /// <summary>Downmix a surround float stream (5.1/7.1) to stereo using BS.775 coefficients:
