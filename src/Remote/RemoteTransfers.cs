@@ -405,7 +405,7 @@ internal sealed class RemoteTransfers : IDisposable
                 catch (Exception ex) when (ex is IOException or HttpRequestException or OperationCanceledException or InvalidOperationException or ObjectDisposedException)
                 {
                     if (ct.IsCancellationRequested) throw;
-                    _app.Log("Remote receive over " + (t.Route.Length > 0 ? t.Route : RouteName(server)) + ": " + ex.Message);
+                    _app.Log("Remote receive over " + t.Route + ": " + ex.Message);
                     continue;
                 }
             }
