@@ -81,7 +81,7 @@ internal sealed class SettingsWindow : PageWindow
     protected override void OnMessage(JsonElement msg)
     {
         var app = App;
-        var type = msg.TryGetProperty("type", out var type0) ? type0.GetString() : null;
+        var type = msg.TryGetProperty("type", out var typeEl) ? typeEl.GetString() : null;
 
         switch (type)
         {
