@@ -129,38 +129,38 @@ internal sealed class SettingsWindow : PageWindow
                 return;
 
             case "set-choice":
-                var key2 = msg.TryGetProperty("key", out var key2el) ? key2el.GetString() : null;
-                var value2 = msg.TryGetProperty("value", out var value2el) && value2el.ValueKind == JsonValueKind.String ? value2el.GetString() : null;
-                switch (key2)
+                var setting = msg.TryGetProperty("key", out var settingEl) ? settingEl.GetString() : null;
+                var choice = msg.TryGetProperty("value", out var choiceEl) && choiceEl.ValueKind == JsonValueKind.String ? choiceEl.GetString() : null;
+                switch (setting)
                 {
                     case "ReplaySeconds":
                         // Only the replay lengths the page offers are accepted, in seconds. Any
                         // other value returns without changing or applying anything.
-                        if (!int.TryParse(value2, out var s2) || s2 is not (15 or 30 or 60 or 120)) return;
-                        app.Settings.ReplaySeconds = s2;
+                        if (!int.TryParse(choice, out var seconds) || seconds is not (15 or 30 or 60 or 120)) return;
+                        app.Settings.ReplaySeconds = seconds;
                         break;
                     case "ReplayFps":
-                        if (value2 is not ("30" or "60")) return;
+                        if (choice is not ("30" or "60")) return;
                         // int.Parse can't fail here, because the pattern above admits only "30" or
                         // "60".
-                        app.Settings.ReplayFps = int.Parse(value2);
+                        app.Settings.ReplayFps = int.Parse(choice);
                         break;
                     case "ReplayResolution":
-                        if (value2 is not ("Native" or "2160p" or "1440p" or "1080p" or "720p")) return;
-                        app.Settings.ReplayResolution = value2;
+                        if (choice is not ("Native" or "2160p" or "1440p" or "1080p" or "720p")) return;
+                        app.Settings.ReplayResolution = choice;
                         break;
                     case "ReplayCodec":
-                        if (value2 is not ("H.265" or "H.264")) return;
-                        app.Settings.ReplayCodec = value2;
+                        if (choice is not ("H.265" or "H.264")) return;
+                        app.Settings.ReplayCodec = choice;
                         break;
                     case "PrecacheKeepHours":
-                        if (value2 is not ("24" or "48" or "168" or "0")) return;  // 0 = keep until deleted
-                        app.Settings.PrecacheKeepHours = int.Parse(value2);
+                        if (choice is not ("24" or "48" or "168" or "0")) return;  // 0 = keep until deleted
+                        app.Settings.PrecacheKeepHours = int.Parse(choice);
                         break;
                     default:
                         return;
                 }
-                app.ApplySetting(key2!);
+                app.ApplySetting(setting!);
                 return;
 
             case "set-hotkey":
