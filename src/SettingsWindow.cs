@@ -204,7 +204,7 @@ internal sealed class SettingsWindow : PageWindow
             case "hotkey-recording":
                 {
                     var on = msg.TryGetProperty("on", out var onEl) && onEl.ValueKind == JsonValueKind.True;
-                    if (msg.TryGetProperty("which", out var whichR) && whichR.GetString() == "replay") app.Replay.Suspend(on);
+                    if (msg.TryGetProperty("which", out var which) && which.GetString() == "replay") app.Replay.Suspend(on);
                     else app.Screenshots.Suspend(on);
                     return;
                 }
