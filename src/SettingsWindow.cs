@@ -241,11 +241,11 @@ internal sealed class SettingsWindow : PageWindow
 
             case "switch-set":
                 {
-                    var key3 = Str(msg, "key");
+                    var switchKey = Str(msg, "key");
                     var val = Str(msg, "value");
                     // A rejected key or value posts nothing, so the page keeps showing what it
                     // sent until the next push.
-                    if (key3 is null || val is null || !SwitchSettings.Set(key3, val)) return;
+                    if (switchKey is null || val is null || !SwitchSettings.Set(switchKey, val)) return;
                     PostState();
                     return;
                 }
