@@ -492,7 +492,7 @@ internal sealed class SettingsWindow : PageWindow
                 choices = Games.SwitchSettings.Choices.Select(c => new
                 {
                     key = c.Key, label = c.Label, hint = c.Hint,
-                    options = c.Options.Select(o => new { value = o.Item1, label = o.Item2 }),
+                    options = c.Options.Select(o => new { value = o.Value, label = o.Name }),
                 }),
                 lichii = Games.DolphinTool.Installed(app.Options.DataDir, Games.DolphinTool.Lichii) is not null,
                 isSwitch = app.Native.IsSwitch,
