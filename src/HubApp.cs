@@ -298,7 +298,7 @@ internal sealed class HubApp : ApplicationContext
     /// <summary>Opens a window, or focuses it when it is already open.</summary>
     private void Open<T>(string id, Func<T> create, Action<T> open) where T : PageWindow
     {
-        if (_windows.TryGetValue(id, out var open1)) { open1.Focus(); return; }
+        if (_windows.TryGetValue(id, out var existing)) { existing.Focus(); return; }
         var window = create();
         _windows[id] = window;
         window.Closed += () => _windows.Remove(id);
