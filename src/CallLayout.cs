@@ -114,7 +114,7 @@ internal static class CallLayout
                 }
                 else if (value.ValueKind == JsonValueKind.Object)
                 {
-                    var current2 = result["styles"] as JsonObject;
+                    var styles = result["styles"] as JsonObject;
                     foreach (var sp in value.EnumerateObject())
                     {
                         if (!Styles.Contains(sp.Name))
@@ -123,26 +123,26 @@ internal static class CallLayout
                         }
                         if (sp.Value.ValueKind == JsonValueKind.Null)
                         {
-                            current2?.Remove(sp.Name);
+                            styles?.Remove(sp.Name);
                             continue;
                         }
                         // A style keeps only its own known settings. One left with none is
                         // removed, and so is an empty "styles".
-                        var merged = MergeStyle(current2?[sp.Name] as JsonObject, sp.Value);
-                        if (current2 == null)
+                        var merged = MergeStyle(styles?[sp.Name] as JsonObject, sp.Value);
+                        if (styles == null)
                         {
-                            result["styles"] = current2 = new JsonObject();
+                            result["styles"] = styles = new JsonObject();
                         }
                         if (merged.Count > 0)
                         {
-                            current2[sp.Name] = merged;
+                            styles[sp.Name] = merged;
                         }
                         else
                         {
-                            current2.Remove(sp.Name);
+                            styles.Remove(sp.Name);
                         }
                     }
-                    if (current2 != null && current2.Count == 0)
+                    if (styles != null && styles.Count == 0)
                     {
                         result.Remove("styles");
                     }
