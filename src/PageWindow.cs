@@ -76,7 +76,7 @@ internal abstract class PageWindow
         if (ev != "page" || !m.TryGetProperty("json", out var p) || p.GetString() is not { } json) return;
         // The document is disposed after OnMessage, so the element must not be kept past the call.
         // Parse and handler errors are logged, not rethrown.
-        try { using var _ = JsonDocument.Parse(json); OnMessage(_.RootElement); }
+        try { using var doc = JsonDocument.Parse(json); OnMessage(doc.RootElement); }
         catch (Exception ex) { Log.Error(_id + " window message", ex); }
     }
 
