@@ -36,7 +36,7 @@ public sealed class AppSettings
 {
     public const string DefaultServerUrl = "https://media.hubserver.example";
 
-    public string ServerUrl { get; set; } = "https://media.hubserver.example";
+    public string ServerUrl { get; set; } = DefaultServerUrl;
     public bool StartWithWindows { get; set; } = true;
     public bool RunInBackground { get; set; } = true;
     public bool AutoUpdate { get; set; } = true;
