@@ -311,7 +311,7 @@ internal sealed class BrowserHost : IDisposable
         // Pending requests fail with an IOException instead of waiting out their own timeouts.
         foreach (var (id, waiting) in _requests)
         {
-            if (_requests.TryRemove(id, out var gone))
+            if (_requests.TryRemove(id, out _))
             {
                 waiting.TrySetException(new IOException("The browser closed."));
             }
