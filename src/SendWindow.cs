@@ -82,7 +82,7 @@ internal sealed class SendWindow : PageWindow
             type = "state",
             files,
             skipped = _send.SkippedFolders,
-            maxSize = 500,
+            maxSize = SendFiles.MaxFiles,
             serverReady = App.Main.PageReady, // without a connection there is nobody to send to
             users = _send.Targets,
             sending = _sending,
