@@ -75,7 +75,7 @@ internal sealed class DiscordPresence : IDisposable
         var kind = Str(msg, "kind");
         var npMusic = kind == "music" || kind == "youtube";
         // Only music and YouTube with a non-empty title count. Anything else clears the track.
-        var parsed = npMusic && Str(msg, "title") is { Length: > 0 } nt
+        _nowPlaying = npMusic && Str(msg, "title") is { Length: > 0 } nt
             ? new NowPlaying(
                 kind!,
                 Cap(nt, 128),
@@ -85,7 +85,6 @@ internal sealed class DiscordPresence : IDisposable
                 msg.TryGetProperty("paused", out var pz) && pz.ValueKind == JsonValueKind.True,
                 DateTime.UtcNow)
             : null;
-        _nowPlaying = parsed;
         Update();
     }
 
