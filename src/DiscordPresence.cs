@@ -235,19 +235,19 @@ internal sealed class DiscordPresence : IDisposable
             // Current position in seconds, advanced by the wall time since the last report unless
             // paused.
             var at = watching.Time + (watching.Paused ? 0 : (DateTime.UtcNow - watching.At).TotalSeconds);
-            var now = DateTime.UtcNow.AddSeconds(-at);          // Discord draws the bar forward from `start`
+            var start = DateTime.UtcNow.AddSeconds(-at);        // Discord draws the bar forward from `start`
             // A tick is 100 ns, so 50e6 ticks is 5 s. A start of 12:00:07.3 becomes 12:00:05.0, so
             // the serialized activity keeps the same key from one 15 s tick to the next and isn't
             // resent.
-            now = new DateTime(now.Ticks - now.Ticks % (long)50e6, DateTimeKind.Utc);   // rounded to 5 s, so the activity stays the same between ticks and isn't resent
+            start = new DateTime(start.Ticks - start.Ticks % (long)50e6, DateTimeKind.Utc);   // rounded to 5 s, so the activity stays the same between ticks and isn't resent
             return new Dictionary<string, object?>
             {
                 ["type"] = 3,                                                  // "Watching …"
                 ["details"] = s.DiscordTitles ? Cap(watching.Title, 128) : "A film or show",
                 ["state"] = watching.Paused ? "Paused" : s.DiscordTitles && watching.Subtitle is { Length: > 0 } ws ? Cap(ws, 128) : "Media Library",
                 ["timestamps"] = !watching.Paused && s.DiscordTimes
-                    ? watching.Duration is { } dur ? new { start = Unix(now), end = Unix(now.AddSeconds(dur)) }
-                                                   : new { start = Unix(now), end = Unix(now.AddDays(1)) }
+                    ? watching.Duration is { } dur ? new { start = Unix(start), end = Unix(start.AddSeconds(dur)) }
+                                                   : new { start = Unix(start), end = Unix(start.AddDays(1)) }
                     : null,
                 ["assets"] = new { large_image = origin + "/discord/hub.png", large_text = "Media Library" }
             }.Where(kv => kv.Value is not null).ToDictionary(kv => kv.Key, kv => kv.Value);
@@ -257,10 +257,10 @@ internal sealed class DiscordPresence : IDisposable
             // The position is in ms and the elapsed time in s. 90,000 ms paused gives 90 s.
             // Playing, it adds the seconds since the report.
             var at = np.PositionMs / 1000 + (np.Paused ? 0 : (DateTime.UtcNow - np.At).TotalSeconds);
-            var now = DateTime.UtcNow.AddSeconds(-at);
-            now = new DateTime(now.Ticks - now.Ticks % (long)50e6, DateTimeKind.Utc);  // see the note above
+            var start = DateTime.UtcNow.AddSeconds(-at);
+            start = new DateTime(start.Ticks - start.Ticks % (long)50e6, DateTimeKind.Utc);  // see the note above
             object? timestamps = !np.Paused && s.DiscordTimes
-                ? np.DurationMs is { } dur ? new { start = Unix(now), end = Unix(now.AddMilliseconds(dur)) } : new { start = Unix(now) }
+                ? np.DurationMs is { } dur ? new { start = Unix(start), end = Unix(start.AddMilliseconds(dur)) } : new { start = Unix(start) }
                 : null;
             var isMusic = np.Kind == "music";
             return new Dictionary<string, object?>
