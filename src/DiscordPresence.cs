@@ -198,7 +198,7 @@ internal sealed class DiscordPresence : IDisposable
     /// <summary>The status that should be on the profile right now, or null for "nothing".</summary>
     object? Activity()
     {
-        long Unix(DateTime ct) => new DateTimeOffset(ct).ToUnixTimeSeconds();
+        long Unix(DateTime time) => new DateTimeOffset(time).ToUnixTimeSeconds();
 
         var s = _app.Settings;
         if (!s.DiscordPresence) return null;                       // off → clear whatever's showing
