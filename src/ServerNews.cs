@@ -20,7 +20,7 @@ internal sealed class ServerNews : IDisposable
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
     private readonly HubApp _app;
     private readonly System.Threading.Timer _timer;
-    private bool _button;
+    private bool _buttonShown;
     private readonly string _file;           // which stream's file: announcements or android
     private readonly bool _android;
 
@@ -136,13 +136,13 @@ internal sealed class ServerNews : IDisposable
         Loaded = true;
         // This also publishes when the button state flips just because time passed, for example
         // when an entry becomes older than 24 hours.
-        if (changed || ShowButton != _button) Publish();
+        if (changed || ShowButton != _buttonShown) Publish();
     }
 
     /// <summary>
     /// Changed is raised through RunOnUi because the refresh runs on a timer thread.
     /// </summary>
-    private void Publish() { _button = ShowButton; _app.RunOnUi(() => Changed?.Invoke()); }
+    private void Publish() { _buttonShown = ShowButton; _app.RunOnUi(() => Changed?.Invoke()); }
 
     private static string? Str(JsonElement e, string name)
         => e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
