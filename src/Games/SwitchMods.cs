@@ -127,15 +127,15 @@ internal static class SwitchMods
         // A single top-level exefs, romfs or cheats anywhere makes the whole archive one mod.
         // Subfolder splitting is then skipped.
         bool atTop = names.Any(n => IsPart(n.Split('/')[0]));
-        var parts2 = atTop
+        var parts = atTop
             ? new List<(string Prefix, string ModDir)> { ("", "") }
             : names.Select(n => n.Split('/'))
                 .Where(p => p.Length > 2 && IsPart(p[1]))
                 .Select(p => p[0]).Distinct(StringComparer.Ordinal)
                 .Select(d => (Prefix: d + "/", ModDir: d)).ToList();
-        if (parts2.Count == 0)
+        if (parts.Count == 0)
             throw new InvalidDataException($"The mod \"{mod.Name}\" has no exefs, romfs or cheats folder.");
-        foreach (var (prefix, modDir) in parts2)
+        foreach (var (prefix, modDir) in parts)
         {
             string wanted = Path.Combine(titleDir, FolderName(mod, all, modDir));
             // Unpacking goes into a dot-prefixed working folder. A half-written mod never appears
