@@ -20,8 +20,8 @@ static class GameAudio
             {
                 AudioSessionManager sm = dev.AudioSessionManager;
                 // Refreshed so sessions opened after the manager was created are included.
-                sm.RefreshSessions(); SessionCollection scc = sm.Sessions;
-                for (int j = 0; j < scc.Count; j++) if (scc[j].GetProcessID == pid) all.Add(scc[j]);
+                sm.RefreshSessions(); SessionCollection sessions = sm.Sessions;
+                for (int j = 0; j < sessions.Count; j++) if (sessions[j].GetProcessID == pid) all.Add(sessions[j]);
             }
             catch { }
         }
@@ -44,10 +44,10 @@ static class GameAudio
         try
         {
             List<AudioSessionControl> all = Sessions(pid);
-            foreach (AudioSessionControl ssi in all)
+            foreach (AudioSessionControl session in all)
             {
-                if (volume is float v) ssi.SimpleAudioVolume.Volume = Math.Clamp(v, 0f, 1f);
-                if (muted is bool m) ssi.SimpleAudioVolume.Mute = m;
+                if (volume is float v) session.SimpleAudioVolume.Volume = Math.Clamp(v, 0f, 1f);
+                if (muted is bool m) session.SimpleAudioVolume.Mute = m;
             }
             // If a session throws partway, earlier sessions keep their new values and false is
             // returned.
