@@ -134,7 +134,7 @@ internal static class DolphinTool
                     throw new InvalidDataException($"{kind.Name}'s download doesn't have {kind.Name} in it.");
                 File.Delete(zipPath);
 
-                // A folder here has no exe, since line 87 returned otherwise. It is a broken copy
+                // A folder here has no exe, since the check above returned otherwise. It is a broken copy
                 // and is replaced.
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
                 Directory.Move(extracted, dir);

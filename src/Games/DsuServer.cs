@@ -224,7 +224,7 @@ internal sealed class DsuServer : IDisposable
         }
         var d = ms.ToArray();
         // The length counts everything after the 16-byte header. The CRC is computed next, with
-        // its own field still zero from line 371.
+        // its own field still zero from the header written above.
         BitConverter.GetBytes((ushort)(d.Length - 16)).CopyTo(d, 6);
         BitConverter.GetBytes(Crc32(d)).CopyTo(d, 8);
         return d;
