@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using DispatchItem = (System.DateTime WhenUtc, HubDesktop.Downloads.DownloadsService.Row Row);
+using DatedRow = (System.DateTime WhenUtc, HubDesktop.Downloads.DownloadsService.Row Row);
 
 namespace HubDesktop.Downloads;
 
@@ -339,7 +339,7 @@ internal sealed class DownloadsService
 
     public IReadOnlyList<Row> Rows()
     {
-        var ordered = new List<DispatchItem>();
+        var ordered = new List<DatedRow>();
         foreach (var d in _browsed) ordered.Add((d.StartedUtc, BrowserRow(d)));
         foreach (var item in _app.Precache.Items)
         {
