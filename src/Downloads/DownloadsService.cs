@@ -358,7 +358,7 @@ internal sealed class DownloadsService
     private static Row EncodeRow(EncodeDownloadService.Job job) => job.State switch
     {
         "done" => new Row("e" + job.Id, job.Name, "Done · " + Size(job.Size ?? job.Received) + " · in " + FolderName(job.Path), null, false, false,
-        [(("open", "Open")), (("folder", "Show in folder"))]),
+        [("open", "Open"), ("folder", "Show in folder")]),
         "cancelled" => new Row("e" + job.Id, job.Name, "Cancelled", null, false, false, Array.Empty<(string, string)>()),
         "failed" => new Row("e" + job.Id, job.Name, "Didn't finish: " + job.Error, null, false, true, Array.Empty<(string, string)>()),
         "starting" => new Row("e" + job.Id, job.Name, "Smaller copy · asking the server…", null, true, false, [("cancel", "Cancel")]),
