@@ -80,10 +80,9 @@ internal sealed class DownloadsService
         if (job.State == "done") _lastDone = job.Path;
         // Key is left empty because Remember assigns it. Any state other than done or cancelled is
         // recorded as failed.
-        var finished = new Finished { Key = "", Kind = "copy", Name = job.Name, Path = job.Path, Size = job.Size ?? job.Received,
+        Remember(new Finished { Key = "", Kind = "copy", Name = job.Name, Path = job.Path, Size = job.Size ?? job.Received,
             State = job.State is "done" or "cancelled" ? job.State : "failed", Error = job.Error,
-            Label = job.Label, StartedUtc = job.StartedUtc, FinishedUtc = job.FinishedUtc ?? DateTime.UtcNow };
-        Remember(finished);
+            Label = job.Label, StartedUtc = job.StartedUtc, FinishedUtc = job.FinishedUtc ?? DateTime.UtcNow });
         if (job.State == "done") Announce(job.Name, job.Path, true, null, "A smaller copy didn't download");
         else if (job.State == "failed") Announce(job.Name, job.Path, false, job.Error ?? job.Name, "A smaller copy didn't download");
         Refresh();
