@@ -452,10 +452,10 @@ sealed partial class EncodeDownloadService : IDisposable
         if (Num(p, "videoKbps") is > 0 and var video) parts.Add("video " + (video / 1000).ToString("0.#", CultureInfo.InvariantCulture) + " Mbps");
         if (Num(p, "audioKbps") is > 0 and var audio)
         {
-            var tracksN = Num(p, "audioTracks");
+            var trackCount = Num(p, "audioTracks");
             // The track count is shown only when there is more than one. For example, "audio 2 ×
             // 128 kbps", but just "audio 128 kbps" for one track.
-            var tracks = tracksN is > 1 ? tracksN.Value.ToString("0", CultureInfo.InvariantCulture) + " × " : "";
+            var tracks = trackCount is > 1 ? trackCount.Value.ToString("0", CultureInfo.InvariantCulture) + " × " : "";
             parts.Add("audio " + tracks + audio.ToString("0", CultureInfo.InvariantCulture) + " kbps");
         }
         return parts.Count > 0 ? string.Join(" · ", parts) : null;
