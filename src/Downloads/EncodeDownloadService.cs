@@ -145,8 +145,7 @@ sealed partial class EncodeDownloadService : IDisposable
             Filter = "Matroska video (*.mkv)|*.mkv|All files (*.*)|*.*",
             OverwritePrompt = true, AddExtension = true, DefaultExt = "mkv",
         };
-        var owner = new ForegroundOwner();
-        if (dialog.ShowDialog(owner) != System.Windows.Forms.DialogResult.OK
+        if (dialog.ShowDialog(new ForegroundOwner()) != System.Windows.Forms.DialogResult.OK
             || string.IsNullOrEmpty(dialog.FileName))
         {
             // No file was chosen, so nobody will fetch this copy. The server job is dropped
