@@ -379,11 +379,11 @@ internal sealed class PlayerControls : OverlayWindow
             {
                 using var f = UiFont(12 * s);
                 var label = Clock(at);
-                var w2 = g.MeasureString(label, f).Width + 10 * s;
+                var labelW = g.MeasureString(label, f).Width + 10 * s;
                 var cx = X(at);
                 // Kept 2 pixels inside the bar at both ends.
-                var left = Math.Clamp(cx - w2 / 2, 2 * s, w - w2 - 2 * s);
-                var rect = new RectangleF(left, overlay ? top - 26 * s : top + 19 * s, w2, f.Height + 4 * s);
+                var left = Math.Clamp(cx - labelW / 2, 2 * s, w - labelW - 2 * s);
+                var rect = new RectangleF(left, overlay ? top - 26 * s : top + 19 * s, labelW, f.Height + 4 * s);
                 using var back = new SolidBrush(Color.FromArgb(217, 0, 0, 0));
                 Round(g, back, rect, 5 * s);
                 using var ink = new SolidBrush(Color.White);
@@ -527,16 +527,16 @@ internal sealed class PlayerControls : OverlayWindow
             x += Badge(g, badge.Item1, badge.Item2, metaFont, x, cy, mediaRoom) + 10 * s;
 
         // What's left: the status, or the room's name in a window.
-        var room2 = right - gap - x;
+        var bannerRoom = right - gap - x;
         // A status wins over the room's name; on full screen the room shows in the title strip
         // instead.
         var banner = _player.Status ?? (_player.Fullscreen ? null : _player.Room);
-        if (banner == null || room2 < 40 * s) return;
+        if (banner == null || bannerRoom < 40 * s) return;
 
         using var roomFont = UiFont(12.5f * s);
         using var roomInk = new SolidBrush(Color.FromArgb(217, 255, 255, 255));
         using var fmtRoom = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
-        g.DrawString(banner, roomFont, roomInk, new RectangleF(x, cy - 10 * s, room2, 20 * s), fmtRoom);
+        g.DrawString(banner, roomFont, roomInk, new RectangleF(x, cy - 10 * s, bannerRoom, 20 * s), fmtRoom);
     }
 
     /// <returns>The pill's left edge, for the next pill to its left.</returns>
