@@ -437,14 +437,14 @@ internal sealed class PlayerControls : OverlayWindow
         // the thin track.
         _items["volume"] = new RectangleF(volLeft - 4 * s, cy - 11 * s, volW + 8 * s, 22 * s);
         // Volume runs 0 to 100; muted shows as empty without changing the stored level.
-        var muted = _player.Muted ? 0 : Math.Clamp(_player.Volume / 100, 0, 1);
+        var level = _player.Muted ? 0 : Math.Clamp(_player.Volume / 100, 0, 1);
         using (var track = new SolidBrush(Color.FromArgb(90, 255, 255, 255)))
             Bar(g, track, volLeft, volLeft + volW, cy - 2 * s, 4 * s);
         using (var fill = new SolidBrush(Accent))
-            Bar(g, fill, volLeft, volLeft + (float)(muted * volW), cy - 2 * s, 4 * s);
+            Bar(g, fill, volLeft, volLeft + (float)(level * volW), cy - 2 * s, 4 * s);
         using (var fill = new SolidBrush(Accent))
         {
-            var knob = (float)(volLeft + muted * volW);
+            var knob = (float)(volLeft + level * volW);
             var d = ((_hover == "volume" || _pressed == "volume") ? 7 : 6) * s;
             g.FillEllipse(fill, knob - d, cy - d, d * 2, d * 2);
         }
