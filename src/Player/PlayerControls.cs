@@ -166,7 +166,7 @@ internal sealed class PlayerControls : OverlayWindow
         // On full screen it sits 4 pixels above the overlay's top, so the two don't overlap; in a
         // window it is 28 pixels up from the picture's bottom.
         var y = _player.Fullscreen ? v.Bottom - BarHeight - (int)Math.Round(4 * s) : v.Bottom - (int)Math.Round(28 * s);
-        _skip.Present(skip.Item1, new Point(v.Right - (int)Math.Round(32 * s), y));
+        _skip.Present(skip.Label, new Point(v.Right - (int)Math.Round(32 * s), y));
     }
 
     public void ToggleStats()
@@ -467,14 +467,14 @@ internal sealed class PlayerControls : OverlayWindow
         var media = _player.MediaText;
         var hdr = _player.Hdr;
         var mediaW = media.Length > 0 ? g.MeasureString(media, labelFont).Width + 8 * s : 0;
-        var hdrW = hdr is { } shownHdr ? g.MeasureString(shownHdr.Item1, metaFont).Width + 18 * s : 0;
+        var hdrW = hdr is { } shownHdr ? g.MeasureString(shownHdr.Text, metaFont).Width + 18 * s : 0;
         var statsW = g.MeasureString("Stats for Nerds", f).Width + 2 * s;
         var decodeW = g.MeasureString("Audio Decode Options", f).Width + 2 * s;
         string? subsLabel = _player.SubTracks.Count > 0 || _player.SubsOnline
             ? _player.SubTracks.FirstOrDefault(t => t.Sid == _player.SubTrack)?.Label ?? "Subtitles off" : null;
         var subsW = subsLabel == null ? 0 : Math.Min(g.MeasureString(subsLabel, f).Width + 2 * s, 200 * s);
         var audioLabel = _player.AudioTracks.Count > 0
-            ? _player.AudioTracks.FirstOrDefault(t => t.Item1 == _player.AudioTrack).Item2 ?? _player.AudioTracks[0].Item2
+            ? _player.AudioTracks.FirstOrDefault(t => t.Id == _player.AudioTrack).Label ?? _player.AudioTracks[0].Label
             : null;
         var audioW = audioLabel == null ? 0 : Math.Min(g.MeasureString(audioLabel, f).Width + 2 * s, 226 * s);
         var qualityLabel = _player.Quality == null ? null : (_player.CurrentQuality?.Label ?? "Original");
@@ -524,7 +524,7 @@ internal sealed class PlayerControls : OverlayWindow
 
         // The badge needs 40 logical pixels of room.
         if (hdr is { } badge && mediaRoom > 40 * s)
-            x += Badge(g, badge.Item1, badge.Item2, metaFont, x, cy, mediaRoom) + 10 * s;
+            x += Badge(g, badge.Text, badge.Lit, metaFont, x, cy, mediaRoom) + 10 * s;
 
         // What's left: the status, or the room's name in a window.
         var bannerRoom = right - gap - x;
