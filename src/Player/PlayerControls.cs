@@ -122,8 +122,7 @@ internal sealed class PlayerControls : OverlayWindow
         // A preview shows only while the pointer hovers or drags on the seek bar and a time is
         // known; any other state hides it.
         var seek = _hover == "seek" || _pressed == "seek";
-        var at = _seekAt;
-        if (!seek || at is not double t || _player.Duration <= 0 ||
+        if (!seek || _seekAt is not double t || _player.Duration <= 0 ||
             !_items.TryGetValue("seek", out var slot) ||
             !_player.TryGetPreview(t, out var sheet, out var tile) || sheet == null)
         {
