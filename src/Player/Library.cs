@@ -161,10 +161,10 @@ internal sealed class Mpv : IDisposable
             {
                 // Integer values are widened into Number. For the string format the data points to
                 // a char pointer, which needs one more dereference.
-                if (format == 5) number = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(value));
-                else if (format == 3) flag = Marshal.ReadInt32(value) != 0;
-                else if (format == 4) number = Marshal.ReadInt64(value);
-                else if (format == 1) text = Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(value));
+                if (format == FormatDouble) number = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(value));
+                else if (format == FormatFlag) flag = Marshal.ReadInt32(value) != 0;
+                else if (format == FormatInt64) number = Marshal.ReadInt64(value);
+                else if (format == FormatString) text = Marshal.PtrToStringUTF8(Marshal.ReadIntPtr(value));
             }
             return new MpvEvent(id, 0, name, number, flag, text);
         }
