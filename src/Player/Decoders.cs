@@ -41,17 +41,17 @@ internal static class Decoders
         try
         {
             using var dxgi = CreateDXGIFactory1<IDXGIFactory1>();
-            var rescue = dxgi.EnumAdapters1(0, out var adapter);
+            var result = dxgi.EnumAdapters1(0, out var adapter);
             // With no adapter at index 0, this falls back to the default without going through the
             // catch.
-            if (rescue.Failure) return new Support(H264: 8, Hevc: 0, Av1: 0);
+            if (result.Failure) return new Support(H264: 8, Hevc: 0, Av1: 0);
             using (adapter)
             {
-                rescue = D3D11CreateDevice(adapter, DriverType.Hardware, DeviceCreationFlags.VideoSupport,
+                result = D3D11CreateDevice(adapter, DriverType.Hardware, DeviceCreationFlags.VideoSupport,
                     [], out var device, out _);
                 // A failed device creation throws here, so the catch logs it and returns the same
                 // fallback.
-                rescue.CheckError();
+                result.CheckError();
                 using (device)
                 using (var video = device.QueryInterface<ID3D11VideoDevice>())
                 {
