@@ -360,15 +360,15 @@ internal sealed class PlayerService : IPlayerHost, IDisposable
         var time = Num(fields.GetValueOrDefault("time")) ?? (was.Paused ? was.Time : was.Time + (DateTime.UtcNow - was.At).TotalSeconds);
         var paused = Bool(fields.GetValueOrDefault("paused")) ?? was.Paused;
         // A duration of zero or less is ignored, and the previous one is kept.
-        var d = Num(fields.GetValueOrDefault("duration")) is > 0 and var dd ? dd : was.Duration;
+        var duration = Num(fields.GetValueOrDefault("duration")) is > 0 and var reported ? reported : was.Duration;
 
         // Where it was estimated to be at this moment.
         var shown = was.Paused ? was.Time : was.Time + (DateTime.UtcNow - was.At).TotalSeconds;
 
-        NowWatching = was with { Time = time, Paused = paused, Duration = d, At = DateTime.UtcNow };
+        NowWatching = was with { Time = time, Paused = paused, Duration = duration, At = DateTime.UtcNow };
         // For example, an estimate of 103 s and a reported 110 s differ by 7 s, which is more than
         // 5, so presence is refreshed. A reported 104 s isn't.
-        if (paused != was.Paused || Math.Abs(time - shown) > 5 || d != was.Duration)
+        if (paused != was.Paused || Math.Abs(time - shown) > 5 || duration != was.Duration)
             _app.Discord.Update();
     }
 
