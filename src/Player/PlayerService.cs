@@ -333,7 +333,7 @@ internal sealed class PlayerService : IPlayerHost, IDisposable
     }
 
     // What is being watched now, for presence; null when no film is open.
-    public PlayerService.Watching? NowWatching { get; private set; }
+    public Watching? NowWatching { get; private set; }
 
     public sealed record Watching(string Title, string? Subtitle, double Time, double? Duration, bool Paused, DateTime At);
 
