@@ -42,8 +42,7 @@ internal sealed class CustomQualityBox : Form
             ForeColor = AppTheme.ToColor(AppTheme.Colors.OnAccent), Bounds = new Rectangle(Px(188), Px(104), Px(100), Px(32)),
         };
         size.SelectedIndexChanged += (_, _) => kbps.Value = Math.Max(minKbps, Math.Min(maxKbps, sizes[size.SelectedIndex].Kbps));
-        var selected = sizes.Select((c, i) => (c, i)).FirstOrDefault(x => x.c.Size == selectedSize).i;
-        size.SelectedIndex = selected;
+        size.SelectedIndex = sizes.Select((c, i) => (c, i)).FirstOrDefault(x => x.c.Size == selectedSize).i;
         watch.Click += (_, _) =>
         {
             choose("custom:" + sizes[size.SelectedIndex].Size + ":" + ((int)kbps.Value).ToString(CultureInfo.InvariantCulture));
