@@ -38,7 +38,7 @@ internal static class PlayerMessages
             Num(msg, "audio") is { } a ? (int)a : null,
             Str(msg, "sound") == "receiver" ? "receiver" : "pc",
             Num(msg, "session") ?? 0,
-            audio, Bool(msg, "next"), Num(msg, "volume") is { } vo ? System.Math.Clamp(vo, 0.0, 1.0) : null,
+            audio, Bool(msg, "next"), Num(msg, "volume") is { } vo ? Math.Clamp(vo, 0.0, 1.0) : null,
             Num(msg, "bitrate") is { } bi && bi > 0 ? bi : null,
             Bool(msg, "room"), subtitles, subLang, Bool(msg, "subsOnline"),
             Str(msg, "hdr") is { Length: > 0 } hdr ? Cap(hdr) : null)
