@@ -344,8 +344,8 @@ internal sealed class PlayerControls : OverlayWindow
         var seek = _hover == "seek" || _pressed == "seek";
         // While dragging, the fill and thumb follow the drag; otherwise they follow the playing
         // time.
-        var hot = _pressed == "seek" ? _seekAt ?? _player.Time : _player.Time;  // dragging shows where
-                                                                       // it will go, not where it was
+        var playhead = _pressed == "seek" ? _seekAt ?? _player.Time : _player.Time;  // dragging shows where
+                                                                            // it will go, not where it was
         var thick = (seek ? 6 : 4) * s;
         var cy = top + (seek ? 6 : 7) * s;
 
@@ -365,12 +365,12 @@ internal sealed class PlayerControls : OverlayWindow
             using (var buffer = new SolidBrush(Color.FromArgb(115, 255, 255, 255)))
                 Bar(g, buffer, X(_player.Time), X(_player.Time + _player.CacheAhead), cy, thick);
             using (var fill = new SolidBrush(Accent))
-                Bar(g, fill, x0, X(hot), cy, thick);
+                Bar(g, fill, x0, X(playhead), cy, thick);
             if (seek)
             {
                 var d = 6 * s;
                 using var thumb = new SolidBrush(Color.White);
-                g.FillEllipse(thumb, X(hot) - d, cy + thick / 2 - d, d * 2, d * 2);
+                g.FillEllipse(thumb, X(playhead) - d, cy + thick / 2 - d, d * 2, d * 2);
             }
 
             // The time under the pointer, in a dark rounded box, when there's no preview to carry it
