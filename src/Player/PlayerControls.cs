@@ -30,7 +30,7 @@ internal sealed class PlayerControls : OverlayWindow
     private string? _hover, _pressed;
     private double? _seekAt;                   // where the slider is being dragged to - the player
                                                // seeks only on release
-    private System.Windows.Forms.ContextMenuStrip? _menu;
+    private ContextMenuStrip? _menu;
     private CustomQualityBox? _custom;         // the custom-bitrate box
     private string? _tipFor;
 
@@ -1013,7 +1013,7 @@ internal sealed class PlayerControls : OverlayWindow
             using (var g = Graphics.FromImage(bmp))
             {
                 Prepare(g);
-                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.High;
+                g.InterpolationMode = InterpolationMode.High;
                 var img = new RectangleF(1, 1, w - 2, imageH - 2);
                 using (var path = RoundPath(img, 8 * s))
                 {
