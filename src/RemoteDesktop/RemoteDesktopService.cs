@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using HubDesktop.Swing;
 
 namespace HubDesktop.RemoteDesktop;
 
