@@ -161,11 +161,11 @@ internal sealed class RemoteDesktopWindow : Form
             s.AudioRedirectionMode = 0;
 
             // Sharpness on HiDPI: pass Windows' display scaling on to the session.
-            IMsRdpExtendedSettings ext2 = (IMsRdpExtendedSettings)_rdp.Ocx!;
+            IMsRdpExtendedSettings extended = (IMsRdpExtendedSettings)_rdp.Ocx!;
             // At 144 DPI, ScalePercent is 150 and DeviceScale is 140.
             object percent = (uint)ScalePercent, device = (uint)DeviceScale;
-            ext2.SetProperty("DesktopScaleFactor", ref percent);
-            ext2.SetProperty("DeviceScaleFactor", ref device);
+            extended.SetProperty("DesktopScaleFactor", ref percent);
+            extended.SetProperty("DeviceScaleFactor", ref device);
 
             IMsRdpClientNonScriptable5 secured = (IMsRdpClientNonScriptable5)_rdp.Ocx!;
             secured.SetNegotiateSecurityLayer(true);
