@@ -315,10 +315,10 @@ internal sealed class RemoteWindow : PageWindow
                 var pc = name is { Length: > 0 } ? name : "The PC";
                 var target = Prop("target");
                 // Example: with no target, the host id itself is what gets passed to OpenPcAsync.
-                var broker = target is { Length: > 0 } ? target : id;
+                var targetId = target is { Length: > 0 } ? target : id;
                 _connecting = id;
                 Note(id, "Connecting…");
-                var failed = await App.RemoteDesktop.OpenPcAsync(broker, pc,
+                var failed = await App.RemoteDesktop.OpenPcAsync(targetId, pc,
                     (state, message) =>
                     {
                         // The callback can fire after this method has moved on, and off the UI
