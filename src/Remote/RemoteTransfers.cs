@@ -250,9 +250,8 @@ internal sealed class RemoteTransfers : IDisposable
                         if (ct.IsCancellationRequested) throw new OperationCanceledException();
                         using var req = Request(HttpMethod.Post, server, $"/api/remote/send?host={Uri.EscapeDataString(t.HostId!)}", cookies);
                         // The window's cancel interrupts the file being read, not only the space between them - so a big copy stops before its next megabyte, and one already in flight hasn't to finish first.
-                        var ctr = ct;
                         var content = new ProgressContent(File.OpenRead(t.Path!), p => Progress(t, done + p), CancellationTokenSource.CreateLinkedTokenSource(ct));
-                        ctr = content.Cancel.Token;
+                        var ctr = content.Cancel.Token;
                         req.Content = content;
                         req.Content.Headers.ContentDisposition = new System.Net.Http.Headers.ContentDispositionHeaderValue("attachment")
                             { FileNameStar = t.Name, FileName = "file" };
