@@ -349,10 +349,10 @@ internal sealed class ClipsWindow : PageWindow
         // is the cheapest way there is to get this information out of it.
         var info = RunFfmpeg(ffmpeg, new[] { "-hide_banner", "-i", clip.Path }, TimeSpan.FromSeconds(15));
         double? duration = null;
-        var tolerated = DurationRx.Match(info);
-        if (tolerated.Success)
-            duration = int.Parse(tolerated.Groups[1].Value) * 3600 + int.Parse(tolerated.Groups[2].Value) * 60
-                       + double.Parse(tolerated.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
+        var length = DurationRx.Match(info);
+        if (length.Success)
+            duration = int.Parse(length.Groups[1].Value) * 3600 + int.Parse(length.Groups[2].Value) * 60
+                       + double.Parse(length.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
 
         var video = VideoRx.Match(info);
         if (!video.Success) return null;        // Audio only, or nothing at all: there is no picture to be had
