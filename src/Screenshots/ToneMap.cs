@@ -89,8 +89,8 @@ internal static class ToneMap
     {
         // scRGB counts 1.0 as 80 nits, so this is white in scRGB units; a 240-nit white gives 3.0
         // and is drawn as 1.0.
-        float whiteInNits = whiteNits / 80;
-        (float peak, float brighter) = Measure(scRgb, width, region, whiteInNits);
+        float white = whiteNits / 80;
+        (float peak, float brighter) = Measure(scRgb, width, region, white);
         // Below 2% over white no curve is built and the later clamp to 1 is all that happens;
         // without a curve there is no gain map either.
         Curve? tone = peak > 1.02f ? new Curve(peak, KneeFor(brighter)) : null;
@@ -98,7 +98,7 @@ internal static class ToneMap
         int h = region.Height;
         var bgra = new byte[w * h * 4];
         float[]? gains = withGainMap && tone != null ? new float[w * h] : null;
-        float inverseWhite = 1f / whiteInNits;
+        float inverseWhite = 1f / white;
         Parallel.For(0, h, y =>
         {
             int source = ((region.Y + y) * width + region.X) * 4;
