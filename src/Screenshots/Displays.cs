@@ -26,7 +26,7 @@ internal static class Displays
         var list = new List<DisplayInfo>();
         ForEachAdapter(adapter =>
         {
-            for (uint i = 0; ((IDXGIAdapter)adapter).EnumOutputs(i, out var output).Success; i++)
+            for (uint i = 0; adapter.EnumOutputs(i, out var output).Success; i++)
                 using (output)
                 using (var output6 = output!.QueryInterfaceOrNull<IDXGIOutput6>())
                 {
