@@ -38,20 +38,20 @@ internal static class FfmpegCommandBuilder
     /// <summary>
     /// ffmpeg's arguments. Progress goes to stderr (the publisher reads only that) and stdin stays
     /// open, since the publisher quits ffmpeg by writing "q" to it. The audio pipe, when there is
-    /// one, is raw PCM in preambleFormat. WHIP takes H.264 without B-frames and 48 kHz stereo Opus.
+    /// one, is raw PCM in audioFormat. WHIP takes H.264 without B-frames and 48 kHz stereo Opus.
     /// </summary>
     public static IReadOnlyList<string> BuildArgs(StreamSettings settings, int bitrateKbps,
-        string? preamblePath, WaveFormatInfo? preambleFormat, string whipUrl, string bearerToken)
+        string? audioPipePath, WaveFormatInfo? audioFormat, string whipUrl, string bearerToken)
     {
         var fps = settings.FramerateFps.ToString(CultureInfo.InvariantCulture);
         var args = new List<string> { "-hide_banner", "-nostats", "-progress", "pipe:2" };
         args.AddRange(VideoInput(settings, fps));
-        if (preamblePath != null && preambleFormat != null)
-            args.AddRange(["-thread_queue_size", "1024", "-f", preambleFormat.IsFloat ? "f32le" : "s16le",
-                "-ar", preambleFormat.SampleRate.ToString(CultureInfo.InvariantCulture),
-                "-ac", preambleFormat.Channels.ToString(CultureInfo.InvariantCulture), "-i", preamblePath]);
+        if (audioPipePath != null && audioFormat != null)
+            args.AddRange(["-thread_queue_size", "1024", "-f", audioFormat.IsFloat ? "f32le" : "s16le",
+                "-ar", audioFormat.SampleRate.ToString(CultureInfo.InvariantCulture),
+                "-ac", audioFormat.Channels.ToString(CultureInfo.InvariantCulture), "-i", audioPipePath]);
         args.AddRange(["-map", "0:v"]);
-        if (preamblePath != null) args.AddRange(["-map", "1:a"]);
+        if (audioPipePath != null) args.AddRange(["-map", "1:a"]);
 
         var height = Resolutions.FirstOrDefault(r => r.Key == settings.Resolution).Height;
         // Even sides for 4:2:0; a smaller resolution scales down by height, never up.
@@ -65,7 +65,7 @@ internal static class FfmpegCommandBuilder
         if (settings.LatencyMode != "Normal") args.AddRange(["-tune", "zerolatency"]);
         args.AddRange(["-bf", "0", "-g", (settings.FramerateFps * 2).ToString(CultureInfo.InvariantCulture),
             "-b:v", kbps + "k", "-maxrate", kbps + "k", "-bufsize", bufferKbits.ToString(CultureInfo.InvariantCulture) + "k"]);
-        if (preamblePath != null)
+        if (audioPipePath != null)
             args.AddRange(["-af", "aresample=async=1", "-c:a", "libopus", "-b:a", "128k", "-ar", "48000", "-ac", "2"]);
         args.AddRange(["-f", "whip", "-strict", "experimental", "-authorization", bearerToken, whipUrl]);
         return args;

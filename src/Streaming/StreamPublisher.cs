@@ -410,7 +410,7 @@ public sealed class StreamPublisher : IDisposable
     {
         var token = await MintWhipTokenAsync(ct);
 
-        string? preamblePath = null;
+        string? audioPipePath = null;
         WaveFormatInfo? audioFormat = null;
         // A created audio pipe is owned by the instance from here on. On any failure before
         // return, it is disposed.
@@ -419,7 +419,7 @@ public sealed class StreamPublisher : IDisposable
             : null;
         if (audioPipe is not null)
         {
-            preamblePath = audioPipe.PipePath;
+            audioPipePath = audioPipe.PipePath;
             audioFormat = audioPipe.Format;
         }
         if (audioPipe?.Note is { } pipeNote)
@@ -429,8 +429,8 @@ public sealed class StreamPublisher : IDisposable
         {
             var args = FfmpegCommandBuilder.BuildArgs(
                 settings, bitrateKbps,
-                preamblePath: preamblePath,
-                preambleFormat: audioFormat,
+                audioPipePath: audioPipePath,
+                audioFormat: audioFormat,
                 whipUrl: _whipUri!.ToString(),
                 bearerToken: token);
 
