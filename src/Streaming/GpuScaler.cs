@@ -88,7 +88,7 @@ float4 PS(float4 pos : SV_Position) : SV_Target
         var letterboxed = dest ?? new Rectangle(0, 0, width, height);
         // When the picture is the crop's own size, rounded down to even, it's copied 1:1;
         // otherwise the footprints are the crop's ratio to the picture.
-        bool fills = letterboxed.X > 0 || letterboxed.Y > 0 || letterboxed.Width < width || letterboxed.Height < height;
+        bool letterboxing = letterboxed.X > 0 || letterboxed.Y > 0 || letterboxed.Width < width || letterboxed.Height < height;
         // For example a 1921x1081 crop in a 1920x1080 picture counts as integral, giving footprint
         // 1 and one tap rather than a 1.0005 stretch.
         bool integral = letterboxed.Width == (source.Width & ~1) && letterboxed.Height == (source.Height & ~1);
@@ -99,7 +99,7 @@ float4 PS(float4 pos : SV_Position) : SV_Target
         int tapsX = Math.Clamp((int)Math.Ceiling(fx - 1e-6), 1, 8);
         int tapsY = Math.Clamp((int)Math.Ceiling(fy - 1e-6), 1, 8);
         // Outside a letterboxed picture the output is black.
-        string inside = fills
+        string inside = letterboxing
             ? $"\n    p -= float2({letterboxed.X}, {letterboxed.Y});\n    if (p.x < 0 || p.y < 0 || p.x >= {letterboxed.Width} || p.y >= {letterboxed.Height}) return float4(0, 0, 0, 1);"
             : "";
 
