@@ -226,7 +226,7 @@ public sealed class StreamPublisher : IDisposable
             _cts = new CancellationTokenSource();
             CurrentBitrateKbps = settings.BitrateManuallySet
                 ? settings.BitrateKbps
-                : FfmpegCommandBuilder.ResolveDefaultBitrateKbps(settings.Resolution, MonitorOf(settings)?.Height);
+                : FfmpegCommandBuilder.ResolveDefaultBitrateKbps(settings.Resolution, SourceOf(settings)?.Height);
             // The starting bitrate is also the ceiling. Server targets are capped to it.
             MaxBitrateKbps = CurrentBitrateKbps;
             ActualBitrateKbps = 0;
@@ -294,7 +294,7 @@ public sealed class StreamPublisher : IDisposable
 
     // The captured window's or monitor's geometry decides the default bitrate and the
     // reported output size.
-    private static CaptureSourceOption? MonitorOf(StreamSettings settings)
+    private static CaptureSourceOption? SourceOf(StreamSettings settings)
     {
         try
         {
@@ -998,11 +998,11 @@ public sealed class StreamPublisher : IDisposable
     private static int MaxBitrateFor(StreamSettings settings)
         => settings.BitrateManuallySet
             ? settings.BitrateKbps
-            : FfmpegCommandBuilder.ResolveDefaultBitrateKbps(settings.Resolution, MonitorOf(settings)?.Height);
+            : FfmpegCommandBuilder.ResolveDefaultBitrateKbps(settings.Resolution, SourceOf(settings)?.Height);
 
     private static string FfmpegStreamInfo(StreamSettings settings)
     {
-        var output = MonitorOf(settings);
+        var output = SourceOf(settings);
         return output is not null && output.Width > 0 && output.Height > 0
             ? $"H.264 (x264) · {FormatSize(FfmpegCommandBuilder.OutputSize(settings.Resolution, output.Width, output.Height))} · {settings.FramerateFps} fps"
             : $"H.264 (x264) · {settings.FramerateFps} fps";
