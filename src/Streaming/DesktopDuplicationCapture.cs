@@ -50,7 +50,7 @@ public sealed class DesktopDuplicationCapture : IFrameSource, IDisposable
         var index = 0;
         for (uint adapterIndex = 0; factory.EnumAdapters1(adapterIndex, out var adapter).Success; adapterIndex++)
         {
-            for (uint outputIndex = 0; ((IDXGIAdapter)adapter).EnumOutputs(outputIndex, out var candidate).Success; outputIndex++)
+            for (uint outputIndex = 0; adapter.EnumOutputs(outputIndex, out var candidate).Success; outputIndex++)
             {
                 // The matching adapter and output are kept alive here; every skipped output and
                 // adapter is disposed as the loop moves on.

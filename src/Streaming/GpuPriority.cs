@@ -23,7 +23,7 @@ internal static class GpuPriority
         {
             // The same device is read through its DXGI interface, where the GPU thread priority is
             // set.
-            using var dxgi = ((SharpGen.Runtime.ComObject)device).QueryInterface<IDXGIDevice>();
+            using var dxgi = device.QueryInterface<IDXGIDevice>();
             // A failure is only logged; capture goes on at the usual priority.
             dxgi.SetGPUThreadPriority(7).CheckError();
         }

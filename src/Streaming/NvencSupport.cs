@@ -56,7 +56,7 @@ public static class NvencSupport
             for (uint i = 0; factory.EnumAdapters1(i, out var adapter).Success; i++)
             {
                 int monitors = 0;
-                for (uint o = 0; ((IDXGIAdapter)adapter).EnumOutputs(o, out var output).Success; o++)
+                for (uint o = 0; adapter.EnumOutputs(o, out var output).Success; o++)
                 {
                     // Outputs are only counted; each is released at once.
                     output.Dispose();
