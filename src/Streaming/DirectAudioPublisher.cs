@@ -62,8 +62,7 @@ public sealed class DirectAudioPublisher : IDisposable
 
         if (sp.WaveFormat.SampleRate != SampleRate)
         {
-            var wdl = new WdlResamplingSampleProvider(sp, SampleRate);
-            _resampled = wdl;
+            _resampled = new WdlResamplingSampleProvider(sp, SampleRate);
         }
         else _resampled = sp;
 
