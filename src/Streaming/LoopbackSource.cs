@@ -37,7 +37,7 @@ internal static class LoopbackSource
         {
             try
             {
-                // excludeTree leaves out child processes of the Hub as well as the Hub itself.
+                // exclude leaves out child processes of the Hub as well as the Hub itself.
                 var capture = await ProcessLoopbackCapture.CreateAsync(HubAudioProcessId(), exclude: true).ConfigureAwait(false);
                 Log.Info("stream sound: everything except AC-Server Hub");
                 return (capture, null);
